@@ -1,0 +1,267 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Text;
+
+namespace FENSAREX.BAXI
+{
+    /// <summary>
+    /// Represents a HTTP header.
+    /// </summary>
+    class HTTPHeader
+    {
+        
+        /// <summary>
+        /// Defaults to a 4096-byte zero buffer. It is replaced when the request has a body after
+        /// the blank line.
+        /// </summary>
+        private byte[] m_byteData = new byte[4096];
+
+        public string ReqType {
+            get;set;
+        }
+
+        public string Request {
+            get;set;
+        }
+
+        public string Host {
+            get;set;
+        }
+
+        public byte[] Data {
+            get {
+                return m_byteData;
+            }
+            set {
+                m_byteData = value;
+            }
+        }
+
+        public WebHeaderCollection reqHeaders = new WebHeaderCollection();
+
+        System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+
+        private HTTPHeader() { }
+
+        // Constructor taking the request type (GET or POST)
+        // and if it is a post request, the data.
+        public HTTPHeader(string HTTPRequest)
+        {
+            try {
+                int pos;
+                string headerStr;
+                string Header;
+
+                // Requests of 1460 characters or more are not split at the blank line. The whole
+                // text is scanned for header fields and Data keeps its default buffer.
+                if (HTTPRequest.Length >= 1460)
+                {
+                    Header = HTTPRequest.Substring(0, HTTPRequest.IndexOf("\r\n"));
+                    headerStr = HTTPRequest;
+                }
+                else
+                {
+                    pos = HTTPRequest.IndexOf("\r\n\r\n");
+                    // Throws when there is no CRLF at all. The catch below then leaves every
+                    // property unset.
+                    Header = HTTPRequest.Substring(0, HTTPRequest.IndexOf("\r\n"));
+
+
+                    if (pos > 0)
+                    {
+                        headerStr = HTTPRequest.Substring(0, pos);
+                        // The body is taken from the decoded string and encoded again as ASCII, so
+                        // non-ASCII bytes become '?'.
+                        Data = encoding.GetBytes(HTTPRequest.Substring(pos + 4));
+
+                    }
+                    else
+                    {
+                        headerStr = HTTPRequest;
+
+                    }
+                }
+
+                HTTPHeaderParse(headerStr);
+                HTTPRequestParse(Header);
+            }
+            catch (Exception ex)
+            {
+
+            }
+        }
+
+        /// <summary>
+        /// Decodes as ASCII only to find the header end. The body is cut from the original bytes,
+        /// so binary content stays intact.
+        /// </summary>
+        public HTTPHeader(Byte[] ByteHTTPRequest)
+        {
+            string HTTPRequest = encoding.GetString(ByteHTTPRequest);
+            try {
+                int pos = HTTPRequest.IndexOf("\r\n\r\n");
+                Request = HTTPRequest.Substring(0, HTTPRequest.IndexOf("\r\n"));
+                string headerStr;
+
+                if (pos > 0)
+                {
+                    headerStr = HTTPRequest.Substring(0, pos);
+
+                    // The skip length is the ASCII byte count of the header plus CRLFCRLF, one
+                    // byte per character. For example, a 120-character header skips 124 bytes.
+                    Data = ByteHTTPRequest.Skip(encoding.GetBytes((headerStr + "\r\n\r\n").ToString()).Length).ToArray();
+                }
+                else
+                {
+                    headerStr = HTTPRequest;
+
+                }
+                HTTPHeaderParse(headerStr);
+                HTTPRequestParse(Request);
+            }
+            catch (Exception ex)
+            {
+
+            }
+        }
+
+
+        /// <summary>
+        /// Each field is found by searching for "\n" followed by the enum name, with '_' turned
+        /// into '-', and then ": ". The search is case-sensitive. The request line has no leading
+        /// newline, so it is never matched as a field.
+        /// </summary>
+        private void HTTPHeaderParse(string Header)
+        {
+
+            foreach (var v in Enum.GetValues(typeof(HTTPHeaderField))) {
+
+                HTTPHeaderField type = (HTTPHeaderField)v;
+                string token = "\n" + type.ToString().Replace('_', '-') + ": ";
+                int pos = Header.IndexOf(token);
+                if (pos != -1)
+                {
+                    string tmp = Header.Substring(pos + token.Length);
+                    pos = tmp.IndexOf("\r\n");
+
+                    // Enum value 1 fills Host instead of going into reqHeaders.
+                    if ((int)v == 1)
+                    {
+                        if (pos == -1)
+                        {
+                            Host = tmp.Trim();
+                        }
+                        else
+                        {
+                            Host = tmp.Substring(0, pos).Trim();
+
+                        }
+                    }
+                    else
+                    {
+                        if (pos == -1)
+                        {
+                            reqHeaders.Add(type.ToString(), tmp.Trim());
+                        }
+                        else
+                        {
+                            reqHeaders.Add(type.ToString(), tmp.Substring(0, pos).Trim());
+
+                        }
+
+                    }
+
+                }
+            }
+            
+        }
+
+        private void HTTPRequestParse(string request)
+        {
+
+            // Every request type found in the line sets ReqType and Request. If several names
+            // occur, the last one in enum order wins.
+            foreach (HTTPReqTypes type in Enum.GetValues(typeof(HTTPReqTypes)))
+            {
+
+                string token = type.ToString();
+
+                int pos = request.IndexOf(token);
+
+                if (pos != -1)
+                {
+                    ReqType = request.Substring(pos, token.Length);
+                    // Takes the text from the end of the method name to "HTTP", so spaces stay
+                    // around the path. For "GET /a HTTP/1.1" this gives " /a ". It throws if
+                    // "HTTP" is missing.
+                    Request = request.Substring(token.Length, request.IndexOf("HTTP") - token.Length);
+
+                }
+            }
+        }
+
+
+
+        /// <summary>
+        /// Rebuilds a response header from the proxied response, copying only fields named in
+        /// HTTPHeaderField. It always adds Connection: close and ends with a blank line. It returns
+        /// no body.
+        /// </summary>
+        public byte[] HttpResponse(WebResponse response)
+        {
+
+            HttpWebResponse rp = (HttpWebResponse)response;
+            StringBuilder sb = new StringBuilder();
+            // The reason phrase is the enum name, such as "OK" or "NotFound", not the server's own
+            // text.
+            sb.Append("HTTP/1.1 " + (int)rp.StatusCode + " " + rp.StatusCode + "\r\n");
+
+            foreach (var v in Enum.GetValues(typeof(HTTPHeaderField))) {
+                HTTPHeaderField type = (HTTPHeaderField)v;
+                string token = type.ToString().Replace('_', '-') + ": ";
+                string hedr = rp.Headers.ToString();
+                // This search is not anchored to a line start, so a token can match inside a
+                // longer header name.
+                int pos = hedr.IndexOf(token);
+                if (pos != -1)
+                {
+
+                    string tmp = hedr.Substring(pos + token.Length);
+                    pos = tmp.IndexOf("\r\n");
+
+                    if ((int)v == 1)
+                    {
+                        if (pos == -1)
+                        {
+                            Host = tmp.Trim();
+                        }
+                        else
+                        {
+                            Host = tmp.Substring(0, pos).Trim();
+
+                        }
+                    }
+                    else
+                    {
+                        if (pos == -1)
+                        {
+                            sb.Append(token + tmp.Trim() + "\r\n");
+                        }
+                        else
+                        {
+                            sb.Append(token + tmp.Substring(0, pos).Trim() + "\r\n");
+
+                        }
+                    }
+
+                }
+            }
+            sb.Append("Connection: close");
+            sb.Append("\r\n\r\n");
+            return encoding.GetBytes(sb.ToString());
+        }
+
+    }
+
+}

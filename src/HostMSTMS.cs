@@ -1,0 +1,471 @@
+using FENSAREX.BAXI;
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+
+namespace FENSAREX.BAXI
+{
+    class HostMSTMS
+    {
+        public const int APPLICATION_TIMEOUT = 60000;
+        public const int MAX_SIZE_HOST_RECEIVE_BUF = 6134;
+        private int Handle;
+        public static int TimeoutInMilliSeconds { get; set; }
+        private MessageQueueNets _QOHost = null;
+        private MessageQueueNets _QODFS13Controller = null;
+        private int _port;
+        private static int _recTimeoutInMilliSeconds { get; set; }
+        private string _ipAddressStr;
+        private string _profile;
+        private byte[] _pendigBufferToSend;
+        private byte[] _pendigBufferToReceive;
+        private FileAccessService _fileAccessHost;
+        private bool bRunning;
+
+        public HostMSTMS(MessageQueueNets qoHost, MessageQueueNets qoDFS13Controller)
+        {
+            _QOHost = qoHost;
+            _QODFS13Controller = qoDFS13Controller;
+        }
+
+        internal void StartHost(int port, string ipAddress, int receiveTimeout, FileAccessService fileAccessHost, string profile)
+        {
+            _recTimeoutInMilliSeconds = receiveTimeout;
+            TimeoutInMilliSeconds = receiveTimeout;
+            _fileAccessHost = fileAccessHost;
+            _ipAddressStr = ipAddress;
+            _port = port;
+        }
+
+        internal void DoMainHostSMLoop()
+        {
+            Message message = null;
+            bRunning = true;
+
+            try
+            {
+                while (bRunning)
+                {
+                    _QOHost.Receive("HostMSTMS.DoMainHostSMLoop", ref message, -1);
+
+                    Message.Type t = message.MsgType;
+
+                    switch (t)
+                    {
+                        case Message.Type.CLOSE:
+                            StopHost();
+                            break;
+                        case Message.Type.DATA:
+                            DataReceived data = (DataReceived)message;
+                            if (data.data[2] == '1')
+                            {
+                                HandleSendToItuForMoreData(data);
+                            }
+                            else
+                                HandleSendHostResponse(HandleSendToHostRequest(data));
+                            break;
+                        case Message.Type.CONTROL_COMMAND:
+                            ControlCommand controlCommandMessage = (ControlCommand)message;
+                            if (controlCommandMessage.ctrlCmd == ControlCommand.enCommand.HOST_DISCONNECT_REQ)
+                            {
+                                StopHost();
+                            }
+                            break;
+                        case Message.Type.SEND_MORE_DATA_FROM_HOST:
+                            HandleSendHostResponse(_pendigBufferToSend);
+                            break;
+                        case Message.Type.OPEN_HOST:
+                            DataReceived cs = (DataReceived)message;
+                            Open(cs.data);
+                            break;
+                        default:
+                            Error.Fatal("DoMainHostSMLoop unknown message.");
+                            break;
+                    }
+                }
+            }
+            catch (ThreadAbortException)
+            {
+            }
+        }
+
+        #region Receive
+        public static byte[] FromHex(string hex)
+        {
+            hex = hex.Replace(",", "");
+            byte[] raw = new byte[hex.Length / 2];
+            for (int i = 0; i < raw.Length; i++)
+            {
+                raw[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
+            }
+            return raw;
+        }
+
+        private static char HexChar(int value)
+        {
+            value &= 15;
+            if (value >= 0 && value <= 9)
+            {
+                return (char)('0' + value);
+            }
+            return (char)('A' + (value - 10));
+        }
+
+
+        public static string HexDump(byte[] bytes, bool send)
+        {
+
+            if (bytes == null) return "<null>";
+
+            try
+            {
+                string text = Encoding.ASCII.GetString(bytes);
+                if (text.Contains("\"iflag\":\""))
+                {
+                    string flag = text.Substring(text.IndexOf("\"iflag\":\""), 11);
+                    text = text.Replace(flag, "\"iflag\":\"*\"");
+                    bytes = Encoding.ASCII.GetBytes(text);
+                }
+                else if (text.Contains("\"iflag\":"))
+                {
+                    string flag = text.Substring(text.IndexOf("\"iflag\":"), 9);
+                    text = text.Replace(flag, "\"iflag\":*");
+                    bytes = Encoding.ASCII.GetBytes(text);
+                }
+            }
+            catch (Exception) { }
+
+
+            int count = bytes.Length;
+            StringBuilder sb = new StringBuilder(((count + 15) / 16) * 78);
+            char[] lineBuf = new char[78];
+            for (int i = 0; i < 77; i++) lineBuf[i] = ' ';
+            bool ReqResp = false;
+            if (bytes.Length > 3 && bytes[2] == 'I')
+            {
+                ReqResp = true;
+            }
+            for (int i = 0; i < count; i += 16)
+            {
+                if (send)
+                {
+                    lineBuf[0] = 'T';
+
+                }
+                else
+                {
+                    lineBuf[0] = 'R';
+                }
+                lineBuf[1] = 'x';
+                lineBuf[2] = ':';
+                lineBuf[4] = HexChar(i >> 12);
+                lineBuf[5] = HexChar(i >> 8);
+                lineBuf[6] = HexChar(i >> 4);
+                lineBuf[7] = HexChar(i);
+                int xpos = 11;
+                int apos = 60;
+                for (int x = 0; x < 16; x++)
+                {
+                    if (i + x >= count)
+                    {
+                        lineBuf[xpos] = ' ';
+                        lineBuf[xpos + 1] = ' ';
+                        lineBuf[apos] = ' ';
+                    }
+                    else
+                    {
+                        if (ReqResp && i >= 47)
+                        {
+                            lineBuf[xpos] = '·';
+                            lineBuf[xpos + 1] = '·';
+                            lineBuf[apos] = '·';
+                        }
+                        else
+                        {
+                            byte b = bytes[i + x];
+                            lineBuf[xpos] = HexChar(b >> 4);
+                            lineBuf[xpos + 1] = HexChar(b);
+                            lineBuf[apos] = (b >= 0x20 ? (char)b : '·');
+                        }
+                    }
+                    xpos += x == 8 ? 4 : 3;
+                    ++apos;
+                }
+                sb.Append("\r\n");
+                sb.Append(lineBuf);
+            }
+            return sb.ToString();
+        }
+        #endregion
+        #region Send
+        void HandleSendErrorMessageToITU(byte[] bHandle, int errorCode, string errorText)
+        {
+
+            byte[] timeStamp = Encoding.UTF8.GetBytes(errorText);
+            byte[] dataToSend = new byte[bHandle.Length + 2 + timeStamp.Length];
+            Array.Copy(bHandle, 0, dataToSend, 0, bHandle.Length);
+            dataToSend[bHandle.Length] = (int)0x1C;
+            dataToSend[bHandle.Length + 1] = (byte)errorCode;
+            Array.Copy(timeStamp, 0, dataToSend, bHandle.Length + 2, timeStamp.Length);
+
+            DataReceived data = new DataReceived(Message.Type.SEND_ERROR_MESSAGE);
+            data.data = dataToSend;
+            _QODFS13Controller.Send(data, false);
+        }
+        private int GetDLEBitCount(byte[] hostDataToBeSent)
+        {
+            try
+            {
+                int _DLE = 0;
+                for (int i = 0; i < hostDataToBeSent.Length; i++)
+                {
+                    if (hostDataToBeSent[i] == 0x10)
+                    {
+                        _DLE++;
+                    }
+                }
+                return _DLE;
+            }
+            catch 
+            {
+                return -1;
+            }
+
+        }
+        private void HandleSendHostResponse(byte[] dataFromHost)
+        {
+            try
+            {
+                byte[] bHandle = Encoding.UTF8.GetBytes(Handle.ToString());
+                DataReceived resp;
+                if ((dataFromHost.Length + bHandle.Length + 1) <= MAX_SIZE_HOST_RECEIVE_BUF)
+                {
+                    byte[] hostData = new byte[dataFromHost.Length - bHandle.Length - 1];
+                    Array.Copy(dataFromHost, 0, hostData, 0, hostData.Length);
+                    int _DLE = GetDLEBitCount(hostData);
+                    if ((dataFromHost.Length + bHandle.Length + 1 + _DLE) <= MAX_SIZE_HOST_RECEIVE_BUF)
+                    {
+                        resp = new DataReceived(Message.Type.SEND_ENTIRE_HOST_RESPONSE);
+                        resp.data = new byte[dataFromHost.Length + bHandle.Length + 1];
+
+                        Array.Copy(bHandle, 0, resp.data, 0, bHandle.Length);
+                        Array.Copy(dataFromHost, 0, resp.data, bHandle.Length + 1, dataFromHost.Length);
+                        _pendigBufferToSend = null;
+                    }
+                    else
+                    {
+                        resp = new DataReceived(Message.Type.SEND_PARTIAL_HOST_RESPONSE);
+                        byte[] partData = new byte[hostData.Length - _DLE + (bHandle.Length + 1)];
+                        Array.Copy(bHandle, 0, partData, 0, bHandle.Length);
+                        Array.Copy(dataFromHost, 0, partData, bHandle.Length + 1, hostData.Length - _DLE);
+                        _pendigBufferToSend = new byte[dataFromHost.Length - (hostData.Length - _DLE)];
+                        Array.Copy(dataFromHost, hostData.Length - _DLE, _pendigBufferToSend, 0, _pendigBufferToSend.Length);
+                        resp.data = partData;
+                    }
+                }
+                else
+                {
+                    resp = new DataReceived(Message.Type.SEND_PARTIAL_HOST_RESPONSE);
+                    byte[] hostData = new byte[MAX_SIZE_HOST_RECEIVE_BUF - bHandle.Length - 1];
+                    Array.Copy(dataFromHost, 0, hostData, 0, hostData.Length);
+                    int _DLE = GetDLEBitCount(hostData);
+                    byte[] partData = new byte[hostData.Length - _DLE + (bHandle.Length + 1)];
+                    Array.Copy(bHandle, 0, partData, 0, bHandle.Length);
+                    Array.Copy(hostData, 0, partData, bHandle.Length + 1, hostData.Length - _DLE);
+                    _pendigBufferToSend = new byte[dataFromHost.Length - (hostData.Length - _DLE)];
+                    Array.Copy(dataFromHost, hostData.Length - _DLE, _pendigBufferToSend, 0, _pendigBufferToSend.Length);
+                    resp.data = partData;
+                }
+                resp.data[bHandle.Length] = 0x1C;
+                _fileAccessHost.WriteToLog(EnTraceLevel.LogTrace, BaxiLogFileNameSuffix.HostMSTMS, DateTime.Now.TimeOfDay.ToString(), "<HostMSTMS.HandleSendHostResponse.QueueType.DFS13_CONTROLLER.Send \">", Thread.CurrentThread.ManagedThreadId.ToString(), false);
+                _QODFS13Controller.Send(resp, false);  //DFS13Controller.cs
+            }
+            catch (Exception ex)
+            {
+                byte[] bHandle = Encoding.UTF8.GetBytes(Handle.ToString());
+                HandleSendErrorMessageToITU(bHandle, 51, "Failed To Send Host Response To ITU");
+                _fileAccessHost.WriteToLog(EnTraceLevel.LogTrace, BaxiLogFileNameSuffix.HostMSTMS, DateTime.Now.TimeOfDay.ToString(), "<HostMSTMS.HandleSendHostResponse.QueueType.DFS13_CONTROLLER.Send \"> -- " + ex.ToString(), Thread.CurrentThread.ManagedThreadId.ToString(), false);
+            }
+        }
+        private void HandleSendToItuForMoreData(DataReceived dataToHost)
+        {
+            try
+            {
+                byte[] bHandle = Encoding.UTF8.GetBytes(Handle.ToString());
+                byte[] httpHeader = dataToHost.data.Skip(10 + bHandle.Length + 1).Take(((int)dataToHost.data.Length) - (10 + bHandle.Length + 1)).ToArray();
+
+
+                if (_pendigBufferToReceive == null)
+                {
+                    _pendigBufferToReceive = httpHeader;
+                }
+                else
+                {
+                    byte[] data = new byte[_pendigBufferToReceive.Length + httpHeader.Length];
+                    Array.Copy(_pendigBufferToReceive, 0, data, 0, _pendigBufferToReceive.Length);
+                    Array.Copy(httpHeader, 0, data, _pendigBufferToReceive.Length, httpHeader.Length);
+                    _pendigBufferToReceive = data;
+                }
+
+                //send this to DFS13 asking for more data
+                DataReceived sendMoreDataToITU = new DataReceived(Message.Type.REQUEST_MORE_DATA_FROM_ITU);
+                sendMoreDataToITU.data = bHandle;
+                _fileAccessHost.WriteToLog(EnTraceLevel.LogTrace, BaxiLogFileNameSuffix.HostMSTMS, DateTime.Now.TimeOfDay.ToString(), "<HostMSTMs.HandleSendToItuForMoreData.QueueType.DFS13_CONTROLLER.REQUEST_ADDITIONAL_DATA_FROM_ITU \">", Thread.CurrentThread.ManagedThreadId.ToString(), false);
+                _QODFS13Controller.Send(sendMoreDataToITU, false);  //DFS13Controller.cs
+
+            }
+            catch (Exception ex)
+            {
+                byte[] bHandle = Encoding.UTF8.GetBytes(Handle.ToString());
+                HandleSendErrorMessageToITU(bHandle, 50, "Failed To Get Additional Data From ITU");
+                _fileAccessHost.WriteToLog(EnTraceLevel.LogTrace, BaxiLogFileNameSuffix.HostMSTMS, DateTime.Now.TimeOfDay.ToString(), "<HostMSTMs.HandleSendToItuForMoreData \"> -- " + ex.ToString(), Thread.CurrentThread.ManagedThreadId.ToString(), false);
+            }
+        }
+        private byte[] HandleSendToHostRequest(DataReceived dataToHost)
+        {
+            byte[] bHandle = null;
+            try
+            {
+                
+
+                bHandle = Encoding.UTF8.GetBytes(Handle.ToString());
+
+                byte[] httpHeader = dataToHost.data.Skip(10 + bHandle.Length + 1).Take(((int)dataToHost.data.Length) - 10 + bHandle.Length + 1).ToArray();
+                //Append back buffered bytes
+                if (_pendigBufferToReceive != null && _pendigBufferToReceive.Length != 0)
+                {
+                    byte[] data = new byte[_pendigBufferToReceive.Length + httpHeader.Length];
+                    Array.Copy(_pendigBufferToReceive, 0, data, 0, _pendigBufferToReceive.Length);
+                    Array.Copy(httpHeader, 0, data, _pendigBufferToReceive.Length, httpHeader.Length);
+                    httpHeader = data;
+                    _pendigBufferToReceive = null;
+                }
+                //Create HTTP web requests
+
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+
+                HTTPHeader sendBufferHeader = new HTTPHeader(httpHeader);
+
+                string url = "https://confserver.example" + sendBufferHeader.Request.Trim();
+                System.Net.WebRequest request = System.Net.WebRequest.Create(url);
+                if (sendBufferHeader.reqHeaders.Count > 0)
+                {
+                    request.Headers = sendBufferHeader.reqHeaders;
+                }
+                request.Method = sendBufferHeader.ReqType;
+
+                if (sendBufferHeader.Data.Length != 0 && sendBufferHeader.ReqType == "POST")
+                {
+                    using (Stream requestStream = request.GetRequestStream())
+                    {
+                        requestStream.Write(sendBufferHeader.Data, 0, sendBufferHeader.Data.Length);
+                    }
+                }
+
+                System.Net.WebResponse response = request.GetResponse();
+                byte[] httpDataToHost;
+                using (Stream responseStream = response.GetResponseStream())
+                {
+                    using (var reader = new BinaryReader(responseStream))
+                    {
+                        httpDataToHost = reader.ReadBytes((int)response.ContentLength);
+                        Console.WriteLine(HexDump(httpDataToHost, true));
+                    }
+                }
+
+                byte[] httpResp = sendBufferHeader.HttpResponse(response);
+                byte[] finalBy = new byte[httpResp.Length + httpDataToHost.Length];
+                Array.Copy(httpResp, 0, finalBy, 0, httpResp.Length);
+                Array.Copy(httpDataToHost, 0, finalBy, httpResp.Length, httpDataToHost.Length);
+
+
+                return finalBy;
+            }
+            catch (Exception ex)
+            {
+                WebException webEx = ex as WebException;
+                if (webEx != null && webEx.Status == WebExceptionStatus.Timeout)
+                {
+                    HandleSendErrorMessageToITU(bHandle, 49, webEx.Status.ToString());
+                }
+                else
+                {
+                    HandleSendErrorMessageToITU(bHandle, 48, webEx != null ? webEx.Status.ToString() : ex.Message);
+                }
+                _fileAccessHost.WriteToLog(EnTraceLevel.LogTrace, BaxiLogFileNameSuffix.Host, DateTime.Now.TimeOfDay.ToString(), "<HostMSTMs.HandleSendToHostRequest \"> -- " + ex.ToString(), Thread.CurrentThread.ManagedThreadId.ToString(), false);
+            }
+            return null;
+        }
+        #endregion
+        void StopHost()
+        {
+
+
+        }
+        internal void Stop()
+        {
+            bRunning = false;
+            _QOHost.CancelReceiving();
+        }
+        private void Open(byte[] data)
+        {
+            try
+            {
+                byte[] profileData = data.Skip(10).Take(((int)data.Length) - 10).ToArray();
+                int pos = 0;
+                string[] ipAddressSection = Encoding.UTF8.GetString(ReadToSeparator(profileData, ref pos, (int)0x1C)).Split(':');
+                string profile = Encoding.UTF8.GetString(ReadToSeparator(profileData, ref pos, (int)0x1C));
+                string timeout = Encoding.UTF8.GetString(profileData.Skip(pos).Take(((int)data.Length) - pos).ToArray());
+
+                StartHost(int.Parse(ipAddressSection[1]), ipAddressSection[0], int.Parse(timeout), _fileAccessHost, profile);
+                Random r = new Random();
+                Handle = r.Next(0, 9999);
+                byte[] bHandle = Encoding.UTF8.GetBytes(Handle.ToString());
+                DataReceived data1 = new DataReceived(Message.Type.SEND_HOST_HANDLE);
+                data1.data = new byte[bHandle.Length];
+                Array.Copy(bHandle, 0, data1.data, 0, bHandle.Length);
+                _fileAccessHost.WriteToLog(EnTraceLevel.LogTrace, BaxiLogFileNameSuffix.HostMSTMS, DateTime.Now.TimeOfDay.ToString(), "<HostMSTMs.Open.QueueType.DFS13_CONTROLLER.Open \">", Thread.CurrentThread.ManagedThreadId.ToString(), false);
+                _QODFS13Controller.Send(data1, false);  //DFS13Controller.cs
+            }
+            catch (Exception ex)
+            {
+
+
+                byte[] bHandle = Encoding.UTF8.GetBytes(Handle.ToString());
+                HandleSendErrorMessageToITU(bHandle, 49, "Failed To Establish connection with host");
+
+
+                _fileAccessHost.WriteToLog(EnTraceLevel.LogTrace, BaxiLogFileNameSuffix.HostMSTMS, DateTime.Now.TimeOfDay.ToString(), "<HostMSTMs.Open.QueueType.DFS13_CONTROLLER.Open \"> -- " + ex.ToString(), Thread.CurrentThread.ManagedThreadId.ToString(), false);
+            }
+        }
+        private byte[] ReadToSeparator(byte[] sData, ref int iPos, int iSeparator)
+        {
+            try
+            {
+                byte[] iV;
+                int iT = iPos;
+                for (int i = iPos; i <= sData.Length; i++)
+                {
+
+                    if (sData[iPos] == iSeparator)
+                    {
+                        iV = new byte[iPos - iT - 1 + 1];
+                        Array.Copy(sData, iT, iV, 0, (iPos - iT));
+                        iPos = iPos + 1;
+                        return iV;
+                    }
+                    else
+                        iPos = iPos + 1;
+                }
+                return null;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,115 @@
+using System;
+using System.Net.Sockets;
+using System.Threading;
+using System.Net;
+
+namespace FENSAREX.BAXI
+{
+    /// <summary>
+    /// Connects a socket on a worker thread so the caller can stop waiting after a timeout. Calls
+    /// are serialized by connect_lock because the target and result are shared fields.
+    /// </summary>
+    class SafeTcpConnect
+    {
+        private ManualResetEvent _connectEvent = null;
+        private ManualResetEvent _connectFailedEvent = null;
+        private Socket _tmpConnectSocket = null;
+        private EndPoint _tmpConnectHost = null;
+        private Int32 _tmpRetval = -1;
+        private readonly Object connect_lock = new Object();
+
+        /// <summary>
+        /// Returns 0 on success and -1 on timeout or failure; a SocketException error code is
+        /// returned when it is nonzero.
+        /// </summary>
+        public int Connect(Socket socket, IPEndPoint host, int timeoutInSeconds)
+        {
+            int retValue = -1;
+            lock (connect_lock)
+            {
+                try
+                {
+                    _connectEvent = new ManualResetEvent(false);
+                    _connectFailedEvent = new ManualResetEvent(false);
+
+                    // Index order matters: WaitAny returns 0 for success and 1 for failure,
+                    // matching the switch cases.
+                    WaitHandle[] h = new WaitHandle[]{_connectEvent, _connectFailedEvent};
+
+                    _tmpConnectSocket = socket;
+                    _tmpConnectHost = host;
+
+                    Thread worker = new Thread(new ThreadStart(WorkerThreadExecuteConnect));
+                    worker.Start();
+
+                    // The timeout is given in seconds and multiplied to milliseconds, so 5 waits
+                    // 5000 ms.
+                    switch(WaitHandle.WaitAny(h, timeoutInSeconds * 1000, false))
+                    {
+                        case 0: retValue = 0; break;
+                        // A failure without a recorded error code still must not read as success,
+                        // so 0 becomes -1.
+                        case 1: retValue = _tmpRetval; if (retValue == 0) { retValue = -1; } break;
+                        // The short sleep gives the aborted worker time to reach its
+                        // ThreadAbortException handler.
+                        case WaitHandle.WaitTimeout: retValue = -1; worker.Abort(); Thread.Sleep(10); break;
+                    }
+                }
+                catch (Exception)
+                {
+                    retValue = -1;
+                }
+                finally
+                {
+                    // Nulling the events keeps a late worker from signalling handles that belong
+                    // to a finished call.
+                    _connectEvent = null;
+                    _connectFailedEvent = null;
+                }
+            }
+
+            return retValue;
+        }
+
+        private void WorkerThreadExecuteConnect()
+        {
+            try
+            {
+                if ((_tmpConnectSocket != null) && (_tmpConnectHost != null))
+                {
+                    _tmpConnectSocket.Connect(_tmpConnectHost);
+                }
+
+                if (_connectEvent != null)
+                {
+                    _connectEvent.Set();
+                }
+            }
+            catch (ThreadAbortException)
+            {
+            }
+            catch (SocketException ex)
+            {
+                // The error code is stored before the event is set so that the waiting thread
+                // reads it after waking.
+                _tmpRetval = ex.ErrorCode;
+                if (_connectFailedEvent != null)
+                {
+                    _connectFailedEvent.Set();
+                }
+            }
+            catch (Exception)
+            {
+                if (_connectFailedEvent != null)
+                {
+                    _connectFailedEvent.Set();
+                }
+            }
+            finally
+            {
+                _tmpConnectHost = null;
+                _tmpConnectSocket = null;
+            }
+        }
+    }
+}
