@@ -1,11 +1,8 @@
 using System.Windows.Forms;
 
-using Baxi.NewtonSoft.Json;
-using JH.Common.Sys;
-using JH.CommBase;
+using Newtonsoft.Json;
 
 
-using FENSAREX.BAXI.DFS13;
 
 namespace FENSAREX.BAXI
 {

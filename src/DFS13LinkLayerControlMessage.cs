@@ -1,4 +1,3 @@
-using MessageToolkit;
 
 namespace FENSAREX.BAXI
 {

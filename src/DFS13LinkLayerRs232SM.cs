@@ -1,4 +1,3 @@
-using MessageToolkit;
 using System;
 using System.Collections;
 using System.Collections.Generic;

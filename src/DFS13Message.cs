@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using MessageToolkit;
 
 namespace FENSAREX.BAXI {
     /// <summary>
@@ -1030,6 +1029,164 @@ namespace FENSAREX.BAXI {
 			ByteArray[pos++] = (byte)_GuiCmd.TrackType;
 			Array.Copy(Conversions.CharArr2ByteArr(_GuiCmd.TrackData.ToCharArray(), _GuiCmd.TrackData.Length), 0, ByteArray, pos, _GuiCmd.TrackData.Length);
 			pos += _GuiCmd.TrackData.Length;
+		}
+	}
+
+	/// <summary>
+	/// Display text from the terminal: byte 1 is the display source ID digit, bytes 2-3 the text
+	/// ID as two digits, then the text.
+	/// </summary>
+	class DFS13DisplayTextMessage : DFS13Message
+	{
+		const int DISPLAY_HEADER_LENGTH = 4;
+		public DFS13DisplayTextMessage(byte[] frame, int frameLength)
+			: base(Type.DFS13_FRAME)
+		{
+			_dataLength = frameLength;
+			_data = new byte[_dataLength];
+			_usrMsgType = UsrMsgType.DISPLAY_TEXT;
+			_cmd = Cmd.DISPLAY_TEXT;
+			Array.Copy(frame, 0, _data, 0, _dataLength);
+		}
+
+		internal override string GetDisplayText()
+		{
+			if (_dataLength <= DISPLAY_HEADER_LENGTH)
+				return "";
+			byte[] text = new byte[_dataLength - DISPLAY_HEADER_LENGTH];
+			Array.Copy(_data, DISPLAY_HEADER_LENGTH, text, 0, text.Length);
+			ConvertFromISOR646(ref text, text.Length);
+			return new string(Conversions.ByteArr2CharArr(text, text.Length));
+		}
+
+		internal override int GetDisplayTextSourceID()
+		{
+			return _dataLength > 1 ? _data[1] - '0' : 0;
+		}
+
+		internal override int GetDisplayTextID()
+		{
+			return _dataLength > 3 ? 10 * (_data[2] - '0') + (_data[3] - '0') : 0;
+		}
+	}
+
+	/// <summary>
+	/// Device attribute request (DAR) from the terminal: the command byte alone.
+	/// </summary>
+	class DFS13DeviceAttributeRequest : DFS13Message
+	{
+		public DFS13DeviceAttributeRequest(byte[] frame, int frameLength)
+			: base(Type.DFS13_FRAME)
+		{
+			_dataLength = frameLength;
+			_data = new byte[_dataLength];
+			_cmd = Cmd.DEVICE_ATTRIBUTE_REQUEST;
+			Array.Copy(frame, 0, _data, 0, _dataLength);
+		}
+	}
+
+	/// <summary>
+	/// Device attributes (DA) sent to the terminal in answer to its DAR: the vendor info, then the
+	/// ECR settings as decimal numbers, all separated by ';'.
+	/// </summary>
+	class DFS13DeviceAttributeMessage : DFS13Message
+	{
+		private string _text;
+
+		internal DFS13DeviceAttributeMessage(BaxiCtrl baxi)
+			: base(Type.DFS13_FRAME)
+		{
+			_cmd = Cmd.DEVICE_ATTRIBUTE;
+			_text = baxi.VendorInfoExtended + ";" + string.Join(";", new int[] {
+				baxi.CutterSupport, baxi.PrinterWidth, baxi.DisplayWidth, baxi.IndicateEotTransaction,
+				baxi.AutoGetCustomerInfo, baxi.TerminalReady, baxi.UseDisplayTextID, baxi.UseExtendedLocalMode,
+				baxi.UseSplitDisplayText, baxi.AlwaysUseTotalAmountInExtendedLM, baxi.PreventLoyaltyFromPurchase,
+				baxi.PinByPass });
+		}
+
+		internal override void GetByteArray(out byte[] ByteArray)
+		{
+			ByteArray = new byte[1 + _text.Length];
+			ByteArray[0] = _cmd;
+			Array.Copy(Conversions.CharArr2ByteArr(_text.ToCharArray(), _text.Length), 0, ByteArray, 1, _text.Length);
+		}
+	}
+
+	/// <summary>
+	/// Administration: command byte, twenty '0' bytes, the four-character OperID, one '0', the
+	/// admin code as high then low byte, then byte 28 and the optional data when there is any.
+	/// </summary>
+	class DFS13AdministrationMessage : DFS13Message
+	{
+		public DFS13AdministrationMessage(GuiCommand gCmd) : base(Type.DFS13_FRAME)
+		{
+			_GuiCmd = gCmd;
+			_cmd = Cmd.ADMINISTRATION;
+		}
+
+		internal override void GetByteArray(out byte[] ByteArray)
+		{
+			string optionalData = _GuiCmd.OptionalData ?? "";
+			string operId = _GuiCmd.OperID;
+			int pos = 0;
+			ByteArray = new byte[1 + 20 + operId.Length + 3 + (optionalData.Length > 0 ? 1 + optionalData.Length : 0)];
+			ByteArray[pos++] = _cmd;
+			for (int i = 0; i < 20; i++)
+				ByteArray[pos++] = 48;
+			Array.Copy(Conversions.CharArr2ByteArr(operId.ToCharArray(), operId.Length), 0, ByteArray, pos, operId.Length);
+			pos += operId.Length;
+			ByteArray[pos++] = 48;
+			ByteArray[pos++] = (byte)(_GuiCmd.AdminCode >> 8);
+			ByteArray[pos++] = (byte)(_GuiCmd.AdminCode & 0xFF);
+			if (optionalData.Length > 0)
+			{
+				ByteArray[pos++] = 28;
+				Array.Copy(Conversions.CharArr2ByteArr(optionalData.ToCharArray(), optionalData.Length), 0, ByteArray, pos, optionalData.Length);
+			}
+		}
+	}
+
+	/// <summary>
+	/// BiB frame: for an administration the command byte, the six-character OperId and the admin
+	/// code as high then low byte; for a transaction the command byte and the transaction data.
+	/// </summary>
+	class DFS13BiBMessage : DFS13Message
+	{
+		public DFS13BiBMessage(GuiCommand gCmd) : base(Type.DFS13_FRAME)
+		{
+			_GuiCmd = gCmd;
+			_cmd = Cmd.BIB;
+		}
+
+		internal override void GetByteArray(out byte[] ByteArray)
+		{
+			string body = _GuiCmd.Cmd == GuiCommand.enCommand.GUICMD_BIB_ADMINISTRATION
+				? _GuiCmd.OperID + (char)(_GuiCmd.AdminCode >> 8) + (char)(_GuiCmd.AdminCode & 0xFF)
+				: _GuiCmd.bibData;
+			ByteArray = new byte[1 + body.Length];
+			ByteArray[0] = _cmd;
+			Array.Copy(Conversions.CharArr2ByteArr(body.ToCharArray(), body.Length), 0, ByteArray, 1, body.Length);
+		}
+	}
+
+	/// <summary>
+	/// Barcode reader text from the terminal: the text after the command byte.
+	/// </summary>
+	class DFS13BarcodeReader : DFS13Message
+	{
+		public DFS13BarcodeReader(byte[] frame, int frameLength)
+			: base(Type.DFS13_FRAME)
+		{
+			_dataLength = frameLength;
+			_data = new byte[_dataLength];
+			_usrMsgType = UsrMsgType.BARCODE_READER_TEXT;
+			_cmd = Cmd.BARCODE_READER_TEXT;
+			Array.Copy(frame, 0, _data, 0, _dataLength);
+		}
+
+		internal override string GetBarcodeReaderText()
+		{
+			return new string(Conversions.ByteArr2CharArr(_data, _dataLength)).Substring(1);
 		}
 	}
 }

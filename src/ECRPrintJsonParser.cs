@@ -1,6 +1,5 @@
-using Baxi.NewtonSoft.Json;
-using Baxi.NewtonSoft.Json.Linq;
-using MessageToolkit;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 

@@ -302,4 +302,24 @@ namespace FENSAREX.BAXI
             this.OperId = operId;
         }
     }
+
+    [Guid("8E3F6C21-4B7A-4D5E-9C1B-2A7D0F5E6B43")]
+    [ClassInterface(ClassInterfaceType.AutoDual)]
+    public class BiBTransactionArgs
+    {
+        /// <summary>
+        /// The BiB frame body as it is sent after the command byte; byte 0 is the message type.
+        /// </summary>
+        [DispId(1)]
+        public byte[] TransactionData;
+
+        public BiBTransactionArgs()
+        {
+        }
+
+        public BiBTransactionArgs(byte[] transactionData)
+        {
+            this.TransactionData = transactionData;
+        }
+    }
 }

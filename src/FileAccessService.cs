@@ -51,7 +51,7 @@ namespace FENSAREX.BAXI
                 _terminalId = baxi.TerminalID;
                 _delegateCommunication = baxi.DelegateCommunication == 1;                
                 FileWriter.Instance.AddOrUpdateBaxiInstance(baxi.TerminalID, baxi);
-                if (_traceLevel == EnTraceLevel.LogNone)
+                if (_traceLevel == EnTraceLevel.LogNever)
                 {
                     _bInitialized = true;
                 }
@@ -72,7 +72,7 @@ namespace FENSAREX.BAXI
         {
             // A message is queued only when logging is on and its level is no more verbose than
             // the configured level.
-            if (_traceLevel > EnTraceLevel.LogNone && traceLevel <= _traceLevel)
+            if (_traceLevel > EnTraceLevel.LogNever && traceLevel <= _traceLevel)
             {
                 // The placeholder is swapped for this instance's terminal id before queuing, so
                 // shared message text can name the right terminal.

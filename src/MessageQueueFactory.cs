@@ -1,5 +1,3 @@
-using JH.CommBase;
-using JH.Common.Sys;
 
 
 namespace FENSAREX.BAXI

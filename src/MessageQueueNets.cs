@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Windows.Forms;
 
-using JH.Common.Sys;
 
 
 

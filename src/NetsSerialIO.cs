@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using Baxi.NewtonSoft.Json;
+using Newtonsoft.Json;
 using JH.CommBase;
 using System.Collections;
 

@@ -1,6 +1,6 @@
 using System;
-using Baxi.NewtonSoft.Json;
-using Baxi.NewtonSoft.Json.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace FENSAREX.BAXI
 {

@@ -1,12 +1,9 @@
 using System.Windows.Forms;
 
-using Baxi.NewtonSoft.Json;
-using JH.Common.Sys;
-using JH.CommBase;
+using Newtonsoft.Json;
 
 using System.ComponentModel;
 
-using FENSAREX.BAXI.DFS13;
 using System.Text;
 
 

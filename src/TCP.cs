@@ -1,4 +1,3 @@
-using Baxi.Interface;
 using System;
 using System.Net;
 using System.Net.Security;

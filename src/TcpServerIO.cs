@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Net.Security;
-using Message;
+using static FENSAREX.BAXI.Message;
 
 namespace FENSAREX.BAXI
 {
@@ -110,7 +110,7 @@ namespace FENSAREX.BAXI
 
         private void ConnectionListner_OnTerminalConnected(object sender, TerminalConnectedEventArgs args)
         {
-            terminal = new TerminalConnection(TerminalConnection.EndPointType.LOCAL);
+            terminal = new TerminalConnection();
             terminal.remoteEndPoint = args.RemoteEndPoint;
 
             // Worker is either a plain Socket or, for TLS, an SslStream, so only one of workSocket

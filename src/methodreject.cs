@@ -1,4 +1,3 @@
-using JH.Common.Sys;
 
 namespace FENSAREX.BAXI
 {

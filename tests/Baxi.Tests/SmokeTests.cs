@@ -1,0 +1,17 @@
+using FENSAREX.BAXI;
+using Xunit;
+
+namespace Baxi.Tests
+{
+    public class BaxiCtrlPropertyTests
+    {
+        [Fact]
+        public void SetterRefusesBadValueWithItsCode()
+        {
+            var baxi = new BaxiCtrl();
+            baxi.BaudRate = 12345;
+            Assert.Equal(-1, baxi.BaudRate);
+            Assert.Equal(7406, baxi.MethodRejectCode);
+        }
+    }
+}
