@@ -442,7 +442,10 @@ namespace JH.CommBase
             private static extern int poll([In, Out] PollFd[] fds, UIntPtr nfds, int timeout);
 
             [DllImport("libc", SetLastError = true)]
-            private static extern IntPtr ttyname(int fd);
+            private static extern IntPtr realpath(string path, IntPtr resolved);
+
+            [DllImport("libc")]
+            private static extern void free(IntPtr ptr);
 
             [DllImport("libc", SetLastError = true)]
             private static extern int tcgetattr(int fd, [In, Out] byte[] termios);
@@ -461,8 +464,9 @@ namespace JH.CommBase
             }
 
             /// <summary>
-            /// Opens path when it is a pseudo-terminal on Linux; null when it is not one or cannot be
-            /// opened here (the caller then tries SerialPort, which reports the error).
+            /// Opens path when it resolves to /dev/pts/N; null when it does not or cannot be opened
+            /// here (the caller then tries SerialPort, which reports the error). Other devices are
+            /// not opened here, so a real port sees only SerialPort's open.
             /// </summary>
             public static PtyStream TryOpen(string path)
             {
@@ -470,24 +474,33 @@ namespace JH.CommBase
                 {
                     return null;
                 }
-                int fd;
+                string target;
                 try
                 {
-                    fd = open(path, O_RDWR | O_NOCTTY | O_NONBLOCK);
+                    IntPtr resolved = realpath(path, IntPtr.Zero);
+                    if (resolved == IntPtr.Zero)
+                    {
+                        return null;
+                    }
+                    target = Marshal.PtrToStringAnsi(resolved);
+                    free(resolved);
                 }
                 catch (Exception)
                 {
                     return null;        // no libc to call
                 }
-                if (fd < 0)
+                if (!target.StartsWith("/dev/pts/", StringComparison.Ordinal))
                 {
                     return null;
                 }
 
-                IntPtr namePtr = ttyname(fd);
-                string name = namePtr == IntPtr.Zero ? null : Marshal.PtrToStringAnsi(namePtr);
+                int fd = open(target, O_RDWR | O_NOCTTY | O_NONBLOCK);
+                if (fd < 0)
+                {
+                    return null;
+                }
                 byte[] termios = new byte[TERMIOS_SIZE];
-                if (name == null || !name.StartsWith("/dev/pts/", StringComparison.Ordinal) || tcgetattr(fd, termios) != 0)
+                if (tcgetattr(fd, termios) != 0)
                 {
                     close(fd);
                     return null;
