@@ -350,7 +350,7 @@ namespace FENSAREX.BAXI
                 }
                 string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Conversions.GetDirectoryDelimiter() + "BaxiIniFiles" + Conversions.GetDirectoryDelimiter() + _terminalId + "_baxi.ini";
                 if ((!Conversions.IsRunningLinux() && File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\baxi.ini")) ||
-                    (Conversions.IsRunningLinux() && File.Exists(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "/baxi.ini")) ||
+                    (Conversions.IsRunningLinux() && File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "/baxi.ini")) ||
                     (File.Exists(path) || _readFromTemplate))
                 {
                     this.WriteToLog(EnTraceLevel.LogAlways, BaxiLogFileNameSuffix.Bax, DateTime.Now.TimeOfDay.ToString(), "Path :" + path, Thread.CurrentThread.ManagedThreadId.ToString(), false);
