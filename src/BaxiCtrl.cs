@@ -382,7 +382,7 @@ namespace FENSAREX.BAXI
                 thread.Start();
                 _threads.Add(thread);
             }
-            _fileAccess.WriteToLog(EnTraceLevel.LogAlways, BaxiLogFileNameSuffix.Appl, DateTime.Now.TimeOfDay.ToString(), "Open", Thread.CurrentThread.ManagedThreadId.ToString(), false);
+            _fileAccess.WriteToLog(EnTraceLevel.LogTrace, BaxiLogFileNameSuffix.Appl, DateTime.Now.TimeOfDay.ToString(), "Open", Thread.CurrentThread.ManagedThreadId.ToString(), false);
             return 1;
         }
 
@@ -457,7 +457,7 @@ namespace FENSAREX.BAXI
             _multiCurrency?.Dispose();
             if (UseMultiInstance == 1)
                 _fileAccess.RemoveClientIdFromFile(ClientID, MultiInstanceConfigFile);
-            _fileAccess.WriteToLog(EnTraceLevel.LogAlways, BaxiLogFileNameSuffix.Appl, DateTime.Now.TimeOfDay.ToString(), "Close", Thread.CurrentThread.ManagedThreadId.ToString(), false);
+            _fileAccess.WriteToLog(EnTraceLevel.LogTrace, BaxiLogFileNameSuffix.Appl, DateTime.Now.TimeOfDay.ToString(), "Close", Thread.CurrentThread.ManagedThreadId.ToString(), false);
             _controller = null;
             _terminalIO = null;
             _pclIO = null;

@@ -12,7 +12,8 @@ namespace EcrDemo
     /// </summary>
     class Program
     {
-        static readonly AutoResetEvent Done = new AutoResetEvent(false);
+        static readonly AutoResetEvent Result = new AutoResetEvent(false);
+        static readonly AutoResetEvent Answer = new AutoResetEvent(false);
         static readonly ManualResetEvent Ready = new ManualResetEvent(false);
 
         static int Main(string[] args)
@@ -29,12 +30,12 @@ namespace EcrDemo
             baxi.OnTerminalReady += (s, e) => { Console.WriteLine("TerminalReady, terminal " + baxi.TerminalID); Ready.Set(); };
             baxi.OnDisplayText += (s, e) => Console.WriteLine("Display: " + e.DisplayText);
             baxi.OnPrintText += (s, e) => Console.WriteLine("Print:\n" + e.PrintText);
-            baxi.OnLocalMode += (s, e) => { Console.WriteLine("LocalMode: result " + e.Result + ", total " + e.TotalAmount); Done.Set(); };
+            baxi.OnLocalMode += (s, e) => { Console.WriteLine("LocalMode: result " + e.Result + ", total " + e.TotalAmount); Result.Set(); };
             baxi.OnLastFinancialResult += (s, e) => Console.WriteLine("LastFinancialResult: " + e.ResultData);
             baxi.OnStdRsp += (s, e) => Console.WriteLine("StdRsp: " + e.Response);
             baxi.OnBarcodeReader += (s, e) => Console.WriteLine("Barcode: " + e.BarcodeText);
-            baxi.OnTLDReceived += (s, e) => { Console.WriteLine("TLD " + e.TldType + ": " + Encoding.ASCII.GetString(e.TldData)); Done.Set(); };
-            baxi.OnJsonReceived += (s, e) => { Console.WriteLine("JSON: " + e.JsonString); Done.Set(); };
+            baxi.OnTLDReceived += (s, e) => { Console.WriteLine("TLD " + e.TldType + ": " + Encoding.ASCII.GetString(e.TldData)); if (e.TldType == "RESP") Answer.Set(); };
+            baxi.OnJsonReceived += (s, e) => { Console.WriteLine("JSON: " + e.JsonString); Answer.Set(); };
             baxi.OnError += (s, e) => Console.WriteLine("Error " + e.ErrorCode + ": " + e.ErrorString);
 
             if (baxi.Open() != 1)
@@ -45,21 +46,21 @@ namespace EcrDemo
             Console.WriteLine("Open, waiting for the terminal on port " + baxi.SocketListenerPort);
             if (Ready.WaitOne(30000))
             {
-                Run("Purchase", baxi.TransferAmount(new TransferAmountArgs { OperID = "0000", Type1 = 0x30, Amount1 = 12345, Type2 = 0x30, Type3 = 0x30 }), baxi);
-                Run("End of day", baxi.Administration(new AdministrationArgs((int)AdministrationFunctions.END_OF_DAY, "0000")), baxi);
-                Run("TLD request", baxi.SendTld(new SendTldArgs("REQ", TLDParser.TLD_TAG_TERMINAL_ID)), baxi);
-                Run("JSON request", baxi.SendJson(new SendJsonArgs("{\"ping\":\"1\"}", "1>")), baxi);
+                Run("Purchase", baxi.TransferAmount(new TransferAmountArgs { OperID = "0000", Type1 = 0x30, Amount1 = 12345, Type2 = 0x30, Type3 = 0x30 }), baxi, Result);
+                Run("End of day", baxi.Administration(new AdministrationArgs((int)AdministrationFunctions.END_OF_DAY, "0000")), baxi, Result);
+                Run("TLD request", baxi.SendTld(new SendTldArgs("REQ", TLDParser.TLD_TAG_TERMINAL_ID)), baxi, Answer);
+                Run("JSON request", baxi.SendJson(new SendJsonArgs("{\"ping\":\"1\"}", "1>")), baxi, Answer);
             }
             baxi.Close();
             Console.WriteLine("Closed");
             return 0;
         }
 
-        static void Run(string what, int accepted, BaxiCtrl baxi)
+        static void Run(string what, int accepted, BaxiCtrl baxi, AutoResetEvent end)
         {
             Console.WriteLine(what + (accepted == 1 ? "" : " refused: " + baxi.MethodRejectCode + " " + baxi.MethodRejectInfo));
             if (accepted == 1)
-                Done.WaitOne(30000);
+                end.WaitOne(30000);
         }
     }
 }

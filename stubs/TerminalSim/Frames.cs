@@ -96,8 +96,8 @@ namespace TerminalSim
             Concat(Bytes(tag), new[] { US }, Bytes(value.Length.ToString("0000")), new[] { US }, value, new[] { RS });
 
         /// <summary>
-        /// Fields of a TLD buffer in order; a bare four-digit tag (allowed in requests) gets a null
-        /// value. Stops at the first malformed field, as TLDParser.GetTLDTag does.
+        /// Fields of a TLD buffer in order; a bare four-digit tag (allowed in requests, also several
+        /// in a row) gets a null value. Stops at the first malformed field, as TLDParser.GetTLDTag does.
         /// </summary>
         public static List<KeyValuePair<string, string>> ParseTld(byte[] data)
         {
@@ -106,7 +106,12 @@ namespace TerminalSim
             while (pos + 4 <= data.Length && Enumerable.Range(pos, 4).All(i => data[i] >= '0' && data[i] <= '9'))
             {
                 string tag = Text(data, pos, 4);
-                if (pos + 4 == data.Length) { result.Add(new KeyValuePair<string, string>(tag, null)); break; }
+                if (pos + 4 == data.Length || (data[pos + 4] >= '0' && data[pos + 4] <= '9'))
+                {
+                    result.Add(new KeyValuePair<string, string>(tag, null));
+                    pos += 4;
+                    continue;
+                }
                 if (data[pos + 4] != US || pos + 10 > data.Length || data[pos + 9] != US
                     || !int.TryParse(Text(data, pos + 5, 4), out int len) || pos + 10 + len >= data.Length || data[pos + 10 + len] != RS)
                     break;

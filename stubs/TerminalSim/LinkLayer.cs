@@ -125,21 +125,44 @@ namespace TerminalSim
         }
     }
 
-    /// <summary>Serial device (e.g. one end of a socat pty pair): raw bytes, no length prefix.</summary>
+    /// <summary>
+    /// Serial device (e.g. one end of a socat pty pair): raw bytes, no length prefix. Opened as a
+    /// SerialPort; where that fails (Mono refuses ptys) as a plain file after "stty raw -echo".
+    /// </summary>
     internal sealed class SerialTransport : Transport
     {
         private readonly SerialPort _port;
+        private readonly FileStream _file;
 
         public SerialTransport(string device, int baud, Action<string> log) : base(log)
         {
-            _port = new SerialPort(device, baud, Parity.None, 8, StopBits.One) { ReadTimeout = 200, Handshake = Handshake.None };
-            _port.Open();
+            try
+            {
+                _port = new SerialPort(device, baud, Parity.None, 8, StopBits.One) { ReadTimeout = 200, Handshake = Handshake.None };
+                _port.Open();
+            }
+            catch (Exception e) when (!(e is FileNotFoundException) && File.Exists(device))
+            {
+                _port = null;
+                Log("serial: " + e.Message + "; opening " + device + " as a file");
+                try
+                {
+                    using (var stty = Process.Start(new ProcessStartInfo("stty", $"-F {device} raw -echo {baud}") { UseShellExecute = false }))
+                        stty.WaitForExit(3000);
+                }
+                catch (Exception) { }
+                _file = new FileStream(device, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            }
         }
 
         public override void Write(byte[] bytes)
         {
             if (IsClosed) return;
-            try { _port.Write(bytes, 0, bytes.Length); }
+            try
+            {
+                if (_port != null) _port.Write(bytes, 0, bytes.Length);
+                else { _file.Write(bytes, 0, bytes.Length); _file.Flush(); }
+            }
             catch (Exception e) { Log("serial: write failed: " + e.Message); Dispose(); }
         }
 
@@ -149,16 +172,20 @@ namespace TerminalSim
             while (!IsClosed)
             {
                 int n;
-                try { n = _port.Read(buf, 0, buf.Length); }
+                try { n = _port != null ? _port.Read(buf, 0, buf.Length) : _file.Read(buf, 0, buf.Length); }
                 catch (TimeoutException) { continue; }
-                if (n <= 0) continue;
+                if (n <= 0) { if (_file != null) break; continue; }
                 var piece = new byte[n];
                 Array.Copy(buf, piece, n);
                 BytesReceived?.Invoke(piece);
             }
         }
 
-        protected override void CloseCore() { _port.Close(); }
+        protected override void CloseCore()
+        {
+            _port?.Close();
+            _file?.Dispose();
+        }
     }
 
     /// <summary>

@@ -22,8 +22,8 @@ Usage: mono TerminalSim.exe [options]
   --host-timeout S      host timeout written into SEND_DATA 10 (default 20)
   --connect-retry S     keep trying to connect this long, 0 = for ever (default 30)
   --keepalive S         keep-alive interval towards the socket listener, 0 = none (default 2)
-  --sw-version V        software version tag 1004 (default 1.0.0)
-  --term-type T         terminal type tag 1005 (default TerminalSim)
+  --sw-version V        software version, SRR tag 1005 (default 1.0.0)
+  --term-type T         terminal type, SRR tag 1004 (default TerminalSim)
   --encoding E          ISO-8859-1 (default) or UTF-8, announced in the SRR ""od"" attributes
   --issuerid-len N      issuer id length announced and used in results (default 2)
   --issuer-id N         issuer id in results (default 3)

@@ -58,7 +58,7 @@ namespace TerminalSim
     internal sealed partial class Terminal
     {
         /// <summary>How long to wait for the ECR's '[' after a frame it must answer (DESIGN section 4), and after others.</summary>
-        private const int AnswerWaitMs = 3000, OptionalAnswerWaitMs = 500;
+        private const int AnswerWaitMs = 2000, OptionalAnswerWaitMs = 500;
         /// <summary>Display text IDs we use (bytes 2-3 of DISPLAY_TEXT) when the ECR asked for IDs.</summary>
         private const int TextCustom = 0, TextAmount = 1, TextWait = 2, TextApproved = 3, TextDeclined = 4, TextInfo = 5;
         private const char DisplaySource = '1';
@@ -153,6 +153,7 @@ namespace TerminalSim
             bool result = false;
             lock (_lock)
             {
+                if (!_running) return false;
                 _work.Enqueue(() => { try { result = action(); } finally { done.Set(); } });
                 Monitor.PulseAll(_lock);
             }
@@ -253,6 +254,16 @@ namespace TerminalSim
         /// <summary>STANDARD_RESPONSE: '[' + two code characters + ']' ("00" accepted, "03" refused), as DFS13ResponseMessage.</summary>
         public void StandardResponse(bool ok) => Send(Frames.Bytes(ok ? "[00]" : "[03]"));
 
+        /// <summary>
+        /// Refuses a request we cannot read: '[03]' and a rejected LOCAL_MODE (the library's
+        /// controller counts a request as running until a LOCAL_MODE or E frame comes).
+        /// </summary>
+        public void Refuse(string reason)
+        {
+            StandardResponse(false);
+            LocalMode(new Outcome { Accepted = false, Financial = false, RejectionSource = 1, RejectionReason = reason });
+        }
+
         /// <summary>DISPLAY_TEXT: 'A', source ID digit, text ID as two digits, text (cut to DisplayWidth).</summary>
         public bool Display(int textId, string text)
         {
@@ -301,15 +312,19 @@ namespace TerminalSim
             }
         }
 
-        /// <summary>SRR_TLD 'c': TLD fields the controller reads, and the "od" JSON (PayAtTable.cs names).</summary>
+        /// <summary>
+        /// SRR_TLD 'c': TLD fields (terminal id 1002; 1004 terminal version = our terminal type and
+        /// 1005 software version, as DFS13Controller reads TermType / TerminalSwVersion; serial
+        /// 1010) and the "od" JSON with PayAtTable.cs's names.
+        /// </summary>
         private byte[] StatusRequestResponseTld()
         {
             string od = "{\"od\":{\"ver\":\"1.0\",\"termattr\":{\"ver\":\"1.0\",\"pay_table\":0,\"tids\":1,\"mtid\":{\"tid\":\"" + Tid
                 + "\"},\"issuerid_len\":" + _o.IssuerIdLength + ",\"encoding\":\"" + _o.Encoding + "\"}}}";
             return Frames.Concat(new[] { Cmd.StatusRequestResponseTld },
                 Frames.Tld(Frames.TagTerminalId, Tid),
-                Frames.Tld(Frames.TagTerminalVersion, _o.SoftwareVersion),
-                Frames.Tld(Frames.TagSwcVersion, _o.TerminalType),
+                Frames.Tld(Frames.TagTerminalVersion, _o.TerminalType),
+                Frames.Tld(Frames.TagSwcVersion, _o.SoftwareVersion),
                 Frames.Tld(Frames.TagItuSerialNo, SerialNumber),
                 Frames.Tld(Frames.TagOptionalData, od));
         }

@@ -3,7 +3,6 @@
 // and BiB 'ª'.
 using System;
 using System.Linq;
-using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -31,8 +30,8 @@ namespace TerminalSim
             switch (tag)
             {
                 case Frames.TagTerminalId: return Tid;
-                case Frames.TagTerminalVersion: return _o.SoftwareVersion;
-                case Frames.TagSwcVersion: return _o.TerminalType;
+                case Frames.TagTerminalVersion: return _o.TerminalType;
+                case Frames.TagSwcVersion: return _o.SoftwareVersion;
                 case Frames.TagItuSerialNo: return SerialNumber;
                 case Frames.TagStatusInfo: return "READY";
                 case Frames.TagEncCardNo: return EncryptedCard();
@@ -61,7 +60,7 @@ namespace TerminalSim
         [SendData("1>")]
         private void OnJsonRequest(byte[] f)
         {
-            string text = Encoding.UTF8.GetString(Frames.SendDataField(f));
+            string text = Frames.Text(Frames.SendDataField(f));
             JObject answer;
             try
             {

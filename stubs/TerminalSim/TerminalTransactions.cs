@@ -24,7 +24,7 @@ namespace TerminalSim
         private void OnTransferAmount(byte[] f)
         {
             TransferAmountRequest r = TransferAmountRequest.Parse(f);
-            if (r == null) { StandardResponse(false); return; }
+            if (r == null) { Refuse("FORMAT ERROR"); return; }
             StandardResponse(true);
             Display(TextAmount, "AMOUNT " + Frames.Amount(r.Amount1));
 
@@ -100,36 +100,46 @@ namespace TerminalSim
             if (o.Pan.Length > 0) lines.Add("CARD " + Frames.MaskPan(o.Pan));
             lines.Add("AMOUNT " + Frames.Amount(o.Total));
             lines.Add("STAN " + o.Stan + (o.Auth.Length > 0 ? " AUTH " + o.Auth : ""));
-            lines.Add(o.Accepted ? "APPROVED" : ("DECLINED " + o.ResponseCode + " " + o.RejectionReason).Trim());
+            lines.Add(o.Accepted ? "APPROVED" : string.Join(" ", new[] { "DECLINED", o.ResponseCode, o.RejectionReason }.Where(x => x.Length > 0)));
             return lines;
         }
 
         /// <summary>
         /// 'R', '0', track type, track data. The card number (digits at the start of the track)
-        /// is used for the next results; answered '[00]' and a display text, '[03]' without one.
+        /// is kept for the next results; answered '[00]', a display text and a LOCAL_MODE
+        /// (accepted, no accumulator update) with that card; '[03]' and a rejection without one.
         /// </summary>
         [Frame(Cmd.TransferCardData)]
         private void OnTransferCardData(byte[] f)
         {
             string track = Frames.Text(f, 3).TrimStart(';', '%', 'B', 'b');
             string pan = new string(track.TakeWhile(char.IsDigit).ToArray());
-            if (f.Length < 4 || pan.Length < 8) { StandardResponse(false); return; }
+            if (f.Length < 4 || pan.Length < 8) { Refuse("NO CARD NUMBER"); return; }
             _card = pan;
             StandardResponse(true);
             Display(TextInfo, "CARD ****" + pan.Substring(pan.Length - 4));
+            var o = NewOutcome(false);
+            o.Pan = pan;
+            o.Type = "R" + (char)f[2];
+            LocalMode(o);
         }
 
         /// <summary>'S', twenty '0', OperID (4), '0', admin code high and low byte, [FS optional data].</summary>
         [Frame(Cmd.Administration)]
         private void OnAdministration(byte[] f)
         {
-            if (f.Length < 28) { StandardResponse(false); return; }
+            if (f.Length < 28) { Refuse("FORMAT ERROR"); return; }
             int code = (f[26] << 8) | f[27];
             string optional = f.Length > 29 && f[28] == Frames.FS ? Frames.Text(f, 29) : "";
             switch (code)
             {
                 case AdminCode.Cancel:
+                    // Nothing is running (a running transaction takes the cancel itself): acknowledge,
+                    // and end with a LOCAL_MODE so the library's controller is not left waiting.
                     StandardResponse(true);
+                    var c = NewOutcome(false);
+                    c.Type = AdminCode.Chars(code);
+                    LocalMode(c);
                     break;
                 case AdminCode.EndOfDay:
                     StandardResponse(true);

@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using System.Linq;
+using FENSAREX.BAXI;
+using Xunit;
+
+namespace Baxi.Tests
+{
+    public class OpenCloseTests
+    {
+        [Fact]
+        public void OpenLearnsTheTerminalRaisesItsEventsAndCloses()
+        {
+            using (var session = new TerminalSession())
+            {
+                session.OpenReady();
+                Assert.Equal(TerminalSession.TerminalId, session.Baxi.TerminalID);
+
+                Assert.True(session.Sim.SendDisplayText("INSERT CARD"));
+                Assert.True(session.Sim.SendBarcode("5701234567899"));
+                Assert.Equal("INSERT CARD", session.Wait<DisplayTextEventArgs>().DisplayText);
+                Assert.Equal("5701234567899", session.Wait<BarcodeReaderEventArgs>().BarcodeText);
+
+                Assert.Equal(0, session.Baxi.Open());
+                Assert.Equal(7102, session.Baxi.MethodRejectCode);
+
+                string log = Directory.GetFiles(session.LogDir, "*Appl_" + DateTime.Now.ToString("yyyy_MM_dd") + ".log").Single();
+                Assert.Contains("VendorInfoExtended      = ECR;Test;1.0;ECR1;", File.ReadAllText(log));
+
+                Assert.Equal(1, session.Baxi.Close());
+                Assert.Equal(0, session.Baxi.Close());
+                Assert.Equal(7103, session.Baxi.MethodRejectCode);
+            }
+        }
+
+        [Fact]
+        public void OpenIsRefusedForAClientIdInUseAndCloseRemovesIt()
+        {
+            string config = Path.Combine(Path.GetTempPath(), "baxi-multi-" + Guid.NewGuid().ToString("N"), "multi.config");
+            Action<BaxiCtrl> multiInstance = b => { b.UseMultiInstance = 1; b.ClientID = "ECR7"; b.MultiInstanceConfigFile = config; };
+            using (var first = new TerminalSession(settings: multiInstance))
+            using (var second = new TerminalSession(settings: multiInstance))
+            {
+                first.OpenReady();
+                Assert.Contains("ECR7", File.ReadAllLines(config));
+
+                Assert.Equal(0, second.Baxi.Open());
+                Assert.Equal(7602, second.Baxi.MethodRejectCode);
+
+                Assert.Equal(1, first.Baxi.Close());
+                Assert.DoesNotContain("ECR7", File.ReadAllLines(config));
+            }
+        }
+    }
+}
