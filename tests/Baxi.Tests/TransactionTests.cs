@@ -45,6 +45,23 @@ namespace Baxi.Tests
         }
 
         [Fact]
+        public void CloseDuringATransactionCancelsIt()
+        {
+            var silentHost = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            silentHost.Start();
+            int hostPort = ((System.Net.IPEndPoint)silentHost.LocalEndpoint).Port;
+            using (var session = new TerminalSession(settings: b => b.HostPort = hostPort))
+            {
+                session.OpenReady();
+                Assert.Equal(1, session.Baxi.TransferAmount(Purchase("0000", 12345)));
+                Assert.True(session.Sim.WaitForLog(l => l.Contains("PLEASE WAIT"), 10000));
+                Assert.Equal(1, session.Baxi.Close());
+                Assert.Contains(session.Sim.ReceivedFrames, f => f[0] == 'S' && f[f.Length - 2] == '1' && f[f.Length - 1] == '2');
+            }
+            silentHost.Stop();
+        }
+
+        [Fact]
         public void EndOfDayReportsAndLastFinancialResultComeAsEvents()
         {
             using (var session = new TerminalSession())
