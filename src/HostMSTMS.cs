@@ -237,6 +237,9 @@ namespace FENSAREX.BAXI
         }
         private void HandleSendHostResponse(byte[] dataFromHost)
         {
+            // A failed request has already sent its error frame to the terminal.
+            if (dataFromHost == null)
+                return;
             try
             {
                 byte[] bHandle = Encoding.UTF8.GetBytes(Handle.ToString());
@@ -349,7 +352,7 @@ namespace FENSAREX.BAXI
 
                 HTTPHeader sendBufferHeader = new HTTPHeader(httpHeader);
 
-                string url = "https://confserver.example" + sendBufferHeader.Request.Trim();
+                string url = "https://" + _ipAddressStr + ":" + _port + sendBufferHeader.Request.Trim();
                 System.Net.WebRequest request = System.Net.WebRequest.Create(url);
                 if (sendBufferHeader.reqHeaders.Count > 0)
                 {

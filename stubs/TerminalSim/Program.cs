@@ -28,6 +28,8 @@ Usage: mono TerminalSim.exe [options]
   --issuerid-len N      issuer id length announced and used in results (default 2)
   --issuer-id N         issuer id in results (default 3)
   --pan DIGITS          card number used in results (default 4925000000000004)
+  --https-port PORT     also be the HTTPS management server on 127.0.0.1:PORT (certificate: make-cert.sh)
+  --https-cert FILE     its .pfx (default $TERMINALSIM_PFX or ~/.terminalsim/terminalsim.pfx)
   --quiet               no log on the console
   --help                this text
 
@@ -35,6 +37,8 @@ Commands on stdin, one a line:
   display TEXT          send a display text
   barcode TEXT          send a barcode reader text
   reboot                send a terminal status TLD with the reboot tag (1016)
+  tms HOST:PORT GET PATH | POST PATH SIZE [; ...]
+                        management session through the library (e.g. GET /cfg?size=20000)
   quit                  stop and exit
 Without stdin it runs until killed.";
 
@@ -70,8 +74,9 @@ Without stdin it runs until killed.";
                     case "display": Report(word, sim.SendDisplayText(rest)); break;
                     case "barcode": Report(word, sim.SendBarcode(rest)); break;
                     case "reboot": Report(word, sim.SendRebootStatus()); break;
+                    case "tms": ManagementCommand.Run(sim, rest); break;
                     case "quit": case "exit": quit.Set(); return;
-                    default: Console.WriteLine("commands: display TEXT | barcode TEXT | reboot | quit"); break;
+                    default: Console.WriteLine("commands: display TEXT | barcode TEXT | reboot | tms HOST:PORT GET PATH | quit"); break;
                 }
             }
             // stdin closed: keep running until killed
@@ -113,6 +118,8 @@ Without stdin it runs until killed.";
                     case "--issuerid-len": o.IssuerIdLength = Int(); break;
                     case "--issuer-id": o.IssuerId = Int(); break;
                     case "--pan": o.CardPan = Next(); break;
+                    case "--https-port": o.HttpsPort = Int(); break;
+                    case "--https-cert": o.HttpsCertificate = Next(); break;
                     case "--quiet": o.LogToConsole = false; break;
                     default: throw new ArgumentException("unknown option " + a);
                 }

@@ -44,6 +44,8 @@ namespace TerminalSim
         public string CardPan = "4925000000000004";
         public string MerchantId = "SIMMERCHANT";
         public bool LogToConsole = true;
+        /// <summary>Run the HTTPS stand-in of the management server (HttpsServer.cs) on this 127.0.0.1 port; null = none; 0 = any free port. Its .pfx: HttpsCertificate, null = HttpsServer.DefaultCertificatePath.</summary>
+        public int? HttpsPort; public string HttpsCertificate;
     }
 
     /// <summary>
@@ -60,6 +62,7 @@ namespace TerminalSim
         private readonly ManualResetEventSlim _ready = new ManualResetEventSlim(false);
         private readonly ManualResetEventSlim _stopping = new ManualResetEventSlim(false);
         private HostServer _host;
+        private HttpsServer _https;
         private Thread _connectionThread;
         private TcpListener _listener;
         private LinkLayer _link;
@@ -86,12 +89,15 @@ namespace TerminalSim
         public DeviceAttributes DeviceAttributes => _terminal.Attributes;
         /// <summary>The payment host's port (0 when there is none).</summary>
         public int HostPort => _host?.Port ?? 0;
+        /// <summary>The HTTPS stand-in (null when there is none): Port, Requests, Stop/Start.</summary>
+        public HttpsServer Https => _https;
         /// <summary>Listen mode: the port listened on.</summary>
         public int ListenPort { get; private set; }
 
         public void Start()
         {
             if (_running) return;
+            if (_o.HttpsPort.HasValue) (_https = new HttpsServer(_o.HttpsPort.Value, _o.HttpsCertificate, Log)).Start();
             _running = true;
             _stopping.Reset();
             if (_o.HostPort.HasValue)
@@ -121,6 +127,7 @@ namespace TerminalSim
             _connectionThread?.Join(3000);
             _terminal.Stop();
             _host?.Stop();
+            _https?.Stop();
             _ready.Reset();
             Log("simulator stopped");
         }
@@ -137,6 +144,8 @@ namespace TerminalSim
         public bool SendRebootStatus(int timeoutMs = 10000) => _terminal.Run(_terminal.CommandReboot, timeoutMs);
         /// <summary>Sends any payload as one link-layer frame; true when ACKed.</summary>
         public bool SendFrame(byte[] payload, int timeoutMs = 10000) => _terminal.Run(() => _terminal.CommandRaw(payload), timeoutMs);
+        /// <summary>A management session through the ECR to https://host:port (TerminalMstms.cs): one answer per request.</summary>
+        public IReadOnlyList<ManagementAnswer> RunManagementSession(string host, int port, IEnumerable<ManagementRequest> requests) => _terminal.RunManagementSession(host, port, requests);
 
         // ---- what happened -------------------------------------------------------------------
 

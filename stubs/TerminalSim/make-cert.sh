@@ -21,7 +21,7 @@ if [ $force = 1 ] || [ ! -s "$crt" ] || [ ! -s "$key" ] || [ ! -s "$pfx" ] \
    || ! openssl x509 -in "$crt" -noout -checkend 86400 >/dev/null; then
   openssl req -x509 -newkey rsa:2048 -sha256 -days 3650 -nodes \
     -keyout "$key" -out "$crt" -subj "/CN=127.0.0.1/O=TerminalSim" \
-    -addext "subjectAltName=IP:127.0.0.1,DNS:localhost" \
+    -addext "subjectAltName=IP:127.0.0.1,DNS:localhost,DNS:127.0.0.1" \
     -addext "basicConstraints=critical,CA:TRUE" \
     -addext "keyUsage=critical,digitalSignature,keyEncipherment,keyCertSign" \
     -addext "extendedKeyUsage=serverAuth" 2>/dev/null
