@@ -243,6 +243,7 @@ namespace FENSAREX.BAXI
             if (!string.IsNullOrEmpty(terminalId) && terminalId != oldTerminalId)
             {
                 _baxi._TerminalID = terminalId;
+                (_terminalIO as DelegateIO)?.SetTerminalId(terminalId);
                 _fileAccess.UpdateBaxiInstance(_baxi, oldTerminalId);
             }
             string optionalData = msg.GetSRROptionalData();

@@ -748,6 +748,10 @@ namespace FENSAREX.BAXI
                         // Accepted and ignored.
                         case Message.Type.LINK_LAYER_CONTROL:
                             break;
+                        // TcpIO's timeout, socket and length faults: the controller raises OnError.
+                        case Message.Type.LINK_LAYER_ERROR:
+                            _QODFS13Controller.Send(receivedMsg, false);
+                            break;
                         default:
                             Error.Fatal("Unexpected msg in DoMainLinkLayerLoop");
                             break;

@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.IO.Ports;
 using System.Management;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace FENSAREX.BAXI
@@ -238,11 +239,23 @@ namespace FENSAREX.BAXI
             }
         }
 
+        [DllImport("libc", SetLastError = true)]
+        private static extern int access(string path, int mode);
+
         private static bool PortExists(string portName)
         {
             if (Conversions.IsRunningLinux())
             {
-                return File.Exists(portName);
+                // Mono's File.Exists is true for a link whose device has gone (a pseudo-terminal
+                // link left by a killed socat); access() follows the link.
+                try
+                {
+                    return File.Exists(portName) && access(portName, 0) == 0;
+                }
+                catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+                {
+                    return File.Exists(portName);
+                }
             }
             foreach (string name in SerialPort.GetPortNames())
             {

@@ -42,17 +42,24 @@ namespace FENSAREX.BAXI
             // another user of the monitor.
             _devMon = DeviceMonitor.Instance;
             _devMon.MsgQ = _QODFS13Controller;                          // let DeviceMonitor post messages
-            _devMon.DeviceArrived += devMon_DeviceArrived;
-            _devMon.DeviceRemoved += new DeviceRemovedEventHandler(devMon_DeviceRemoved);
+            // The monitor's events are subscribed by a successful Open and dropped by a user
+            // Close, so a closed or never opened instance does not react to a later session's port.
             _commBase = new NetsCommBase(SerialIO.GetComPortString(1), _baud,_QODFS13Controller);
         }
 
         private void devMon_DeviceRemoved(object sender, DeviceRemovedEventArgs e)
         {
             //Log or examine removed port
+            // A reader that has not failed yet (it normally fails first, on the hang-up) is
+            // stopped by this Close without reporting, so the closed port is reported here.
+            bool unreported = _isPortOpen && _commBase.Online;
             Close(false);
-            var msg = new LogCommand("SerialIO.DeviceRemoved Port" + e.PortName + " removed, closing port.");
+            var msg = new LogCommand("SerialIO.DeviceRemoved Port " + e.PortName + " removed, closing port.");
             _QODFS13Controller.Send(msg, false);
+            if (unreported)
+            {
+                _QODFS13Controller.Send(new ControlCommand(ControlCommand.enCommand.COMPORT_IS_CLOSED, Message.UsrMsgType.ERROR), false);
+            }
         }
         
         private void devMon_DeviceArrived(object sender, DeviceArrivedEventArgs e)
@@ -64,7 +71,9 @@ namespace FENSAREX.BAXI
             try
             {
                 _commBase.Open(bufferSize);
+                _commBase.OnRxData -= new NetsCommBase.RxDataEventHandler(_commBase_OnRxData);
                 _commBase.OnRxData += new NetsCommBase.RxDataEventHandler(_commBase_OnRxData);
+                _isPortOpen = true;
             }
             catch (CommPortException ex)
             {
@@ -105,6 +114,11 @@ namespace FENSAREX.BAXI
                 Close(true);
             }
             // Release all unmanaged resources belonging to this object here.
+            DetachFromMonitor();
+        }
+
+        private void DetachFromMonitor()
+        {
             _devMon.DeviceArrived -= new DeviceArrivedEventHandler(devMon_DeviceArrived);
             _devMon.DeviceRemoved -= new DeviceRemovedEventHandler(devMon_DeviceRemoved);
         }
@@ -129,8 +143,8 @@ namespace FENSAREX.BAXI
         //***********************************************************************************
         internal override bool IsOpen()
         {
-            // Only Open and Close change this flag. A reopen from a device-arrival event leaves it
-            // as it was.
+            // Open and a reopen on device arrival set this flag; Close, also on device removal,
+            // clears it.
             return _isPortOpen;
         }
 
@@ -213,11 +227,11 @@ namespace FENSAREX.BAXI
 
                 if (ret)
                 {
-                    // start monitoring for port removal
-                    if (_devMon.IsMonitoring() == false)
-                    {
-                        _devMon.StartMonitoring(LocPort, _deviceString);
-                    }
+                    // start monitoring for port removal (a monitor already running is moved to this port)
+                    DetachFromMonitor();
+                    _devMon.DeviceArrived += new DeviceArrivedEventHandler(devMon_DeviceArrived);
+                    _devMon.DeviceRemoved += new DeviceRemovedEventHandler(devMon_DeviceRemoved);
+                    _devMon.StartMonitoring(LocPort, _deviceString);
                     // The receive handler is attached only after a successful open, so no data is
                     // posted from a port that failed to open.
                     _commBase.OnRxData += new NetsCommBase.RxDataEventHandler(_commBase_OnRxData);
@@ -317,6 +331,7 @@ namespace FENSAREX.BAXI
             // device when it is plugged back in. Only a user close stops it.
             if (bUserClose)
             {
+                DetachFromMonitor();
                 _devMon.StopMonitoring(_port, _deviceString);
             }
             return true;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using FENSAREX.BAXI;
 using Xunit;
 
@@ -24,7 +25,10 @@ namespace Baxi.Tests
                 Assert.Equal(0, session.Baxi.Open());
                 Assert.Equal(7102, session.Baxi.MethodRejectCode);
 
-                string log = Directory.GetFiles(session.LogDir, "*Appl_" + DateTime.Now.ToString("yyyy_MM_dd") + ".log").Single();
+                // The log is written in the background.
+                string pattern = "*Appl_" + DateTime.Now.ToString("yyyy_MM_dd") + ".log";
+                Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(session.LogDir, pattern).Length == 1, 5000));
+                string log = Directory.GetFiles(session.LogDir, pattern).Single();
                 Assert.Contains("VendorInfoExtended      = ECR;Test;1.0;ECR1;", File.ReadAllText(log));
 
                 Assert.Equal(1, session.Baxi.Close());
