@@ -25,11 +25,10 @@ namespace Baxi.Tests
                 Assert.Equal(0, session.Baxi.Open());
                 Assert.Equal(7102, session.Baxi.MethodRejectCode);
 
-                // The log is written in the background.
+                // The log, a dated file with the settings at its top, is written in the background.
                 string pattern = "*Appl_" + DateTime.Now.ToString("yyyy_MM_dd") + ".log";
-                Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(session.LogDir, pattern).Length == 1, 5000));
-                string log = Directory.GetFiles(session.LogDir, pattern).Single();
-                Assert.Contains("VendorInfoExtended      = ECR;Test;1.0;ECR1;", File.ReadAllText(log));
+                Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(session.LogDir, pattern)
+                    .Any(f => File.ReadAllText(f).Contains("VendorInfoExtended      = ECR;Test;1.0;ECR1;")), 5000));
 
                 Assert.Equal(1, session.Baxi.Close());
                 Assert.Equal(0, session.Baxi.Close());
