@@ -53,6 +53,8 @@ namespace EcrDemo
             }
             baxi.Close();
             Console.WriteLine("Closed");
+            // The log files are written in the background; give the writer a moment before exit.
+            Thread.Sleep(1000);
             return 0;
         }
 
