@@ -387,8 +387,8 @@ namespace FENSAREX.BAXI
                     b._SocketListener = GetIntPropertyFromIniFile(b._SocketListener, "SocketListener", _terminalId);
                     b._SocketListenerPort = GetIntPropertyFromIniFile(b._SocketListenerPort, "SocketListenerPort", _terminalId);
                     b._SocketListenerAddress = GetStringPropertyFromIniFile(b._SocketListenerAddress, "SocketListenerAddress", _terminalId);
-                    // The buffer size is normalized after reading; see ValidateBufferSize.
-                    b._BufferSize = ValidateBufferSize(GetIntPropertyFromIniFile(b._BufferSize, "BufferSize", _terminalId));
+                    // The buffer size is normalized with its default in PopulateDefaultValues; see ValidateBufferSize.
+                    b._BufferSize = GetIntPropertyFromIniFile(b._BufferSize, "BufferSize", _terminalId);
                     b._logAutoDeleteDays = GetIntPropertyFromIniFile(b._logAutoDeleteDays, "LogAutoDeleteDays", _terminalId);
                     b._AlwaysUseTotalAmountInExtendedLM = GetIntPropertyFromIniFile(b._AlwaysUseTotalAmountInExtendedLM, "AlwaysUseTotalAmountInExtendedLM", _terminalId);
                     b._ClientID = GetStringPropertyFromIniFile(b.ClientID, "ClientID", _terminalId);

@@ -38,6 +38,7 @@ namespace Baxi.Tests
                 Assert.Equal(logDir, baxi.LogFilePath);
                 Assert.Equal(tid, baxi.LogFilePrefix);   // a per-terminal file names its logs after the terminal
                 Assert.Equal(iniFile, baxi.PathForBaxiIni);
+                Assert.Equal(3072, baxi.BufferSize);   // no BufferSize key: the default, 3 KiB
             }
             finally
             {
