@@ -18,8 +18,6 @@ namespace FENSAREX.BAXI
     {
         private const int POLL_INTERVAL_MS = 500;
         private const int STOP_JOIN_TIMEOUT_MS = 2000;
-        private const string LINUX_BY_ID_DIR = "/dev/serial/by-id";
-        private const string LINUX_TTY_CLASS_DIR = "/sys/class/tty";
 
         private static readonly DeviceMonitor _instance = new DeviceMonitor();
 
@@ -132,11 +130,10 @@ namespace FENSAREX.BAXI
         }
 
         /// <summary>
-        /// Port names of the serial ports whose description contains deviceString (case-insensitive).
-        /// On Linux these are /dev/serial/by-id links whose names contain it and /dev/X for each
-        /// /sys/class/tty/X whose device interface or uevent text contains it; on Windows the COM
-        /// ports of Plug and Play devices whose names contain it. Port names containing it are
-        /// added too. Empty when deviceString is empty.
+        /// Port names of the serial ports whose description contains deviceString (case-insensitive):
+        /// on Windows the COM ports of Plug and Play devices whose names contain it (NetsSerialIO
+        /// does no device lookup on Linux). Port names containing it are added too. Empty when
+        /// deviceString is empty.
         /// Throws DeviceMonitorException when the ports cannot be listed.
         /// </summary>
         public ArrayList FindPorts(string deviceString)
@@ -148,11 +145,7 @@ namespace FENSAREX.BAXI
             }
             try
             {
-                if (Conversions.IsRunningLinux())
-                {
-                    FindLinuxPorts(deviceString, ports);
-                }
-                else
+                if (!Conversions.IsRunningLinux())
                 {
                     FindWindowsPorts(deviceString, ports);
                 }
@@ -166,31 +159,6 @@ namespace FENSAREX.BAXI
                 throw new DeviceMonitorException("Could not list serial ports for " + deviceString, e);
             }
             return ports;
-        }
-
-        private static void FindLinuxPorts(string deviceString, ArrayList ports)
-        {
-            if (Directory.Exists(LINUX_BY_ID_DIR))
-            {
-                foreach (string link in Directory.GetFileSystemEntries(LINUX_BY_ID_DIR))
-                {
-                    AddIfContains(ports, link, Path.GetFileName(link), deviceString);
-                }
-            }
-            if (Directory.Exists(LINUX_TTY_CLASS_DIR))
-            {
-                foreach (string ttyDir in Directory.GetFileSystemEntries(LINUX_TTY_CLASS_DIR))
-                {
-                    string deviceDir = Path.Combine(ttyDir, "device");
-                    if (!Directory.Exists(deviceDir))
-                    {
-                        continue;
-                    }
-                    string description = ReadIfExists(Path.Combine(deviceDir, "interface"))
-                        + "\n" + ReadIfExists(Path.Combine(deviceDir, "uevent"));
-                    AddIfContains(ports, "/dev/" + Path.GetFileName(ttyDir), description, deviceString);
-                }
-            }
         }
 
         private static void FindWindowsPorts(string deviceString, ArrayList ports)
@@ -220,22 +188,6 @@ namespace FENSAREX.BAXI
             if (description.IndexOf(deviceString, StringComparison.OrdinalIgnoreCase) >= 0 && !ports.Contains(portName))
             {
                 ports.Add(portName);
-            }
-        }
-
-        private static string ReadIfExists(string path)
-        {
-            try
-            {
-                return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
-            }
-            catch (IOException)
-            {
-                return string.Empty;
-            }
-            catch (UnauthorizedAccessException)
-            {
-                return string.Empty;
             }
         }
 
@@ -332,11 +284,6 @@ namespace FENSAREX.BAXI
     /// </summary>
     internal class DeviceMonitorException : Exception
     {
-        public DeviceMonitorException(string message)
-            : base(message)
-        {
-        }
-
         public DeviceMonitorException(string message, Exception innerException)
             : base(message, innerException)
         {

@@ -227,11 +227,14 @@ namespace FENSAREX.BAXI
 
                 if (ret)
                 {
-                    // start monitoring for port removal (a monitor already running is moved to this port)
+                    // start monitoring for port removal
                     DetachFromMonitor();
                     _devMon.DeviceArrived += new DeviceArrivedEventHandler(devMon_DeviceArrived);
                     _devMon.DeviceRemoved += new DeviceRemovedEventHandler(devMon_DeviceRemoved);
-                    _devMon.StartMonitoring(LocPort, _deviceString);
+                    if (_devMon.IsMonitoring() == false)
+                    {
+                        _devMon.StartMonitoring(LocPort, _deviceString);
+                    }
                     // The receive handler is attached only after a successful open, so no data is
                     // posted from a port that failed to open.
                     _commBase.OnRxData += new NetsCommBase.RxDataEventHandler(_commBase_OnRxData);

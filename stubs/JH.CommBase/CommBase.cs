@@ -25,19 +25,16 @@ namespace JH.CommBase
         }
 
         /// <summary>
-        /// Parity, with the values of the original library.
+        /// Parity: none (SetStandard) or even (the callers).
         /// </summary>
         public enum Parity
         {
-            none = 0,
-            odd = 1,
-            even = 2,
-            mark = 3,
-            space = 4
+            none,
+            even
         }
 
         /// <summary>
-        /// Result of IsPortAvailable, with the values of the original library.
+        /// Result of IsPortAvailable.
         /// </summary>
         public enum PortStatus
         {
@@ -382,19 +379,7 @@ namespace JH.CommBase
 
         private static System.IO.Ports.Parity ToSerialParity(Parity parity)
         {
-            switch (parity)
-            {
-                case Parity.odd:
-                    return System.IO.Ports.Parity.Odd;
-                case Parity.even:
-                    return System.IO.Ports.Parity.Even;
-                case Parity.mark:
-                    return System.IO.Ports.Parity.Mark;
-                case Parity.space:
-                    return System.IO.Ports.Parity.Space;
-                default:
-                    return System.IO.Ports.Parity.None;
-            }
+            return parity == Parity.even ? System.IO.Ports.Parity.Even : System.IO.Ports.Parity.None;
         }
 
         /// <summary>

@@ -84,7 +84,6 @@ namespace TerminalSim
         public bool IsConnected { get { var l = _link; return l != null && !l.IsClosed; } }
         /// <summary>True once DAR / DEVICE_ATTRIBUTE / SRR_TLD / TERMINAL_READY are done on the current connection.</summary>
         public bool IsReady => _ready.IsSet;
-        public bool WaitUntilReady(int timeoutMs) => _ready.Wait(timeoutMs);
         /// <summary>What the ECR's DEVICE_ATTRIBUTE frame said.</summary>
         public DeviceAttributes DeviceAttributes => _terminal.Attributes;
         /// <summary>The payment host's port (0 when there is none).</summary>
@@ -142,8 +141,6 @@ namespace TerminalSim
         public bool SendBarcode(string text, int timeoutMs = 10000) => _terminal.Run(() => _terminal.CommandBarcode(text), timeoutMs);
         /// <summary>Sends a terminal status TLD (SEND_DATA 1;) holding the reboot tag 1016.</summary>
         public bool SendRebootStatus(int timeoutMs = 10000) => _terminal.Run(_terminal.CommandReboot, timeoutMs);
-        /// <summary>Sends any payload as one link-layer frame; true when ACKed.</summary>
-        public bool SendFrame(byte[] payload, int timeoutMs = 10000) => _terminal.Run(() => _terminal.CommandRaw(payload), timeoutMs);
         /// <summary>A management session through the ECR to https://host:port (TerminalMstms.cs): one answer per request.</summary>
         public IReadOnlyList<ManagementAnswer> RunManagementSession(string host, int port, IEnumerable<ManagementRequest> requests) => _terminal.RunManagementSession(host, port, requests);
 
@@ -160,8 +157,6 @@ namespace TerminalSim
         public bool WaitForReceived(Func<byte[], bool> match, int timeoutMs) => WaitFor(() => ReceivedFrames.Any(match), timeoutMs);
         /// <summary>Waits until a log line matches (earlier ones count too).</summary>
         public bool WaitForLog(Func<string, bool> match, int timeoutMs) => WaitFor(() => LogLines.Any(match), timeoutMs);
-
-        public void ClearRecords() { lock (_recordLock) { _received.Clear(); _sent.Clear(); _log.Clear(); } }
 
         private bool WaitFor(Func<bool> test, int timeoutMs)
         {

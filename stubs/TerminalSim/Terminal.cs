@@ -347,7 +347,6 @@ namespace TerminalSim
             return true;
         }
 
-        public bool CommandRaw(byte[] payload) => Send(payload);
 
         // ---- frames with nothing to do ------------------------------------------------------
 
