@@ -317,7 +317,7 @@ namespace FENSAREX.BAXI
 
         /// <summary>
         /// True when no listener uses the port, or when the first connection found on the port is
-        /// Closing, Closed or Unknown. Unknown is also what comes back when no connection uses the
+        /// Closing, Closed, TimeWait or Unknown. Unknown is also what comes back when no connection uses the
         /// port.
         /// </summary>
         private bool IsTcpListnerNotActive()
@@ -330,7 +330,7 @@ namespace FENSAREX.BAXI
             TcpState tcpConnectionStatus = TcpConnectionStatus(listenerPort);
             
 
-            if (tcpConnectionStatus == TcpState.Closing || tcpConnectionStatus == TcpState.Closed || tcpConnectionStatus == TcpState.Unknown)
+            if (tcpConnectionStatus == TcpState.Closing || tcpConnectionStatus == TcpState.Closed || tcpConnectionStatus == TcpState.TimeWait || tcpConnectionStatus == TcpState.Unknown)
             {
                 return true;
             }

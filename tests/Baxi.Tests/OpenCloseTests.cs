@@ -33,7 +33,15 @@ namespace Baxi.Tests
                 Assert.Equal(1, session.Baxi.Close());
                 Assert.Equal(0, session.Baxi.Close());
                 Assert.Equal(7103, session.Baxi.MethodRejectCode);
+
+                // Open again at once on the same listener port: the terminal connects and is ready again.
+                while (session.Events.TryDequeue(out _)) { }
+                session.OpenReady();
             }
+            // Reopened with the terminal ID it learnt, the BaxiCtrl is registered for logging under
+            // that ID first, and Close leaves that in place. Later BaxiCtrls in this process must not
+            // have their log lines for the same terminal written to this one's folder.
+            FileWriter.Instance.RemoveBaxiInstance(TerminalSession.TerminalId);
         }
 
         [Fact]
