@@ -66,16 +66,17 @@ namespace FENSAREX.BAXI
                 // Add asynchronous reading
                 _serialPort.BaseStream.ReadTimeout = 4000;
                 byte[] buffer = new byte[1024];
+                SerialPort port = _serialPort;  // the loop reads only the port opened here
                 Action kickoffRead = null;  // null on first line is ok here
                 kickoffRead = delegate
                 {
-                    if (_serialPort.IsOpen)
+                    if (port.IsOpen)
                     {
-                        _serialPort.BaseStream.BeginRead(buffer, 0, buffer.Length, delegate (IAsyncResult ar)
+                        port.BaseStream.BeginRead(buffer, 0, buffer.Length, delegate (IAsyncResult ar)
                         {
                             try
                             {
-                                int actualLength = _serialPort.BaseStream.EndRead(ar);
+                                int actualLength = port.BaseStream.EndRead(ar);
                                 byte[] received = new byte[actualLength];
                                 Buffer.BlockCopy(buffer, 0, received, 0, actualLength);
                                 if (received.Length != 0)
@@ -92,12 +93,11 @@ namespace FENSAREX.BAXI
                         }, null);
                     }
                 };
-                // The first read starts before clb is stored, so data arriving right away may hit
-                // a null callback; that exception is caught and logged.
+                // clb is stored before the first read starts, so data arriving right away reaches it.
+                _dataReceivedClb = clb;
                 kickoffRead();
 
                 res = true;
-                _dataReceivedClb = clb;
             }
             catch (Exception ex)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Timers;
@@ -221,7 +222,8 @@ namespace FENSAREX.BAXI {
 
 		/// <summary>
 		/// Received chunks build up in _rxBuffer. Parsing waits until more than 2 characters are
-		/// buffered, so a short chunk is held until more data arrives.
+		/// buffered, so a short chunk is held until more data arrives. Only lines ended by "\r\n"
+		/// are parsed; an unfinished last line stays in _rxBuffer until the rest arrives.
 		/// </summary>
 		private void SerialReceivedHandler(byte[] msg)
 		{
@@ -239,11 +241,11 @@ namespace FENSAREX.BAXI {
 				String[] substrings = Regex.Split (start, "\r\n");  
 				if (substrings.Length > 0)  
 				{
-					foreach (String match in substrings) {
+					foreach (String match in substrings.Take (substrings.Length - 1)) {
 						Console.WriteLine ("splitted out: " + match);
 						// Only an exact "OK" counts as success, while any line ending in "ERR" is
-						// an error. Empty pieces, such as the one after a trailing "\r\n", raise
-						// no event.
+						// an error. Empty pieces, such as one between two "\r\n", raise no
+						// event.
 						if (match.Equals ("OK")) {
 
 							_evHandler.Invoke (this, new BLEEvent(BLEEvent.EventType.SUCCESS));
@@ -259,8 +261,8 @@ namespace FENSAREX.BAXI {
 							} 
 						}
 					}	
-					// empty buffer when all parsed
-					_rxBuffer.Remove (0, _rxBuffer.Length);
+					// empty buffer when all parsed, keeping the unfinished last piece
+					_rxBuffer.Remove (0, _rxBuffer.Length - substrings[substrings.Length - 1].Length);
 				}
 			}
 		}

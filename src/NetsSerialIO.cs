@@ -204,8 +204,9 @@ namespace FENSAREX.BAXI
             }
             else    // port specified not available, search for other
             {
-                // With no deviceString there is nothing to search for. LocPort stays -1 and the
-                // open block below is skipped.
+                // With no deviceString there is nothing to search for. LocPort stays -1, the
+                // open block below is skipped and Open fails.
+                ret = false;
                 if (!string.IsNullOrEmpty(deviceString))
                 {
                     ret = FindPort(deviceString, out LocPort);
@@ -263,6 +264,7 @@ namespace FENSAREX.BAXI
                 StringBuilder sb = new StringBuilder();
                 sb.AppendFormat("Could not find device {0}, error message: {1}" ,
                     _deviceString,e.ToString());
+                _QODFS13Controller.Send(new LogCommand(sb.ToString()), false);
 
                 return false;
             }
