@@ -305,8 +305,8 @@ namespace FENSAREX.BAXI
             sb.Append(GetLogFileLine(string.Format("TerminalID              = {0}", baxi.TerminalID), threadId));
             sb.Append(GetLogFileLine(string.Format("TerminalSwVersion       = {0}", baxi.TerminalSwVersion), threadId));
             sb.Append(GetLogFileLine(string.Format("TermType                = {0}", baxi.TermType), threadId));
-            // This line writes the Token value into the log file in plain text.
-            sb.Append(GetLogFileLine(string.Format("Token                   = {0}", baxi.Token), threadId));
+            // The Token is a secret, so the file only shows whether one is set.
+            sb.Append(GetLogFileLine(string.Format("Token                   = {0}", string.IsNullOrEmpty(baxi.Token) ? "" : "*****"), threadId));
             sb.Append(GetLogFileLine(string.Format("UseMultiCurrency        = {0}", baxi.UseMultiCurrency), threadId));
             sb.Append(GetLogFileLine(string.Format("UseMultiInstance        = {0}", baxi.UseMultiInstance), threadId));
             return sb.ToString();
@@ -383,15 +383,15 @@ namespace FENSAREX.BAXI
                         Tuple<string, string> baxiKey = null;
                         if (_baxiInstances != null && _baxiInstances.Keys.Any(x => x.Item1 == msg.TerminalId || x.Item2 == msg.TerminalId))
                         {
-                            // A match on the first id wins over a match on the second. The Any
-                            // check above ensures First finds a key.
+                            // A match on the first id wins over a match on the second. A terminal
+                            // removed since the Any check above finds no key.
                             baxiKey = _baxiInstances.Keys.FirstOrDefault(x => x.Item1 == msg.TerminalId) ??
-                                      _baxiInstances.Keys.First(x => x.Item2 == msg.TerminalId);
+                                      _baxiInstances.Keys.FirstOrDefault(x => x.Item2 == msg.TerminalId);
                         }
                         BaxiCtrl baxi = null;
                         if (baxiKey != null)
                         {
-                            baxi = _baxiInstances[baxiKey];
+                            _baxiInstances.TryGetValue(baxiKey, out baxi);
                         }
 
                         // Messages with no registered terminal go to the default LogFilePath and
