@@ -368,7 +368,7 @@ namespace FENSAREX.BAXI
             if (b._BaxiPropertiesManuallySet == false)
             {
                 if ((Conversions.IsRunningLinux() == false && System.IO.File.Exists(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + @"\baxi.ini") == true) ||
-                    (Conversions.IsRunningLinux() == true && System.IO.File.Exists(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location) + "/baxi.ini") == true))
+                    (Conversions.IsRunningLinux() == true && System.IO.File.Exists(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "/baxi.ini") == true))
                 {
                     b._TerminalID = terminalID;
                     // The prefix is read into a local variable so that the multi-instance check
@@ -691,11 +691,13 @@ namespace FENSAREX.BAXI
 
         internal static void RemoveClientIDFromFile(string clientID, string configFile)
         {
+            string tempFile = null;
             try
             {
                 // The remaining lines are written to a temp file that then replaces the original.
-                // If an error occurs part way through, the original file is left as it was.
-                string tempFile = Path.GetTempFileName();
+                // If an error occurs part way through, the original file is left as it was and
+                // the temp file is deleted.
+                tempFile = Path.GetTempFileName();
                 using (var sr = new StreamReader(configFile))
                 using (var sw = new StreamWriter(tempFile))
                 {
@@ -713,7 +715,10 @@ namespace FENSAREX.BAXI
                 System.IO.File.Delete(configFile);
                 System.IO.File.Move(tempFile, configFile);
             }
-            catch { }
+            catch
+            {
+                try { if (tempFile != null) System.IO.File.Delete(tempFile); } catch { }
+            }
         }
     }
 }

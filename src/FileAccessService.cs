@@ -24,6 +24,7 @@ namespace FENSAREX.BAXI
         private bool _readFromTemplate;
         private static string _pathForBaxiIni = "";
         private static Dictionary<string, string> _iniFileKeyValues;
+        private static readonly object _clientIdFileLock = new object();
         public bool IsInitialized { get { return _bInitialized; } }
 
 
@@ -116,7 +117,7 @@ namespace FENSAREX.BAXI
             // capacity is 156.
             StringBuilder output = new StringBuilder((bytesLength + 15) / 16 * 78);
             char[] line = new char[78];
-            for (int i = 0; i < 77; i++)
+            for (int i = 0; i < 78; i++)
             {
                 line[i] = ' ';
             }
@@ -289,9 +290,9 @@ namespace FENSAREX.BAXI
                     {
                         Directory.CreateDirectory(directory);
 
-                        // The lock is taken on the path string object, so it only orders callers
-                        // that pass that same object.
-                        lock (configFile)
+                        // One lock for all instances, so appends from this process never meet
+                        // on the open file.
+                        lock (_clientIdFileLock)
                         {
                             // Opens in append mode, so each call adds one line.
                             using (var sw = new StreamWriter(configFile, true))
@@ -308,13 +309,14 @@ namespace FENSAREX.BAXI
 
         /// <summary>
         /// Copies every line except exact, case-sensitive matches to a temp file, then replaces the
-        /// original with it. Any error is swallowed, and a temp file may be left behind.
+        /// original with it. Any error is swallowed, and the temp file is then deleted.
         /// </summary>
         internal void RemoveClientIdFromFile(string clientId, string configFile)
         {
+            string tempFile = null;
             try
             {
-                var tempFile = System.IO.Path.GetTempFileName();
+                tempFile = System.IO.Path.GetTempFileName();
                 using (var sr = new StreamReader(configFile))
                 using (var sw = new StreamWriter(tempFile))
                 {
@@ -330,7 +332,10 @@ namespace FENSAREX.BAXI
                 File.Delete(configFile);
                 File.Move(tempFile, configFile);
             }
-            catch { }
+            catch
+            {
+                try { if (tempFile != null) File.Delete(tempFile); } catch { }
+            }
         }
 
         /// <summary>

@@ -21,14 +21,14 @@ namespace FENSAREX.BAXI
         private static readonly object Padlock = new Object();
         private readonly object _lockThis = new object();
         /// <summary>
-        /// Created lazily by StartWriting or AddLogMessage, whichever runs first. Both check for
-        /// null without a lock.
+        /// Created lazily by StartWriting or AddLogMessage, whichever runs first. Both set it with
+        /// Interlocked.CompareExchange, so a queue once set is never replaced.
         /// </summary>
         private ConcurrentQueue<LogMessage> _messageQueue;
         private readonly string _directoryDelimiter = (Conversions.IsRunningLinux()) ? "/" : "\\";
         /// <summary>
-        /// Set only by WriteToFile while its loop runs. StartWriting reads it to avoid starting a
-        /// second writer task.
+        /// Set by StartWriting, under _lockThis, when it starts the writer task, and by WriteToFile
+        /// while its loop runs. StartWriting reads it to avoid starting a second writer task.
         /// </summary>
         private bool _isWriting;
 
@@ -46,7 +46,7 @@ namespace FENSAREX.BAXI
             {
                 if (_baxiInstances == null)
                 {
-                    _baxiInstances = new ConcurrentDictionary<Tuple<string, string>, BaxiCtrl>();
+                    Interlocked.CompareExchange(ref _baxiInstances, new ConcurrentDictionary<Tuple<string, string>, BaxiCtrl>(), null);
                 }
                 //FIRST time instance
                 if (!_baxiInstances.Keys.Any(x => x.Item1 == terminalId))
@@ -107,7 +107,7 @@ namespace FENSAREX.BAXI
             {
                 if (_baxiInstances == null)
                 {
-                    _baxiInstances = new ConcurrentDictionary<Tuple<string, string>, BaxiCtrl>();
+                    Interlocked.CompareExchange(ref _baxiInstances, new ConcurrentDictionary<Tuple<string, string>, BaxiCtrl>(), null);
                 }
                 if (_baxiInstances.Keys.Any(x => x.Item1 == oldTerminalId))
                 {
@@ -333,19 +333,22 @@ namespace FENSAREX.BAXI
             }
         }
         /// <summary>
-        /// The check on _isWriting is not atomic with the start of the task. Two calls close
-        /// together can both start a writer, and the file lock then keeps them from interleaving
-        /// lines within a file.
+        /// The check on _isWriting and its setting happen under one lock, so two calls close
+        /// together start only one writer.
         /// </summary>
         public void StartWriting()
         {
             if (_messageQueue == null)
             {
-                _messageQueue = new ConcurrentQueue<LogMessage>();
+                Interlocked.CompareExchange(ref _messageQueue, new ConcurrentQueue<LogMessage>(), null);
             }
 
-            if (_isWriting)
-                return;
+            lock (_lockThis)
+            {
+                if (_isWriting)
+                    return;
+                _isWriting = true;
+            }
             var task = Task.Factory.StartNew(() =>
             {
                 WriteToFile();
@@ -356,7 +359,7 @@ namespace FENSAREX.BAXI
         {
             if (_messageQueue == null)
             {
-                _messageQueue = new ConcurrentQueue<LogMessage>();
+                Interlocked.CompareExchange(ref _messageQueue, new ConcurrentQueue<LogMessage>(), null);
             }
 
             // Messages without a terminal id are dropped only when delegateCommunication is true.

@@ -76,8 +76,11 @@ namespace FENSAREX.BAXI
                 }
 
                 sb.AppendLine();
+                managementObject.Dispose();
             }
 
+            managementObjectCollection.Dispose();
+            managementClass.Dispose();
             return sb.ToString();
         }
     }
