@@ -79,10 +79,11 @@ namespace FENSAREX.BAXI
             NonResponseTimeout = 50000; // Defaults
             HostNonResponseTimeout = 10000;
             AlternativePaymentTimeout = 55000; // Defaults
-            // These three timers fire once per Start. Their Elapsed handlers only raise OnAPError.
+            // These four timers fire once per Start. Their Elapsed handlers only raise OnAPError.
             tmrDeviceTimeout.AutoReset = false; 
             tmrConsumerNonResponseTimeout.AutoReset = false;
             tmrHostNonResponseTimeout.AutoReset = false;
+            tmrAlternativePaymentTimeout.AutoReset = false;
             tmrDeviceTimeout.Elapsed += 
                 new ElapsedEventHandler(this.tmrDeviceTimeout_Elapsed);
             tmrConsumerNonResponseTimeout.Elapsed += 
@@ -428,8 +429,7 @@ namespace FENSAREX.BAXI
                     break;
 
                 case BlueEvent.EventType.EV_DATA:
-                    Console.WriteLine("BlueEvent: EV_DATA length: " + ev.data.Length
-                        + " data: " + Encoding.UTF8.GetString(ev.data));
+                    Console.WriteLine("BlueEvent: EV_DATA length: " + ev.data.Length);
                     HandleDataFromMobile(ev);
                     break;
 

@@ -269,8 +269,9 @@ namespace FENSAREX.BAXI
             }
 
             int dataOffset = 0;
-            // currentRecvLength should be decrease due to the type string length will append in type and data
-            int currentRecvLength = maxMessageSize - JSON_ECR_PRINT_PLACEHOLDER_SIZE - JSON_ECR_PRINT_DATA_TAG_SIZE - JSON_ECR_PRINT_COMMA_SIZE;
+            // currentRecvLength should be decrease due to the type string length will append in type and data,
+            // and each piece's header carries a "more" tag and its comma too
+            int currentRecvLength = maxMessageSize - JSON_ECR_PRINT_PLACEHOLDER_SIZE - JSON_ECR_PRINT_APPEND_MORE_TAG_SIZE - JSON_ECR_PRINT_COMMA_SIZE - JSON_ECR_PRINT_DATA_TAG_SIZE - JSON_ECR_PRINT_COMMA_SIZE;
 
             // This always holds for non-empty data, so the first piece always carries more=1 even
             // when its data fits in full.
@@ -294,7 +295,7 @@ namespace FENSAREX.BAXI
             while (dataOffset < JsonLength)
             {
                 JObject dictNew = new JObject();
-                currentRecvLength = maxMessageSize - JSON_ECR_PRINT_PLACEHOLDER_SIZE - JSON_ECR_PRINT_DATA_TAG_SIZE - JSON_ECR_PRINT_COMMA_SIZE;
+                currentRecvLength = maxMessageSize - JSON_ECR_PRINT_PLACEHOLDER_SIZE - JSON_ECR_PRINT_APPEND_MORE_TAG_SIZE - JSON_ECR_PRINT_COMMA_SIZE - JSON_ECR_PRINT_DATA_TAG_SIZE - JSON_ECR_PRINT_COMMA_SIZE;
                 dictNew.Add(JSON_TAG_PRINT_REQUEST_TYPE, splitType);
                 // Later pieces also pay for the type tag and the type value length.
                 currentRecvLength = currentRecvLength - JSON_ECR_PRINT_TYPE_TAG_SIZE - typeLength;

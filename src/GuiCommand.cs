@@ -58,9 +58,9 @@ namespace FENSAREX.BAXI
         public string[] PayAtTableFeatures { get; set; }
 
         /// <summary>
-        /// Returns the name used when this message is logged. GUICMD_INVALID and
-        /// GUICMD_INIT_PAY_AT_TABLE have no case here, so they reach the default branch and the
-        /// method returns null. Callers must allow for a null name.
+        /// Returns the name used when this message is logged. GUICMD_INVALID has no case here, so
+        /// it reaches the default branch and the method returns null. Callers must allow for a
+        /// null name.
         /// </summary>
         internal override string GetName()
         {
@@ -107,6 +107,9 @@ namespace FENSAREX.BAXI
                     break;
                 case enCommand.GUICMD_INJECTED_ECR_MSG:
                     name = "GUICMD_INJECTED_ECR_MSG";
+                    break;
+                case enCommand.GUICMD_INIT_PAY_AT_TABLE:
+                    name = "GUICMD_INIT_PAY_AT_TABLE";
                     break;
                 default:
                     Error.Fatal("unknown gui cmd");

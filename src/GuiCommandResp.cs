@@ -22,10 +22,6 @@ namespace FENSAREX.BAXI
         internal Status status { get { return _status; } }
         
 
-        /// <summary>
-        /// REJECT_PARAM has no case here, so for that status the name stays null after the default
-        /// branch.
-        /// </summary>
         internal override string GetName()
         {
             string name = null;
@@ -45,6 +41,9 @@ namespace FENSAREX.BAXI
                     break;
                 case Status.REJECT_BUSY_WITH_ADM:
                     name = "GUI_RESP_ITU_BUSY_WITH_ADM";
+                    break;
+                case Status.REJECT_PARAM:
+                    name = "GUI_RESP_REJECT_PARAM";
                     break;
                 default:
                     Error.Fatal("unknown GuiCommandResp status");

@@ -14,7 +14,7 @@ namespace FENSAREX.BAXI
         {
             IncomingMobileMessage incomingMessage = null;
 
-            System.Console.WriteLine("MobileMessage::IncomingMobileMessage: " + json);
+            System.Console.WriteLine("MobileMessage::IncomingMobileMessage: message received");
 
             // JObject.Parse throws JsonReaderException on malformed input, and that propagates to
             // the caller.

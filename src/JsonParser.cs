@@ -36,8 +36,8 @@ namespace FENSAREX.BAXI
                 if(sendDataCode == DFS13SendDataMessage.SendDataCode.JSON_RESPONSE_FROM_ITU_TO_ECR ||
                     sendDataCode == DFS13SendDataMessage.SendDataCode.JSON_REQUEST_PIN_BYPASS)
                 {
-                    // ASCII decoding turns any byte above 0x7F into '?'.
-                    jsonAsString = Encoding.ASCII.GetString(dataField);
+                    // Decoded as the terminal's other text, so bytes above 0x7F keep their characters.
+                    jsonAsString = new string(Conversions.ByteArr2CharArr(dataField, dataField.Length));
                 }
                 else
                 {

@@ -18,6 +18,7 @@ namespace FENSAREX.BAXI
         private readonly BlockingCollection<Message> _list = new BlockingCollection<Message>(new ConcurrentQueue<Message>());
         private readonly ConcurrentQueue<Message> _priority = new ConcurrentQueue<Message>();
         private CancellationTokenSource _mCancelTokenSrc = null;
+        private int _receiving;
 
         public MessageQueueNets(string name)
         {
@@ -68,6 +69,7 @@ namespace FENSAREX.BAXI
             }
             else
             {
+                Interlocked.Increment(ref _receiving);
                 try
                 {
                     status = _list.TryTake(out msg, timeout, _mCancelTokenSrc.Token);
@@ -85,6 +87,10 @@ namespace FENSAREX.BAXI
                     // A cancelled source stays cancelled, so a new one is created; otherwise every
                     // later TryTake would throw at once.
                     _mCancelTokenSrc = new CancellationTokenSource();
+                }
+                finally
+                {
+                    Interlocked.Decrement(ref _receiving);
                 }
             }
 
@@ -111,11 +117,14 @@ namespace FENSAREX.BAXI
         }
 
         /// <summary>
-        /// The blocking collection is disposed first, then the priority lane is drained and any
-        /// waiting receiver is cancelled before the token source is released.
+        /// Adding is completed first, which wakes a waiting receiver, and the blocking collection
+        /// is disposed once no receiver is inside it; then the priority lane is drained and the
+        /// token source is cancelled and released.
         /// </summary>
         public void Dispose()
         {
+            _list.CompleteAdding();
+            SpinWait.SpinUntil(() => Volatile.Read(ref _receiving) == 0);
             _list.Dispose();
 
             Message res;

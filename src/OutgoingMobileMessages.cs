@@ -275,7 +275,7 @@ namespace FENSAREX.BAXI
             }
 
             // Fail if missing any fields
-            if (Name.Length > 0 && Logo.Length > 0 && Chain.Length >= 0 && ParentCompany.Length >= 0 && Gln.Length >= 0 && Issuers != null)
+            if (Name?.Length > 0 && Logo?.Length > 0 && Chain?.Length >= 0 && ParentCompany?.Length >= 0 && Gln?.Length >= 0 && Issuers != null)
             {
                 status = true;
             }

@@ -32,5 +32,19 @@ namespace Baxi.Tests
             }).ToList();
             Assert.Equal(rows, printed);
         }
+
+        [Fact]
+        public void LongRowIsSplitIntoPiecesThatFit()
+        {
+            const int maxSize = ECRPrintJsonParser.JSON_ITU_PRINT_MAXIMUM_DATA_TOTAL_LENGTH;
+            string data = new string('x', 10000);
+            string json = "{\"printmsg\":{\"ver\":\"1.0\",\"rows\":[{\"type\":\"text\",\"data\":\"" + data + "\"}]}}";
+
+            var parts = ECRPrintJsonParser.renderECRPrintJsonMsg(json, "1>", maxSize).ToList();
+
+            Assert.True(parts.Count > 2);
+            Assert.All(parts, p => Assert.True(p.Data.Length - 10 <= maxSize, "chunk is " + (p.Data.Length - 10) + " long"));
+            Assert.Equal(data, string.Concat(parts.Select(p => (string)JObject.Parse(p.Data.Substring(10))["printmsg"]["rows"][0]["data"])));
+        }
     }
 }

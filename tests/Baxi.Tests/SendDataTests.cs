@@ -47,6 +47,15 @@ namespace Baxi.Tests
         }
 
         [Fact]
+        public void JsonResponseKeepsNonAsciiLetters()
+        {
+            byte[] frame = Encoding.GetEncoding("ISO-8859-1").GetBytes("1?20000000{\"name\":\"Åse Müller\"}");
+            string json;
+            Assert.True(JsonParser.CreateJsonStringFromReceivedSendData(new DFS13SendDataMessage(frame, frame.Length), out json));
+            Assert.Equal("{\"name\":\"Åse Müller\"}", json);
+        }
+
+        [Fact]
         public void TerminalRebootIsReportedWithPowerCycleCheck()
         {
             using (var session = new TerminalSession(settings: b => b.PowerCycleCheck = 1))
