@@ -53,9 +53,9 @@ namespace FENSAREX.BAXI
                 string headerStr;
                 string Header;
 
-                // Requests of 1460 characters or more are not split at the blank line. The whole
-                // text is scanned for header fields and Data keeps its default buffer.
-                if (HTTPRequest.Length >= 1460)
+                // A request of 1460 characters or more without a blank line is scanned whole for
+                // header fields, and Data keeps its default buffer.
+                if (HTTPRequest.Length >= 1460 && HTTPRequest.IndexOf("\r\n\r\n") < 0)
                 {
                     Header = HTTPRequest.Substring(0, HTTPRequest.IndexOf("\r\n"));
                     headerStr = HTTPRequest;

@@ -374,7 +374,17 @@ namespace FENSAREX.BAXI
                 {
                     using (var reader = new BinaryReader(responseStream))
                     {
-                        httpDataToHost = reader.ReadBytes((int)response.ContentLength);
+                        if (response.ContentLength >= 0)
+                        {
+                            httpDataToHost = reader.ReadBytes((int)response.ContentLength);
+                        }
+                        else
+                        {
+                            // Chunked, or no Content-Length: the length is -1, so read to the end.
+                            MemoryStream all = new MemoryStream();
+                            responseStream.CopyTo(all);
+                            httpDataToHost = all.ToArray();
+                        }
                         Console.WriteLine(HexDump(httpDataToHost, true));
                     }
                 }

@@ -73,11 +73,15 @@ namespace FENSAREX.BAXI
 
         private void WorkerThreadExecuteConnect()
         {
+            // Taken at once: a worker that outlives its call's timeout clears only its own target,
+            // not the one a later call has set.
+            Socket socket = _tmpConnectSocket;
+            EndPoint host = _tmpConnectHost;
             try
             {
-                if ((_tmpConnectSocket != null) && (_tmpConnectHost != null))
+                if ((socket != null) && (host != null))
                 {
-                    _tmpConnectSocket.Connect(_tmpConnectHost);
+                    socket.Connect(host);
                 }
 
                 if (_connectEvent != null)
@@ -107,8 +111,8 @@ namespace FENSAREX.BAXI
             }
             finally
             {
-                _tmpConnectHost = null;
-                _tmpConnectSocket = null;
+                Interlocked.CompareExchange(ref _tmpConnectHost, null, host);
+                Interlocked.CompareExchange(ref _tmpConnectSocket, null, socket);
             }
         }
     }

@@ -414,6 +414,8 @@ namespace FENSAREX.BAXI
                                                null);
 
                         args.Worker = sslStream;
+                        // AuthenticateAsServerCallback raises OnTerminalConnected once the handshake is done.
+                        sslStream.BeginAuthenticateAsServer(this.serverCertificate, AuthenticateAsServerCallback, args);
                     }
                     catch (Exception se)
                     {
@@ -505,6 +507,8 @@ namespace FENSAREX.BAXI
             {
                 _fileAccess.WriteToLog(EnTraceLevel.LogError, BaxiLogFileNameSuffix.Appl, DateTime.Now.TimeOfDay.ToString(), "Authenticate Exception::" + se.Message, System.Threading.Thread.CurrentThread.ManagedThreadId.ToString(), false);
                 _fileAccess.WriteToLog(EnTraceLevel.LogError, BaxiLogFileNameSuffix.Appl, DateTime.Now.TimeOfDay.ToString(), "Authenticate Exception::" + se.StackTrace, System.Threading.Thread.CurrentThread.ManagedThreadId.ToString(), false);
+                // The stream owns the socket, so this releases both.
+                sslStream.Dispose();
             }
         }
 
@@ -542,13 +546,13 @@ namespace FENSAREX.BAXI
             {
                 if (connection.workStream != null)
                 {
-                    // Reads at most buffer.Length bytes into the start of the buffer.
-                    // ReceiveCallback keeps that length equal to the piece still expected.
-                    connection.workStream.BeginRead(connection.buffer, 0, connection.buffer.Length, ReceiveCallback, connection);
+                    // Reads the rest of the piece into the buffer after the bytesReceived bytes
+                    // already there. ReceiveCallback keeps the buffer the size of the piece.
+                    connection.workStream.BeginRead(connection.buffer, connection.bytesReceived, connection.buffer.Length - connection.bytesReceived, ReceiveCallback, connection);
                 }
                 else
                 {
-                    connection.workSocket.BeginReceive(connection.buffer, 0, connection.buffer.Length,
+                    connection.workSocket.BeginReceive(connection.buffer, connection.bytesReceived, connection.buffer.Length - connection.bytesReceived,
                    SocketFlags.None, ReceiveCallback, connection);
                 }
 
@@ -795,16 +799,20 @@ namespace FENSAREX.BAXI
 
         /// <summary>
         /// bUserClose also clears running for the whole TCP, so pending receive and accept
-        /// callbacks stop. workSocket must still be set; Dispose nulls it, so a second call on the
-        /// same connection fails at Shutdown.
+        /// callbacks stop. A Shutdown that fails after a peer reset, or a workSocket already nulled
+        /// by Dispose (a second call, or a TLS connection), still ends in Dispose.
         /// </summary>
         public void Disconnect(TerminalConnection terminalConnection, bool bUserClose)
         {
             if (bUserClose)
                 running = false;
             //Disconnect the socket from the client and release its resources.
-            terminalConnection.workSocket.Shutdown(SocketShutdown.Both);
-            terminalConnection.workSocket.Close(0);
+            try
+            {
+                terminalConnection.workSocket?.Shutdown(SocketShutdown.Both);
+            }
+            catch (SocketException) { }
+            terminalConnection.workSocket?.Close(0);
             terminalConnection.Dispose();
         }
 

@@ -157,8 +157,13 @@ namespace FENSAREX.BAXI
                 {
                     Disconnect();
                 }
+                catch (ObjectDisposedException)
+                {
+                    // The receive thread closed the socket when the peer went.
+                    Disconnect();
+                }
                 // Returns true only when the whole frame, prefix included, was sent. After a
-                // SocketException, bytesSent stays -1 and the socket is already closed.
+                // SocketException or a closed socket, bytesSent stays -1 and the socket is closed.
                 return bytesSent == length + 2;
             }
             return false;
@@ -173,6 +178,7 @@ namespace FENSAREX.BAXI
         #region Disposal Invoker
         public override void Dispose()
         {
+            Disconnect();
         }
         #endregion
 

@@ -187,19 +187,20 @@ namespace FENSAREX.BAXI
 
         /// <summary>
         /// Frame is a two-byte big-endian length and then the payload, so length 300 gives the
-        /// header 0x01 0x2C. Sends only over workSocket and returns false when there is none. true
-        /// means a send was tried, even if it failed.
+        /// header 0x01 0x2C. A payload longer than bufferSize - 2 is cut to that length, and the
+        /// header gives the cut length. Sends only over workSocket and returns false when there is
+        /// none. true means a send was tried, even if it failed.
         /// </summary>
         internal override bool SendMessage(byte[] buf, int length)
         {
-            byte[] buf2 = new byte[length + 2];
-            buf2[0] = (byte)((length >> 8) & 0xff);
-            buf2[1] = (byte)(length & 0xff);
             if(length > bufferSize - 2)
             {
                 length = bufferSize - 2;
                 Console.WriteLine("<TcpServer warning=\"packet to big\">");
             }
+            byte[] buf2 = new byte[length + 2];
+            buf2[0] = (byte)((length >> 8) & 0xff);
+            buf2[1] = (byte)(length & 0xff);
             Array.Copy(buf, 0, buf2, 2, length);
             if (terminal != null && terminal.workSocket != null)
             {
@@ -284,7 +285,7 @@ namespace FENSAREX.BAXI
                     keepAliveTimer.Elapsed -= OnKeepAliveTimerTick;
                 }
 
-                if (terminal != null && terminal.workSocket != null)
+                if (terminal != null && (terminal.workSocket != null || terminal.workStream != null))
                 {
                     _fileAccess.WriteToLog(EnTraceLevel.LogDebug, BaxiLogFileNameSuffix.Appl, DateTime.Now.TimeOfDay.ToString(), $"SocketClose - {bUserClose}", Thread.CurrentThread.ManagedThreadId.ToString());
                     if (connectionListner != null)

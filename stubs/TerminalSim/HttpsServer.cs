@@ -6,6 +6,7 @@
 //                 (once when there is none)
 //   POST PATH  -> 200, text/plain: "length=N;sha256=HEX" of the request body
 //   other      -> 405
+// A path with "nolength" in it is answered without Content-Length (the body ends at the close).
 // The certificate (a .pfx without password) comes from make-cert.sh, which also makes this
 // machine trust it, so the library's certificate checks stay on.
 using System;
@@ -128,7 +129,7 @@ namespace TerminalSim
                     else if (method == "POST") answer = Encoding.ASCII.GetBytes(PostAnswer(body));
                     else { status = 405; answer = Encoding.ASCII.GetBytes("method not allowed"); }
                     byte[] reply = Encoding.ASCII.GetBytes($"HTTP/1.1 {status} {(status == 200 ? "OK" : "Method Not Allowed")}\r\n"
-                        + "Content-Type: text/plain\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\n\r\n");
+                        + "Content-Type: text/plain\r\n" + (path.Contains("nolength") ? "" : "Content-Length: " + answer.Length + "\r\n") + "Connection: close\r\n\r\n");
                     ssl.Write(reply, 0, reply.Length);
                     ssl.Write(answer, 0, answer.Length);
                     ssl.Flush();

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using FENSAREX.BAXI;
 using TerminalSim;
 using Xunit;
 
@@ -64,6 +65,29 @@ namespace Baxi.Tests
                 Assert.Contains(session.Sim.ReceivedFrames, f => f.Length > 11 && Encoding.ASCII.GetString(f, 0, 11) == "I3720000000");
                 Assert.Equal(new[] { "GET " + path + " 0", "POST /tms/upload 5000" }, https.Requests);
             }
+        }
+
+        [Fact]
+        public void AnAnswerWithoutContentLengthComesBackWhole()
+        {
+            Assert.True(File.Exists(HttpsServer.DefaultCertificatePath), HttpsServer.MissingCertificateHint);
+            using (var session = new TerminalSession(o => o.HttpsPort = 0, b => b.BufferSize = 8192))
+            {
+                session.OpenReady();
+                ManagementAnswer get = session.Sim.RunManagementSession("127.0.0.1", session.Sim.Https.Port,
+                    new[] { ManagementRequest.Get("/tms/config?size=3000&nolength") }).Single();
+                Assert.True(get.Checked, get.ToString());
+                Assert.False(get.Headers.ContainsKey("Content-Length"));
+            }
+        }
+
+        [Fact]
+        public void ALongRequestTextKeepsItsBody()
+        {
+            string body = new string('x', 2000);
+            var header = new HTTPHeader("POST /tms/upload HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: 2000\r\n\r\n" + body);
+            Assert.Equal("POST", header.ReqType);
+            Assert.Equal(Encoding.ASCII.GetBytes(body), header.Data);
         }
     }
 }
