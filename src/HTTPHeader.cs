@@ -63,8 +63,7 @@ namespace FENSAREX.BAXI
                 else
                 {
                     pos = HTTPRequest.IndexOf("\r\n\r\n");
-                    // Throws when there is no CRLF at all. The catch below then leaves every
-                    // property unset.
+                    // Throws when there is no CRLF at all. The catch below passes that on.
                     Header = HTTPRequest.Substring(0, HTTPRequest.IndexOf("\r\n"));
 
 
@@ -86,9 +85,9 @@ namespace FENSAREX.BAXI
                 HTTPHeaderParse(headerStr);
                 HTTPRequestParse(Header);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-
+                throw;
             }
         }
 
@@ -120,9 +119,9 @@ namespace FENSAREX.BAXI
                 HTTPHeaderParse(headerStr);
                 HTTPRequestParse(Request);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-
+                throw;
             }
         }
 
@@ -180,8 +179,8 @@ namespace FENSAREX.BAXI
         private void HTTPRequestParse(string request)
         {
 
-            // Every request type found in the line sets ReqType and Request. If several names
-            // occur, the last one in enum order wins.
+            // The request type that starts the line sets ReqType and Request. A method name later
+            // in the line, as in "GET /POST HTTP/1.1", is part of the path.
             foreach (HTTPReqTypes type in Enum.GetValues(typeof(HTTPReqTypes)))
             {
 
@@ -189,7 +188,7 @@ namespace FENSAREX.BAXI
 
                 int pos = request.IndexOf(token);
 
-                if (pos != -1)
+                if (pos == 0)
                 {
                     ReqType = request.Substring(pos, token.Length);
                     // Takes the text from the end of the method name to "HTTP", so spaces stay

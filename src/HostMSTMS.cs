@@ -385,7 +385,7 @@ namespace FENSAREX.BAXI
                             responseStream.CopyTo(all);
                             httpDataToHost = all.ToArray();
                         }
-                        Console.WriteLine(HexDump(httpDataToHost, true));
+                        Console.WriteLine(HexDump(httpDataToHost, false));
                     }
                 }
 

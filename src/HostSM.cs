@@ -142,10 +142,11 @@ namespace FENSAREX.BAXI
                 do
                 {
                     bytesReceived = _clientSocketIO.PollReceive(ref _receivebuffer, _recTimeoutInMilliSeconds);
-                    if (totalReceiveLength == 0 && bytesReceived >= 2)
+                    // The two length bytes may come in separate reads.
+                    if (totalReceiveLength < 2 && totalReceiveLength + bytesReceived >= 2)
                     {
-                        hostPackageLength = _receivebuffer[0] << 8;
-                        hostPackageLength += _receivebuffer[1] & 0xff;
+                        hostPackageLength = (totalReceiveLength == 0 ? _receivebuffer[0] : _receivebufferTotal[0]) << 8;
+                        hostPackageLength += _receivebuffer[1 - totalReceiveLength] & 0xff;
                         _fileAccessHost.WriteToLog(EnTraceLevel.LogTrace,
                                         BaxiLogFileNameSuffix.Host,
                                         DateTime.Now.TimeOfDay.ToString(),

@@ -29,6 +29,7 @@ namespace FENSAREX.BAXI
             {
                 try
                 {
+                    _tmpRetval = -1;
                     _connectEvent = new ManualResetEvent(false);
                     _connectFailedEvent = new ManualResetEvent(false);
 
