@@ -142,7 +142,7 @@ namespace FENSAREX.BAXI
             int count = bytes.Length;
             StringBuilder sb = new StringBuilder(((count + 15) / 16) * 78);
             char[] lineBuf = new char[78];
-            for (int i = 0; i < 77; i++) lineBuf[i] = ' ';
+            for (int i = 0; i < 78; i++) lineBuf[i] = ' ';
             bool ReqResp = false;
             if (bytes.Length > 3 && bytes[2] == 'I')
             {
