@@ -572,6 +572,9 @@ namespace FENSAREX.BAXI
                         SendControlCommand(CtrlChars.ACK);
                     }
                     break;
+                // Bytes that arrive after the close command are dropped.
+                case LinkStates.CLOSING:
+                    break;
                 default:
                     Error.Fatal("HandleIncomingComResult unexp state");
                     break;

@@ -63,9 +63,12 @@ namespace FENSAREX.BAXI
                 finally
                 {
                     // Nulling the events keeps a late worker from signalling handles that belong
-                    // to a finished call.
+                    // to a finished call; then their handles are released.
+                    ManualResetEvent connectEvent = _connectEvent, connectFailedEvent = _connectFailedEvent;
                     _connectEvent = null;
                     _connectFailedEvent = null;
+                    if (connectEvent != null) connectEvent.Close();
+                    if (connectFailedEvent != null) connectFailedEvent.Close();
                 }
             }
 
