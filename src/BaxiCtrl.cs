@@ -332,7 +332,7 @@ namespace FENSAREX.BAXI
             if (UseMultiInstance == 1)
             {
                 result = _fileAccess.CheckMultiInstanceClientId(ClientID, MultiInstanceConfigFile);
-                if (result != -1)
+                if (result != MethodReject.NOT_SET)
                     return Reject(result);
             }
             if (UseMultiCurrency == 1)
@@ -678,7 +678,7 @@ namespace FENSAREX.BAXI
         {
             return new LocalModeEventArgs
             {
-                LocalModeResultData = msg.GetLMResultData(), Result = msg.GetLMResult(), AccumulatorUpdate = msg.GetLMAckUpdate(),
+                LocalModeResultData = msg.GetLMResultData(), Result = msg.GetLMResult(), AccumulatorUpdate = msg.GetLMAccumulatorUpdate(),
                 IssuerId = msg.GetLMIssuer(_issuerIdLength), TruncatedPan = msg.GetLMTruncatedPan(_issuerIdLength), Timestamp = msg.GetLMTimeStamp(),
                 VerificationMethod = msg.GetLMVerificationMethod(), SessionNumber = msg.GetLMSessionNumber(), StanAuth = msg.GetLMStanAuth(),
                 SequenceNumber = msg.GetLMSequenceNumber(), TotalAmount = msg.GetLMTotalAmount(), RejectionSource = msg.GetLMRejectionSource(),
@@ -699,7 +699,7 @@ namespace FENSAREX.BAXI
         {
             return new LastFinancialResultEventArgs
             {
-                ResultData = msg.GetLMResultData(), Result = msg.GetLMResult(), AccumulatorUpdate = msg.GetLMAckUpdate(),
+                ResultData = msg.GetLMResultData(), Result = msg.GetLMResult(), AccumulatorUpdate = msg.GetLMAccumulatorUpdate(),
                 IssuerId = msg.GetLMIssuer(_issuerIdLength), TruncatedPan = msg.GetLMTruncatedPan(_issuerIdLength), Timestamp = msg.GetLMTimeStamp(),
                 VerificationMethod = msg.GetLMVerificationMethod(), SessionNumber = msg.GetLMSessionNumber(), StanAuth = msg.GetLMStanAuth(),
                 SequenceNumber = msg.GetLMSequenceNumber(), TotalAmount = msg.GetLMTotalAmount(), RejectionSource = msg.GetLMRejectionSource(),

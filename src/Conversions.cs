@@ -10,19 +10,19 @@ namespace FENSAREX.BAXI
         /// <summary>
         /// Only the first len bytes are decoded, so trailing bytes past a frame end are left out.
         /// </summary>
-        public static char[] ByteArr2CharArr(byte[] cArr, int len)
+        public static char[] ByteArr2CharArr(byte[] bArr, int len)
         {
             if (BaxiCtrl.IsUTF8EncodingEnabled)
             {
                 var enc = System.Text.Encoding.UTF8;
-                return enc.GetString(cArr, 0, len).ToCharArray();
+                return enc.GetString(bArr, 0, len).ToCharArray();
             }
             else
             {
                 // ISO-8859-1 maps each byte to the char with the same code, so one byte always
                 // gives one char.
                 var enc = System.Text.Encoding.GetEncoding("ISO-8859-1");
-                return enc.GetString(cArr, 0, len).ToCharArray();
+                return enc.GetString(bArr, 0, len).ToCharArray();
             }
         }
 

@@ -103,8 +103,7 @@ namespace FENSAREX.BAXI
                     break;
                 case Message.Type.DATA:
                     // The payment host's answer relayed by HostSM.
-                    DataReceived hostData = (DataReceived)msg;
-                    SendHostFrameToTerminal(hostData.data, DFS13SendDataMessage.CreateFromHostToITUSendDataFrame);
+                    SendHostFrameToTerminal(((DataReceived)msg).data, DFS13SendDataMessage.CreateFromHostToITUSendDataFrame);
                     break;
                 case Message.Type.SEND_HOST_HANDLE:
                     SendHostFrameToTerminal(((DataReceived)msg).data, DFS13SendDataMessage.CreateFromHostToITUSendHandleDataFrame);

@@ -18,7 +18,7 @@ namespace FENSAREX.BAXI
 
         private string _dataString;
         private string[] _tokens;
-        private enLMMessageTemplate lmt;
+        private enLMMessageTemplate _template;
 
         /// <summary>
         /// Copies only the first frameLength bytes, so the caller's buffer may be larger than the
@@ -42,7 +42,7 @@ namespace FENSAREX.BAXI
             }
 
             _usrMsgType = UsrMsgType.LAST_FINANCIAL_RESULT;
-            _cmd = 69;
+            _cmd = Cmd.LAST_FINANCIAL_RESULT;
         }
 
         /// <summary>
@@ -53,9 +53,9 @@ namespace FENSAREX.BAXI
         {
             int result = 0;
 
-            // lmt is never set in this class, so it stays NOT_USED and the 99 branch is not
+            // _template is never set in this class, so it stays NOT_USED and the 99 branch is not
             // reached here.
-            if (lmt == enLMMessageTemplate.SIMPLE_UNKNOWN)
+            if (_template == enLMMessageTemplate.SIMPLE_UNKNOWN)
             {
                 result = 99;
             }
@@ -110,7 +110,7 @@ namespace FENSAREX.BAXI
         /// <summary>
         /// Returns the raw byte 2 of the frame, the same byte GetLMResult branches on.
         /// </summary>
-        internal override int GetLMAckUpdate() { return _data[2]; }
+        internal override int GetLMAccumulatorUpdate() { return _data[2]; }
 
         /// <summary>
         /// GET LOCAL MODE RESULT DATA FROM EXTERNAL DEVICES

@@ -16,7 +16,7 @@ namespace FENSAREX.BAXI
         public DFS13LinkLayerControlMessage(LinkControl ctrl) : base(Type.LINK_LAYER_CONTROL)
         {
             linkControl = ctrl;
-            _cmd = 1;
+            _cmd = Cmd.LINKLAYER_CONTROL_MESSAGE;
         }
     }
 }

@@ -106,7 +106,7 @@ namespace FENSAREX.BAXI
             String ascii = string.Empty;
             // Index 2 is the message type after DLE STX; types 'A' and 'B' are decoded as UTF-8
             // when enabled, others as ISO-8859-1.
-            if (bytes.Length > 3 && (bytes[2] == 65 || bytes[2] == 66) && BaxiCtrl.IsUTF8EncodingEnabled == true)
+            if (bytes.Length > 3 && (bytes[2] == DFS13Message.Cmd.DISPLAY_TEXT || bytes[2] == DFS13Message.Cmd.PRINT_TEXT) && BaxiCtrl.IsUTF8EncodingEnabled == true)
             {
                  ascii = System.Text.Encoding.UTF8.GetString(bytes);
             }
@@ -114,12 +114,12 @@ namespace FENSAREX.BAXI
                ascii = System.Text.Encoding.GetEncoding("ISO-8859-1").GetString(bytes);
             }
             //mask the iflag value in CMD_Req and CMD_Send when log is printed
-            if (bytes.Length > 3 && bytes[2] == 'I')
+            if (bytes.Length > 3 && bytes[2] == DFS13Message.Cmd.SEND_DATA)
             {
                 MaskSendDataFunction(ref ascii, ref dump_String_hex);
             }
 
-            if (bytes.Length > 3 && bytes[2] == 'Q')
+            if (bytes.Length > 3 && bytes[2] == DFS13Message.Cmd.TRANSFER_AMOUNT)
             {
                 if (ascii.Contains("ecr2psp"))
                 {
@@ -156,7 +156,7 @@ namespace FENSAREX.BAXI
         private static byte[] ReplaceiFlagValue(byte[] bytes) {
 
           string asciiValue = string.Empty;
-          if (bytes.Length > 3 && (bytes[2] == 65 || bytes[2] == 66) && BaxiCtrl.IsUTF8EncodingEnabled == true)
+          if (bytes.Length > 3 && (bytes[2] == DFS13Message.Cmd.DISPLAY_TEXT || bytes[2] == DFS13Message.Cmd.PRINT_TEXT) && BaxiCtrl.IsUTF8EncodingEnabled == true)
           {
             asciiValue = System.Text.Encoding.UTF8.GetString(bytes);
           }
@@ -241,10 +241,10 @@ namespace FENSAREX.BAXI
         /// </summary>
         private void SendControlCommand(byte controlCommand)
         {
-            byte[] tmpBuf = new byte[1];
-            tmpBuf[0] = controlCommand;
-            _fileAccess.WriteToLog(EnTraceLevel.LogDebug, BaxiLogFileNameSuffix.Link, DateTime.Now.TimeOfDay.ToString(), HexDump(tmpBuf, true), Thread.CurrentThread.ManagedThreadId.ToString(), false);
-            _terminalIO.SendMessage(tmpBuf, 1);
+            byte[] frame = new byte[1];
+            frame[0] = controlCommand;
+            _fileAccess.WriteToLog(EnTraceLevel.LogDebug, BaxiLogFileNameSuffix.Link, DateTime.Now.TimeOfDay.ToString(), HexDump(frame, true), Thread.CurrentThread.ManagedThreadId.ToString(), false);
+            _terminalIO.SendMessage(frame, 1);
         }
 
         /// <summary>
@@ -291,23 +291,23 @@ namespace FENSAREX.BAXI
         }
 
         /// <summary>
-        /// Copies the payload from index 2 on, writing each DLE twice; ldrIndex grows by one per
+        /// Copies the payload from index 2 on, writing each DLE twice; frameOffset grows by one per
         /// DLE so later bytes shift right.
         /// </summary>
         private void InsertDLE_EscapeChars(byte[] rawFrame, ref byte[] linkLayerFrame)
         {
-            Int32 ldrIndex = 2; //start of frame
+            Int32 frameOffset = 2; //start of frame
             for (Int32 i = 0; i < rawFrame.Length; i++)
             {
                 if (rawFrame[i] == CtrlChars.DLE)
                 {
-                    linkLayerFrame[i + ldrIndex] = rawFrame[i];
-                    ldrIndex = ldrIndex + 1;
-                    linkLayerFrame[i + ldrIndex] = CtrlChars.DLE;  //Escape char
+                    linkLayerFrame[i + frameOffset] = rawFrame[i];
+                    frameOffset = frameOffset + 1;
+                    linkLayerFrame[i + frameOffset] = CtrlChars.DLE;  //Escape char
                 }
                 else
                 {
-                    linkLayerFrame[i + ldrIndex] = rawFrame[i];
+                    linkLayerFrame[i + frameOffset] = rawFrame[i];
                 }
             }
         }
@@ -337,10 +337,10 @@ namespace FENSAREX.BAXI
         /// </summary>
         private void SendFromList()
         {
-            IEnumerator tmpis = _messagesToSendList.GetEnumerator();
-            tmpis.MoveNext();
+            IEnumerator messageEnumerator = _messagesToSendList.GetEnumerator();
+            messageEnumerator.MoveNext();
             byte[] rawFrame;
-            ((DFS13Message)tmpis.Current).GetByteArray(out rawFrame);
+            ((DFS13Message)messageEnumerator.Current).GetByteArray(out rawFrame);
 
             byte[] linkLayerFrame;
             BuildLinkLayerFrame(rawFrame, out linkLayerFrame);

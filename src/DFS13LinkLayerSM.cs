@@ -26,8 +26,8 @@ namespace FENSAREX.BAXI
             // ToUInt32 reads the same number the hash stands for.
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(hash);
-            uint i = BitConverter.ToUInt32(hash, 0);
-            return string.Format("0x{0:X}", i);
+            uint crc = BitConverter.ToUInt32(hash, 0);
+            return string.Format("0x{0:X}", crc);
         }
 
         /// <summary>

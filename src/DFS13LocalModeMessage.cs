@@ -22,7 +22,7 @@ namespace FENSAREX.BAXI
         /// </summary>
         internal string     _dataString;
         internal string[]   _tokens;
-        internal enLMMessageTemplate   lmt;
+        internal enLMMessageTemplate   _template;
 
         internal DFS13LocalModeMessage(byte[] frame, int frameLength) : base(Type.DFS13_FRAME)
         {
@@ -40,35 +40,35 @@ namespace FENSAREX.BAXI
             }
 
             _usrMsgType = UsrMsgType.LOCAL_MODE;
-            _cmd = 68;
+            _cmd = Cmd.LOCAL_MODE;
         }
 
         /// <summary>
-        /// Builds a 3-byte frame: byte 0 is the command 68, bytes 1 and 2 hold the status that
+        /// Builds a 3-byte frame: byte 0 is the LOCAL_MODE command, bytes 1 and 2 hold the status that
         /// GetLMResult reads.
         /// </summary>
-        internal DFS13LocalModeMessage(enLMMessageTemplate lm) : base(Type.DFS13_FRAME)
+        internal DFS13LocalModeMessage(enLMMessageTemplate template) : base(Type.DFS13_FRAME)
         {
-            lmt = lm;
-            switch (lmt)
+            _template = template;
+            switch (_template)
             {
                 case enLMMessageTemplate.SIMPLE_ACCEPTED_NO_UPDATE_ACC:  /* SIMPLE ACCEPTED */
                     // 32,48 maps to result 1 in GetLMResult, whereas 32,32 below maps to 0.
-                    _data = new byte[3] { 68, 32, 48 };
+                    _data = new byte[3] { Cmd.LOCAL_MODE, 32, 48 };
                     break;
 
                 case enLMMessageTemplate.SIMPLE_ACCEPTED_UPDATE_ACC:  /* SIMPLE ACCEPTED */
-                    _data = new byte[3] { 68, 32, 32 };
+                    _data = new byte[3] { Cmd.LOCAL_MODE, 32, 32 };
                     break;
 
                 case enLMMessageTemplate.SIMPLE_REJECTED:  /* SIMPLE REJECTED  */
-                    _data = new byte[3] { 68, 33, 48 };
+                    _data = new byte[3] { Cmd.LOCAL_MODE, 33, 48 };
                     break;
 
                 case enLMMessageTemplate.SIMPLE_UNKNOWN:  /* SIMPLE UNKNOWN */
                     // Byte 1 here is 41, but GetLMResult returns 99 for this template because of
-                    // lmt before it reads the bytes.
-                    _data = new byte[3] { 68, 41, 48 };
+                    // _template before it reads the bytes.
+                    _data = new byte[3] { Cmd.LOCAL_MODE, 41, 48 };
                     break;
 
                 default:
@@ -84,11 +84,11 @@ namespace FENSAREX.BAXI
             }
             else
             {
-                // With _data null, GetLMResult and GetLMAckUpdate throw NullReferenceException.
+                // With _data null, GetLMResult and GetLMAccumulatorUpdate throw NullReferenceException.
                 _dataLength = 0;
             }
             _usrMsgType = UsrMsgType.LOCAL_MODE;
-            _cmd = 68;
+            _cmd = Cmd.LOCAL_MODE;
         }
 
         /// <summary>
@@ -98,9 +98,9 @@ namespace FENSAREX.BAXI
         internal override int GetLMResult()
         {
             int result = 0;
-            // Only the template constructor sets lmt, so frames parsed from the terminal never
+            // Only the template constructor sets _template, so frames parsed from the terminal never
             // return 99.
-            if (lmt == enLMMessageTemplate.SIMPLE_UNKNOWN)
+            if (_template == enLMMessageTemplate.SIMPLE_UNKNOWN)
             {
                 result = 99;
             }
@@ -154,7 +154,7 @@ namespace FENSAREX.BAXI
         /// Byte 2 decides the account update: 32 for SIMPLE_ACCEPTED_UPDATE_ACC and 48 for the
         /// no-update template.
         /// </summary>
-        internal override int GetLMAckUpdate() { return _data[2]; }
+        internal override int GetLMAccumulatorUpdate() { return _data[2]; }
 
         /// <summary>
         /// GET LOCAL MODE RESULT DATA FROM EXTERNAL DEVICES

@@ -132,49 +132,49 @@ namespace FENSAREX.BAXI {
         /// come back as a ControlCommand flagged UNKNOWN_TERMINAL_FRAME, so callers must not assume
         /// the result is a DFS13Message subclass with frame data.
         /// </summary>
-        internal static DFS13Message CreateMessageFromITU(Type type, byte[] resultFrame, int resultFrameIndex)
+        internal static DFS13Message CreateMessageFromITU(Type type, byte[] resultFrame, int resultFrameLength)
         {
 			DFS13Message msg; 
 
 			switch (resultFrame[0])
 			{
 				case Cmd.STANDARD_RESP:
-					msg = new DFS13ResponseMessage(resultFrame, resultFrameIndex);
+					msg = new DFS13ResponseMessage(resultFrame, resultFrameLength);
 					break;
 				case Cmd.STATUS_REQUEST_RESPONSE_TLD:
-					msg = new DFS13StatusRequestResponseTLD(resultFrame, resultFrameIndex);
+					msg = new DFS13StatusRequestResponseTLD(resultFrame, resultFrameLength);
 					break;
 				case Cmd.STATUS_REQUEST_RESPONSE:
-					msg = new DFS13StatusRequestResponseMessage(resultFrame, resultFrameIndex);
+					msg = new DFS13StatusRequestResponseMessage(resultFrame, resultFrameLength);
 					break;
 				case Cmd.LOCAL_MODE:
-					msg = new DFS13LocalModeMessage(resultFrame, resultFrameIndex);
+					msg = new DFS13LocalModeMessage(resultFrame, resultFrameLength);
 					break;
 				case Cmd.LAST_FINANCIAL_RESULT:
-					msg = new DFS13LastFinancialTransactionResult(resultFrame, resultFrameIndex);
+					msg = new DFS13LastFinancialTransactionResult(resultFrame, resultFrameLength);
 					break;
 				case Cmd.PRINT_TEXT:
-					msg = new DFS13PrintTextMessage(resultFrame, resultFrameIndex);
+					msg = new DFS13PrintTextMessage(resultFrame, resultFrameLength);
 					break;
 				case Cmd.DISPLAY_TEXT:
-					msg = new DFS13DisplayTextMessage(resultFrame, resultFrameIndex);
+					msg = new DFS13DisplayTextMessage(resultFrame, resultFrameLength);
 					break;
 				case Cmd.DEVICE_ATTRIBUTE_REQUEST:
-					msg = new DFS13DeviceAttributeRequest(resultFrame, resultFrameIndex);
+					msg = new DFS13DeviceAttributeRequest(resultFrame, resultFrameLength);
 					break;
 				case Cmd.SEND_DATA:
 					// Only SEND_DATA drops the command byte, so its _data starts at the two-byte
 					// send-data code. Every other message keeps the command byte at index 0. For
 					// example, a 25-byte received frame gives a 24-byte SEND_DATA payload.
-					byte[] frame = new byte[resultFrameIndex - 1];
-					Array.Copy(resultFrame, 1, frame, 0, resultFrameIndex - 1);
+					byte[] frame = new byte[resultFrameLength - 1];
+					Array.Copy(resultFrame, 1, frame, 0, resultFrameLength - 1);
 					msg = new DFS13SendDataMessage(frame, frame.Length);
 					break;
 				case Cmd.RESET_TIMER:
-					msg = new DFS13ResetTimerMessage(resultFrame, resultFrameIndex);
+					msg = new DFS13ResetTimerMessage(resultFrame, resultFrameLength);
 					break;
 				case Cmd.BARCODE_READER_TEXT:
-					msg = new DFS13BarcodeReader(resultFrame, resultFrameIndex);
+					msg = new DFS13BarcodeReader(resultFrame, resultFrameLength);
 					break;
 				default:
 					msg = new ControlCommand(ControlCommand.enCommand.UNKNOWN_TERMINAL_FRAME, UsrMsgType.ERROR);
@@ -526,9 +526,7 @@ namespace FENSAREX.BAXI {
 			if (_data == null || _data.Length < 2)
 				return;
 
-			int temp = (int)_data[0] << 8;
-			temp += (int)_data[1];
-			_code = (SendDataCode)temp;
+			_code = (SendDataCode)((_data[0] << 8) + _data[1]);
 		}
 
 		internal bool GetDataFieldInSendDataBuffer(out byte[] buf)
@@ -717,7 +715,7 @@ namespace FENSAREX.BAXI {
 					if (sData[iPos] == iSeparator)
 					{
 						//Hittat separator
-						retVal = new byte[iPos - iStart - 1 + 1];
+						retVal = new byte[iPos - iStart];
 						Array.Copy(sData, iStart, retVal, 0, iPos - iStart);
 						iPos = iPos + 1; 
 						return retVal;
@@ -998,7 +996,7 @@ namespace FENSAREX.BAXI {
 		/// </summary>
 		private String GetAmountString(int amount)
 		{
-			String amountStr = amount.ToString() ?? "";
+			String amountStr = amount.ToString();
 
 			int length = 11 - amountStr.Length;
 			char[] zeroBuf = new char[length];

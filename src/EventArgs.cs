@@ -169,7 +169,7 @@ namespace FENSAREX.BAXI
         public AdministrationArgs()
         {
             OperID = "0000";
-            AdmCode = 12594;
+            AdmCode = (int)AdministrationFunctions.AdminCancel;
             OptionalData = "";
         }
 

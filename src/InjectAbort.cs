@@ -43,7 +43,7 @@ namespace FENSAREX.BAXI
         {
             GuiCommand adminAbort = new GuiCommand(GuiCommand.enCommand.GUICMD_INJECTED_ADMIN_CANCEL);
             adminAbort.OperID = "0000";
-            adminAbort.AdminCode = 12594;
+            adminAbort.AdminCode = (int)AdministrationFunctions.AdminCancel;
             return adminAbort;
         }
 

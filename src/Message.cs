@@ -118,7 +118,7 @@ namespace FENSAREX.BAXI
         {
             throw new System.NotImplementedException();
         }
-        internal virtual int GetLMAckUpdate()
+        internal virtual int GetLMAccumulatorUpdate()
         {
             throw new System.NotImplementedException();
         }
