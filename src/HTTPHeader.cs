@@ -51,20 +51,20 @@ namespace FENSAREX.BAXI
             try {
                 int pos;
                 string headerStr;
-                string Header;
+                string requestLine;
 
                 // A request of 1460 characters or more without a blank line is scanned whole for
                 // header fields, and Data keeps its default buffer.
                 if (HTTPRequest.Length >= 1460 && HTTPRequest.IndexOf("\r\n\r\n") < 0)
                 {
-                    Header = HTTPRequest.Substring(0, HTTPRequest.IndexOf("\r\n"));
+                    requestLine = HTTPRequest.Substring(0, HTTPRequest.IndexOf("\r\n"));
                     headerStr = HTTPRequest;
                 }
                 else
                 {
                     pos = HTTPRequest.IndexOf("\r\n\r\n");
                     // Throws when there is no CRLF at all. The catch below passes that on.
-                    Header = HTTPRequest.Substring(0, HTTPRequest.IndexOf("\r\n"));
+                    requestLine = HTTPRequest.Substring(0, HTTPRequest.IndexOf("\r\n"));
 
 
                     if (pos > 0)
@@ -83,7 +83,7 @@ namespace FENSAREX.BAXI
                 }
 
                 HTTPHeaderParse(headerStr);
-                HTTPRequestParse(Header);
+                HTTPRequestParse(requestLine);
             }
             catch (Exception)
             {
@@ -109,7 +109,7 @@ namespace FENSAREX.BAXI
 
                     // The skip length is the ASCII byte count of the header plus CRLFCRLF, one
                     // byte per character. For example, a 120-character header skips 124 bytes.
-                    Data = ByteHTTPRequest.Skip(encoding.GetBytes((headerStr + "\r\n\r\n").ToString()).Length).ToArray();
+                    Data = ByteHTTPRequest.Skip(encoding.GetBytes(headerStr + "\r\n\r\n").Length).ToArray();
                 }
                 else
                 {
@@ -145,7 +145,7 @@ namespace FENSAREX.BAXI
                     pos = tmp.IndexOf("\r\n");
 
                     // Enum value 1 fills Host instead of going into reqHeaders.
-                    if ((int)v == 1)
+                    if (type == HTTPHeaderField.Host)
                     {
                         if (pos == -1)
                         {
@@ -210,26 +210,26 @@ namespace FENSAREX.BAXI
         public byte[] HttpResponse(WebResponse response)
         {
 
-            HttpWebResponse rp = (HttpWebResponse)response;
+            HttpWebResponse httpResponse = (HttpWebResponse)response;
             StringBuilder sb = new StringBuilder();
             // The reason phrase is the enum name, such as "OK" or "NotFound", not the server's own
             // text.
-            sb.Append("HTTP/1.1 " + (int)rp.StatusCode + " " + rp.StatusCode + "\r\n");
+            sb.Append("HTTP/1.1 " + (int)httpResponse.StatusCode + " " + httpResponse.StatusCode + "\r\n");
 
             foreach (var v in Enum.GetValues(typeof(HTTPHeaderField))) {
                 HTTPHeaderField type = (HTTPHeaderField)v;
                 string token = type.ToString().Replace('_', '-') + ": ";
-                string hedr = rp.Headers.ToString();
+                string responseHeaders = httpResponse.Headers.ToString();
                 // This search is not anchored to a line start, so a token can match inside a
                 // longer header name.
-                int pos = hedr.IndexOf(token);
+                int pos = responseHeaders.IndexOf(token);
                 if (pos != -1)
                 {
 
-                    string tmp = hedr.Substring(pos + token.Length);
+                    string tmp = responseHeaders.Substring(pos + token.Length);
                     pos = tmp.IndexOf("\r\n");
 
-                    if ((int)v == 1)
+                    if (type == HTTPHeaderField.Host)
                     {
                         if (pos == -1)
                         {

@@ -20,8 +20,8 @@ namespace FENSAREX.BAXI
         private static int _recTimeoutInMilliSeconds { get; set; }
         private string _ipAddressStr;
         private string _profile;
-        private byte[] _pendigBufferToSend;
-        private byte[] _pendigBufferToReceive;
+        private byte[] _pendingBufferToSend;
+        private byte[] _pendingBufferToReceive;
         private FileAccessService _fileAccessHost;
         private bool bRunning;
 
@@ -51,9 +51,7 @@ namespace FENSAREX.BAXI
                 {
                     _QOHost.Receive("HostMSTMS.DoMainHostSMLoop", ref message, -1);
 
-                    Message.Type t = message.MsgType;
-
-                    switch (t)
+                    switch (message.MsgType)
                     {
                         case Message.Type.CLOSE:
                             StopHost();
@@ -75,11 +73,11 @@ namespace FENSAREX.BAXI
                             }
                             break;
                         case Message.Type.SEND_MORE_DATA_FROM_HOST:
-                            HandleSendHostResponse(_pendigBufferToSend);
+                            HandleSendHostResponse(_pendingBufferToSend);
                             break;
                         case Message.Type.OPEN_HOST:
-                            DataReceived cs = (DataReceived)message;
-                            Open(cs.data);
+                            DataReceived openData = (DataReceived)message;
+                            Open(openData.data);
                             break;
                         default:
                             Error.Fatal("DoMainHostSMLoop unknown message.");
@@ -125,14 +123,14 @@ namespace FENSAREX.BAXI
                 string text = Encoding.ASCII.GetString(bytes);
                 if (text.Contains("\"iflag\":\""))
                 {
-                    string flag = text.Substring(text.IndexOf("\"iflag\":\""), 11);
-                    text = text.Replace(flag, "\"iflag\":\"*\"");
+                    string iflagField = text.Substring(text.IndexOf("\"iflag\":\""), 11);
+                    text = text.Replace(iflagField, "\"iflag\":\"*\"");
                     bytes = Encoding.ASCII.GetBytes(text);
                 }
                 else if (text.Contains("\"iflag\":"))
                 {
-                    string flag = text.Substring(text.IndexOf("\"iflag\":"), 9);
-                    text = text.Replace(flag, "\"iflag\":*");
+                    string iflagField = text.Substring(text.IndexOf("\"iflag\":"), 9);
+                    text = text.Replace(iflagField, "\"iflag\":*");
                     bytes = Encoding.ASCII.GetBytes(text);
                 }
             }
@@ -143,10 +141,10 @@ namespace FENSAREX.BAXI
             StringBuilder sb = new StringBuilder(((count + 15) / 16) * 78);
             char[] lineBuf = new char[78];
             for (int i = 0; i < 78; i++) lineBuf[i] = ' ';
-            bool ReqResp = false;
-            if (bytes.Length > 3 && bytes[2] == 'I')
+            bool hideSensitiveData = false;
+            if (bytes.Length > 3 && bytes[2] == DFS13Message.Cmd.SEND_DATA)
             {
-                ReqResp = true;
+                hideSensitiveData = true;
             }
             for (int i = 0; i < count; i += 16)
             {
@@ -177,7 +175,7 @@ namespace FENSAREX.BAXI
                     }
                     else
                     {
-                        if (ReqResp && i >= 47)
+                        if (hideSensitiveData && i >= 47)
                         {
                             lineBuf[xpos] = '·';
                             lineBuf[xpos + 1] = '·';
@@ -204,30 +202,30 @@ namespace FENSAREX.BAXI
         void HandleSendErrorMessageToITU(byte[] bHandle, int errorCode, string errorText)
         {
 
-            byte[] timeStamp = Encoding.UTF8.GetBytes(errorText);
-            byte[] dataToSend = new byte[bHandle.Length + 2 + timeStamp.Length];
+            byte[] errorTextBytes = Encoding.UTF8.GetBytes(errorText);
+            byte[] dataToSend = new byte[bHandle.Length + 2 + errorTextBytes.Length];
             Array.Copy(bHandle, 0, dataToSend, 0, bHandle.Length);
-            dataToSend[bHandle.Length] = (int)0x1C;
+            dataToSend[bHandle.Length] = 0x1C;
             dataToSend[bHandle.Length + 1] = (byte)errorCode;
-            Array.Copy(timeStamp, 0, dataToSend, bHandle.Length + 2, timeStamp.Length);
+            Array.Copy(errorTextBytes, 0, dataToSend, bHandle.Length + 2, errorTextBytes.Length);
 
             DataReceived data = new DataReceived(Message.Type.SEND_ERROR_MESSAGE);
             data.data = dataToSend;
             _QODFS13Controller.Send(data, false);
         }
-        private int GetDLEBitCount(byte[] hostDataToBeSent)
+        private int GetDLECount(byte[] hostDataToBeSent)
         {
             try
             {
-                int _DLE = 0;
+                int dleCount = 0;
                 for (int i = 0; i < hostDataToBeSent.Length; i++)
                 {
-                    if (hostDataToBeSent[i] == 0x10)
+                    if (hostDataToBeSent[i] == DFS13LinkLayerRs232SM.CtrlChars.DLE)
                     {
-                        _DLE++;
+                        dleCount++;
                     }
                 }
-                return _DLE;
+                return dleCount;
             }
             catch 
             {
@@ -248,24 +246,24 @@ namespace FENSAREX.BAXI
                 {
                     byte[] hostData = new byte[dataFromHost.Length - bHandle.Length - 1];
                     Array.Copy(dataFromHost, 0, hostData, 0, hostData.Length);
-                    int _DLE = GetDLEBitCount(hostData);
-                    if ((dataFromHost.Length + bHandle.Length + 1 + _DLE) <= MAX_SIZE_HOST_RECEIVE_BUF)
+                    int dleCount = GetDLECount(hostData);
+                    if ((dataFromHost.Length + bHandle.Length + 1 + dleCount) <= MAX_SIZE_HOST_RECEIVE_BUF)
                     {
                         resp = new DataReceived(Message.Type.SEND_ENTIRE_HOST_RESPONSE);
                         resp.data = new byte[dataFromHost.Length + bHandle.Length + 1];
 
                         Array.Copy(bHandle, 0, resp.data, 0, bHandle.Length);
                         Array.Copy(dataFromHost, 0, resp.data, bHandle.Length + 1, dataFromHost.Length);
-                        _pendigBufferToSend = null;
+                        _pendingBufferToSend = null;
                     }
                     else
                     {
                         resp = new DataReceived(Message.Type.SEND_PARTIAL_HOST_RESPONSE);
-                        byte[] partData = new byte[hostData.Length - _DLE + (bHandle.Length + 1)];
+                        byte[] partData = new byte[hostData.Length - dleCount + (bHandle.Length + 1)];
                         Array.Copy(bHandle, 0, partData, 0, bHandle.Length);
-                        Array.Copy(dataFromHost, 0, partData, bHandle.Length + 1, hostData.Length - _DLE);
-                        _pendigBufferToSend = new byte[dataFromHost.Length - (hostData.Length - _DLE)];
-                        Array.Copy(dataFromHost, hostData.Length - _DLE, _pendigBufferToSend, 0, _pendigBufferToSend.Length);
+                        Array.Copy(dataFromHost, 0, partData, bHandle.Length + 1, hostData.Length - dleCount);
+                        _pendingBufferToSend = new byte[dataFromHost.Length - (hostData.Length - dleCount)];
+                        Array.Copy(dataFromHost, hostData.Length - dleCount, _pendingBufferToSend, 0, _pendingBufferToSend.Length);
                         resp.data = partData;
                     }
                 }
@@ -274,12 +272,12 @@ namespace FENSAREX.BAXI
                     resp = new DataReceived(Message.Type.SEND_PARTIAL_HOST_RESPONSE);
                     byte[] hostData = new byte[MAX_SIZE_HOST_RECEIVE_BUF - bHandle.Length - 1];
                     Array.Copy(dataFromHost, 0, hostData, 0, hostData.Length);
-                    int _DLE = GetDLEBitCount(hostData);
-                    byte[] partData = new byte[hostData.Length - _DLE + (bHandle.Length + 1)];
+                    int dleCount = GetDLECount(hostData);
+                    byte[] partData = new byte[hostData.Length - dleCount + (bHandle.Length + 1)];
                     Array.Copy(bHandle, 0, partData, 0, bHandle.Length);
-                    Array.Copy(hostData, 0, partData, bHandle.Length + 1, hostData.Length - _DLE);
-                    _pendigBufferToSend = new byte[dataFromHost.Length - (hostData.Length - _DLE)];
-                    Array.Copy(dataFromHost, hostData.Length - _DLE, _pendigBufferToSend, 0, _pendigBufferToSend.Length);
+                    Array.Copy(hostData, 0, partData, bHandle.Length + 1, hostData.Length - dleCount);
+                    _pendingBufferToSend = new byte[dataFromHost.Length - (hostData.Length - dleCount)];
+                    Array.Copy(dataFromHost, hostData.Length - dleCount, _pendingBufferToSend, 0, _pendingBufferToSend.Length);
                     resp.data = partData;
                 }
                 resp.data[bHandle.Length] = 0x1C;
@@ -298,19 +296,19 @@ namespace FENSAREX.BAXI
             try
             {
                 byte[] bHandle = Encoding.UTF8.GetBytes(Handle.ToString());
-                byte[] httpHeader = dataToHost.data.Skip(10 + bHandle.Length + 1).Take(((int)dataToHost.data.Length) - (10 + bHandle.Length + 1)).ToArray();
+                byte[] httpHeader = dataToHost.data.Skip(10 + bHandle.Length + 1).Take(dataToHost.data.Length - (10 + bHandle.Length + 1)).ToArray();
 
 
-                if (_pendigBufferToReceive == null)
+                if (_pendingBufferToReceive == null)
                 {
-                    _pendigBufferToReceive = httpHeader;
+                    _pendingBufferToReceive = httpHeader;
                 }
                 else
                 {
-                    byte[] data = new byte[_pendigBufferToReceive.Length + httpHeader.Length];
-                    Array.Copy(_pendigBufferToReceive, 0, data, 0, _pendigBufferToReceive.Length);
-                    Array.Copy(httpHeader, 0, data, _pendigBufferToReceive.Length, httpHeader.Length);
-                    _pendigBufferToReceive = data;
+                    byte[] data = new byte[_pendingBufferToReceive.Length + httpHeader.Length];
+                    Array.Copy(_pendingBufferToReceive, 0, data, 0, _pendingBufferToReceive.Length);
+                    Array.Copy(httpHeader, 0, data, _pendingBufferToReceive.Length, httpHeader.Length);
+                    _pendingBufferToReceive = data;
                 }
 
                 //send this to DFS13 asking for more data
@@ -336,15 +334,15 @@ namespace FENSAREX.BAXI
 
                 bHandle = Encoding.UTF8.GetBytes(Handle.ToString());
 
-                byte[] httpHeader = dataToHost.data.Skip(10 + bHandle.Length + 1).Take(((int)dataToHost.data.Length) - 10 + bHandle.Length + 1).ToArray();
+                byte[] httpHeader = dataToHost.data.Skip(10 + bHandle.Length + 1).Take(dataToHost.data.Length - 10 + bHandle.Length + 1).ToArray();
                 //Append back buffered bytes
-                if (_pendigBufferToReceive != null && _pendigBufferToReceive.Length != 0)
+                if (_pendingBufferToReceive != null && _pendingBufferToReceive.Length != 0)
                 {
-                    byte[] data = new byte[_pendigBufferToReceive.Length + httpHeader.Length];
-                    Array.Copy(_pendigBufferToReceive, 0, data, 0, _pendigBufferToReceive.Length);
-                    Array.Copy(httpHeader, 0, data, _pendigBufferToReceive.Length, httpHeader.Length);
+                    byte[] data = new byte[_pendingBufferToReceive.Length + httpHeader.Length];
+                    Array.Copy(_pendingBufferToReceive, 0, data, 0, _pendingBufferToReceive.Length);
+                    Array.Copy(httpHeader, 0, data, _pendingBufferToReceive.Length, httpHeader.Length);
                     httpHeader = data;
-                    _pendigBufferToReceive = null;
+                    _pendingBufferToReceive = null;
                 }
                 //Create HTTP web requests
 
@@ -369,33 +367,33 @@ namespace FENSAREX.BAXI
                 }
 
                 System.Net.WebResponse response = request.GetResponse();
-                byte[] httpDataToHost;
+                byte[] responseBody;
                 using (Stream responseStream = response.GetResponseStream())
                 {
                     using (var reader = new BinaryReader(responseStream))
                     {
                         if (response.ContentLength >= 0)
                         {
-                            httpDataToHost = reader.ReadBytes((int)response.ContentLength);
+                            responseBody = reader.ReadBytes((int)response.ContentLength);
                         }
                         else
                         {
                             // Chunked, or no Content-Length: the length is -1, so read to the end.
                             MemoryStream all = new MemoryStream();
                             responseStream.CopyTo(all);
-                            httpDataToHost = all.ToArray();
+                            responseBody = all.ToArray();
                         }
-                        Console.WriteLine(HexDump(httpDataToHost, false));
+                        Console.WriteLine(HexDump(responseBody, false));
                     }
                 }
 
                 byte[] httpResp = sendBufferHeader.HttpResponse(response);
-                byte[] finalBy = new byte[httpResp.Length + httpDataToHost.Length];
-                Array.Copy(httpResp, 0, finalBy, 0, httpResp.Length);
-                Array.Copy(httpDataToHost, 0, finalBy, httpResp.Length, httpDataToHost.Length);
+                byte[] fullResponse = new byte[httpResp.Length + responseBody.Length];
+                Array.Copy(httpResp, 0, fullResponse, 0, httpResp.Length);
+                Array.Copy(responseBody, 0, fullResponse, httpResp.Length, responseBody.Length);
 
 
-                return finalBy;
+                return fullResponse;
             }
             catch (Exception ex)
             {
@@ -427,21 +425,21 @@ namespace FENSAREX.BAXI
         {
             try
             {
-                byte[] profileData = data.Skip(10).Take(((int)data.Length) - 10).ToArray();
+                byte[] profileData = data.Skip(10).Take(data.Length - 10).ToArray();
                 int pos = 0;
-                string[] ipAddressSection = Encoding.UTF8.GetString(ReadToSeparator(profileData, ref pos, (int)0x1C)).Split(':');
-                string profile = Encoding.UTF8.GetString(ReadToSeparator(profileData, ref pos, (int)0x1C));
-                string timeout = Encoding.UTF8.GetString(profileData.Skip(pos).Take(((int)data.Length) - pos).ToArray());
+                string[] ipAddressSection = Encoding.UTF8.GetString(ReadToSeparator(profileData, ref pos, 0x1C)).Split(':');
+                string profile = Encoding.UTF8.GetString(ReadToSeparator(profileData, ref pos, 0x1C));
+                string timeout = Encoding.UTF8.GetString(profileData.Skip(pos).Take(data.Length - pos).ToArray());
 
                 StartHost(int.Parse(ipAddressSection[1]), ipAddressSection[0], int.Parse(timeout), _fileAccessHost, profile);
                 Random r = new Random();
                 Handle = r.Next(0, 9999);
                 byte[] bHandle = Encoding.UTF8.GetBytes(Handle.ToString());
-                DataReceived data1 = new DataReceived(Message.Type.SEND_HOST_HANDLE);
-                data1.data = new byte[bHandle.Length];
-                Array.Copy(bHandle, 0, data1.data, 0, bHandle.Length);
+                DataReceived handleMessage = new DataReceived(Message.Type.SEND_HOST_HANDLE);
+                handleMessage.data = new byte[bHandle.Length];
+                Array.Copy(bHandle, 0, handleMessage.data, 0, bHandle.Length);
                 _fileAccessHost.WriteToLog(EnTraceLevel.LogTrace, BaxiLogFileNameSuffix.HostMSTMS, DateTime.Now.TimeOfDay.ToString(), "<HostMSTMs.Open.QueueType.DFS13_CONTROLLER.Open \">", Thread.CurrentThread.ManagedThreadId.ToString(), false);
-                _QODFS13Controller.Send(data1, false);  //DFS13Controller.cs
+                _QODFS13Controller.Send(handleMessage, false);  //DFS13Controller.cs
             }
             catch (Exception ex)
             {
@@ -458,17 +456,17 @@ namespace FENSAREX.BAXI
         {
             try
             {
-                byte[] iV;
-                int iT = iPos;
+                byte[] field;
+                int start = iPos;
                 for (int i = iPos; i <= sData.Length; i++)
                 {
 
                     if (sData[iPos] == iSeparator)
                     {
-                        iV = new byte[iPos - iT - 1 + 1];
-                        Array.Copy(sData, iT, iV, 0, (iPos - iT));
+                        field = new byte[iPos - start];
+                        Array.Copy(sData, start, field, 0, (iPos - start));
                         iPos = iPos + 1;
-                        return iV;
+                        return field;
                     }
                     else
                         iPos = iPos + 1;

@@ -245,15 +245,15 @@ namespace FENSAREX.BAXI
                     {
                         case Message.Type.DATA:
                             {
-                                DataReceived dataFromHost = (DataReceived)msg;
-                                if (HandleSendToHostRequest(dataFromHost))
+                                DataReceived dataToHost = (DataReceived)msg;
+                                if (HandleSendToHostRequest(dataToHost))
                                     ReceiveHostResponse();
                             }
                             break;
 
                         case Message.Type.CONTROL_COMMAND:
-                            ControlCommand cmdd = (ControlCommand)msg;
-                            if (cmdd.ctrlCmd == ControlCommand.enCommand.HOST_DISCONNECT_REQ)
+                            ControlCommand controlCommand = (ControlCommand)msg;
+                            if (controlCommand.ctrlCmd == ControlCommand.enCommand.HOST_DISCONNECT_REQ)
                             {
                                 _clientSocketIO.SocketClose();
                             }

@@ -116,11 +116,10 @@ namespace FENSAREX.BAXI
             int iDeviceSize = 0;
             int i = 0;
             int j = 0;
-            byte[] pairedDevicesData = null;
+            byte[] usbDevicesData = null;
             byte[] pcbNeeded = new byte[4];
             byte[] pcReturned = new byte[4];
             byte[] deviceData = new byte[256];
-            string strDeviceData = "";
 
             try
             {
@@ -132,10 +131,10 @@ namespace FENSAREX.BAXI
                 if (getUSBDevices(deviceData, pcbNeeded, pcReturned) == 8)
                 {
                     iDeviceSize = BitConverter.ToInt32(pcbNeeded, 0);
-                    pairedDevicesData = new byte[iDeviceSize];
+                    usbDevicesData = new byte[iDeviceSize];
                     // Second call fills the right-sized buffer; the size is reread because this
                     // call may update it.
-                    getUSBDevices(pairedDevicesData, pcbNeeded, pcReturned);
+                    getUSBDevices(usbDevicesData, pcbNeeded, pcReturned);
                     iDeviceSize = BitConverter.ToInt32(pcbNeeded, 0);
 
                     // Packs the UTF-16 data to one byte per character in place by keeping every
@@ -143,22 +142,20 @@ namespace FENSAREX.BAXI
                     // so non-ASCII characters are lost.
                     for (i = 0, j = 0; i < iDeviceSize / 2; ++i, j += 2)
                     {
-                        pairedDevicesData[i] = pairedDevicesData[j];
+                        usbDevicesData[i] = usbDevicesData[j];
                     }
 
                     Array.Clear(deviceData, 0, 256);
                     // In the packed layout the address takes characters 0 to 12, the activated
                     // flag is character 14, and the name starts at character 16 and runs up to 248
                     // characters.
-                    Buffer.BlockCopy(pairedDevicesData, 0, deviceData, 0, 13);
-                    strDeviceData = Encoding.ASCII.GetString(deviceData).TrimEnd('\0');
-                    address = strDeviceData;
-                    activated = Convert.ToBoolean(pairedDevicesData[14]);
+                    Buffer.BlockCopy(usbDevicesData, 0, deviceData, 0, 13);
+                    address = Encoding.ASCII.GetString(deviceData).TrimEnd('\0');
+                    activated = Convert.ToBoolean(usbDevicesData[14]);
 
                     Array.Clear(deviceData, 0, 256);
-                    Buffer.BlockCopy(pairedDevicesData, 16, deviceData, 0, 248);
-                    strDeviceData = Encoding.ASCII.GetString(deviceData).TrimEnd('\0');
-                    name = strDeviceData;
+                    Buffer.BlockCopy(usbDevicesData, 16, deviceData, 0, 248);
+                    name = Encoding.ASCII.GetString(deviceData).TrimEnd('\0');
                 }
                 else
                 {
@@ -184,7 +181,7 @@ namespace FENSAREX.BAXI
         {
             int i = 0;
             int j = 0;
-            int GetLastError = 0;
+            int lastError = 0;
             // The native side expects UTF-16: each address character becomes a low byte followed
             // by a zero high byte, with no terminating null added.
             int deviceAddrSize = address.Length * 2;
@@ -210,15 +207,15 @@ namespace FENSAREX.BAXI
                     // Read right after the failed call so no other API call can overwrite the
                     // error code; 5 is the Win32 access-denied code, which is shown as a message
                     // about administrator rights.
-                    GetLastError = PclIO.GetLastError();
-                    Console.WriteLine("Error " + GetLastError + " in function ActivatePCLCompanion()");
-                    if (GetLastError == 5)
+                    lastError = PclIO.GetLastError();
+                    Console.WriteLine("Error " + lastError + " in function ActivatePCLCompanion()");
+                    if (lastError == 5)
                     {
                         System.Windows.Forms.MessageBox.Show("This functionality requires administrator rights.", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
                     }
                     else
                     {
-                        System.Windows.Forms.MessageBox.Show("Error " + GetLastError.ToString() + " in function ActivatePCLCompanion().", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                        System.Windows.Forms.MessageBox.Show("Error " + lastError.ToString() + " in function ActivatePCLCompanion().", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
                     }
                     return false;
                 }

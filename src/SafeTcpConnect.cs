@@ -35,7 +35,7 @@ namespace FENSAREX.BAXI
 
                     // Index order matters: WaitAny returns 0 for success and 1 for failure,
                     // matching the switch cases.
-                    WaitHandle[] h = new WaitHandle[]{_connectEvent, _connectFailedEvent};
+                    WaitHandle[] waitHandles = new WaitHandle[]{_connectEvent, _connectFailedEvent};
 
                     _tmpConnectSocket = socket;
                     _tmpConnectHost = host;
@@ -45,7 +45,7 @@ namespace FENSAREX.BAXI
 
                     // The timeout is given in seconds and multiplied to milliseconds, so 5 waits
                     // 5000 ms.
-                    switch(WaitHandle.WaitAny(h, timeoutInSeconds * 1000, false))
+                    switch(WaitHandle.WaitAny(waitHandles, timeoutInSeconds * 1000, false))
                     {
                         case 0: retValue = 0; break;
                         // A failure without a recorded error code still must not read as success,

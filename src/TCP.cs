@@ -322,7 +322,7 @@ namespace FENSAREX.BAXI
         /// </summary>
         private bool IsTcpListnerNotActive()
         {
-            if (!IsTcpListnerAvailable(listenerPort))
+            if (!IsTcpListnerActive(listenerPort))
             {
                 return true;
             }
@@ -444,7 +444,7 @@ namespace FENSAREX.BAXI
         /// Looks at every active listener on the machine, on any address and from any process, not
         /// only this one.
         /// </summary>
-        private bool IsTcpListnerAvailable(int port)
+        private bool IsTcpListnerActive(int port)
         {
             bool result = false;
             // Evaluate current system TCP connections.
@@ -468,21 +468,21 @@ namespace FENSAREX.BAXI
             TcpConnectionInformation[] tcpConnInformationList = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections();
             TcpState tcpStateInfo = TcpState.Unknown;
 
-            List<TcpConnectionInformation> list = tcpConnInformationList.Where(tcpConn => tcpConn.LocalEndPoint.Port == port).ToList();
+            List<TcpConnectionInformation> connectionsOnPort = tcpConnInformationList.Where(tcpConn => tcpConn.LocalEndPoint.Port == port).ToList();
 
-            if (list != null && list.Count > 0)
+            if (connectionsOnPort != null && connectionsOnPort.Count > 0)
             {
-                foreach (var v in list)
+                foreach (var v in connectionsOnPort)
                 {
                     string msg = "TcpConnectionInformation ::: " + v.LocalEndPoint.ToString() + " : " + v.RemoteEndPoint.ToString() + " - " + v.State.ToString();
 
                     _fileAccess.WriteToLog(EnTraceLevel.LogError, BaxiLogFileNameSuffix.Appl, DateTime.Now.TimeOfDay.ToString(), "TcpConnectionStatus ::" + msg, System.Threading.Thread.CurrentThread.ManagedThreadId.ToString(), false);
                 }
 
-                TcpConnectionInformation tcpState = list.FirstOrDefault();
-                if (tcpState != null)
+                TcpConnectionInformation firstConnection = connectionsOnPort.FirstOrDefault();
+                if (firstConnection != null)
                 {
-                    tcpStateInfo = tcpState.State;
+                    tcpStateInfo = firstConnection.State;
                 }
             }
             else {
@@ -495,13 +495,13 @@ namespace FENSAREX.BAXI
 
         private void AuthenticateAsServerCallback(IAsyncResult ar)
         {
-            var connection = (TerminalConnectedEventArgs)ar.AsyncState;
-            SslStream sslStream = (SslStream)connection.Worker;
+            var args = (TerminalConnectedEventArgs)ar.AsyncState;
+            SslStream sslStream = (SslStream)args.Worker;
 
             try
             {
                 sslStream.EndAuthenticateAsServer(ar);
-                FireTerminalConnectedEvent(connection);
+                FireTerminalConnectedEvent(args);
             }
             catch (System.Exception se)
             {
@@ -588,13 +588,13 @@ namespace FENSAREX.BAXI
 
                 // A stopped TCP returns before ending the read, so no further read is started and
                 // no disconnect is raised for this connection.
-                int i = connection.EndReceive(ar);
+                int bytesRead = connection.EndReceive(ar);
 
                 // Zero bytes means the peer closed the connection or the connection was already
                 // disposed. Either case is reported as a disconnect.
-                if (i > 0)  //healthy
+                if (bytesRead > 0)  //healthy
                 {
-                    connection.bytesReceived += i;
+                    connection.bytesReceived += bytesRead;
 
                     // A piece is complete once bytesReceived reaches messageLength. That is 2
                     // while waiting for the prefix and the body length afterwards.
@@ -697,7 +697,7 @@ namespace FENSAREX.BAXI
         /// <summary>
         /// Two byte header containing the message length.
         /// Added with the .High byte first to get the
-        /// correct byte order for modbus messages.
+        /// correct byte order for the terminal link.
         /// </summary>
         /// <param name="message"></param>
         /// <returns></returns>

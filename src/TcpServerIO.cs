@@ -198,16 +198,16 @@ namespace FENSAREX.BAXI
                 length = bufferSize - 2;
                 Console.WriteLine("<TcpServer warning=\"packet to big\">");
             }
-            byte[] buf2 = new byte[length + 2];
-            buf2[0] = (byte)((length >> 8) & 0xff);
-            buf2[1] = (byte)(length & 0xff);
-            Array.Copy(buf, 0, buf2, 2, length);
+            byte[] frame = new byte[length + 2];
+            frame[0] = (byte)((length >> 8) & 0xff);
+            frame[1] = (byte)(length & 0xff);
+            Array.Copy(buf, 0, frame, 2, length);
             if (terminal != null && terminal.workSocket != null)
             {
                         try
                         {
-                            _fileAccess.WriteToLog(EnTraceLevel.LogAlways, BaxiLogFileNameSuffix.Link, DateTime.Now.TimeOfDay.ToString(), "Fire_OnKeepAlive   :: Send" + FileAccessService.HexDump(buf2, true), Thread.CurrentThread.ManagedThreadId.ToString());
-                            connectionListner.Send(terminal, buf2, buf2.Length);
+                            _fileAccess.WriteToLog(EnTraceLevel.LogAlways, BaxiLogFileNameSuffix.Link, DateTime.Now.TimeOfDay.ToString(), "Fire_OnKeepAlive   :: Send" + FileAccessService.HexDump(frame, true), Thread.CurrentThread.ManagedThreadId.ToString());
+                            connectionListner.Send(terminal, frame, frame.Length);
                         }
                         catch (SocketException e)
                         {
