@@ -94,17 +94,17 @@ namespace FENSAREX.BAXI
             }
 
             try {
-                string tmp = ASCIIEncoding.ASCII.GetString (bytes);
-                if (tmp.Contains ("\"iflag\":\"")) {
+                string asciiText = ASCIIEncoding.ASCII.GetString (bytes);
+                if (asciiText.Contains ("\"iflag\":\"")) {
                     // replace value with *
-                    string findstr = tmp.Substring (tmp.IndexOf ("\"iflag\":\""), 11);
-                    tmp = tmp.Replace (findstr, "\"iflag\":\"*\"");
-                    bytes = Encoding.ASCII.GetBytes (tmp);
-                } else if (tmp.Contains ("\"iflag\":")) {
+                    string findstr = asciiText.Substring (asciiText.IndexOf ("\"iflag\":\""), 11);
+                    asciiText = asciiText.Replace (findstr, "\"iflag\":\"*\"");
+                    bytes = Encoding.ASCII.GetBytes (asciiText);
+                } else if (asciiText.Contains ("\"iflag\":")) {
                     // replace value with *
-                    string findstr = tmp.Substring (tmp.IndexOf ("\"iflag\":"), 9);
-                    tmp = tmp.Replace (findstr, "\"iflag\":*");
-                    bytes = Encoding.ASCII.GetBytes (tmp);
+                    string findstr = asciiText.Substring (asciiText.IndexOf ("\"iflag\":"), 9);
+                    asciiText = asciiText.Replace (findstr, "\"iflag\":*");
+                    bytes = Encoding.ASCII.GetBytes (asciiText);
                 }
                    
             }
@@ -124,7 +124,7 @@ namespace FENSAREX.BAXI
 
             bool hideSensitiveData = false;
             // Hide content in Beep Request, Input Data Request and End application
-            if (bytes.Length > 3 && bytes[2] == 0x49)
+            if (bytes.Length > 3 && bytes[2] == DFS13Message.Cmd.SEND_DATA)
                 hideSensitiveData = true;
 
             for (int bufpos = 0; bufpos < bytesLength; bufpos += 16)
@@ -261,7 +261,7 @@ namespace FENSAREX.BAXI
                         {
                             if (line.ToUpper().Equals(clientId.ToUpper()))
                             {          
-                                errorCode = 7602;
+                                errorCode = MethodReject.MULTI_INSTANCE_CLIENTID_IN_USE;
                                 return errorCode;
                             }
                         }
@@ -272,7 +272,7 @@ namespace FENSAREX.BAXI
             }
             else
             {
-                errorCode = 7601;
+                errorCode = MethodReject.MULTI_INSTANCE_CLIENTID_NOT_EXISTING;
             }
             return errorCode;
         }
@@ -342,12 +342,12 @@ namespace FENSAREX.BAXI
         /// Properties are read from ini only when not set by hand. Defaults are always applied
         /// afterwards, and logging is initialized only when a terminal id exists.
         /// </summary>
-        internal void ReadPropertiesFromIniFile(BaxiCtrl b)
+        internal void ReadPropertiesFromIniFile(BaxiCtrl baxi)
         {
-            _terminalId = b._TerminalID;
-            if (!b._BaxiPropertiesManuallySet)
+            _terminalId = baxi._TerminalID;
+            if (!baxi._BaxiPropertiesManuallySet)
             {
-                if (b.DelegateCommunication == 1 && string.IsNullOrEmpty(b.TerminalID))
+                if (baxi.DelegateCommunication == 1 && string.IsNullOrEmpty(baxi.TerminalID))
                 {
                     // Multi Instace mode is used and no tid
                     // baxiTemplate.ini file shall be used
@@ -359,84 +359,84 @@ namespace FENSAREX.BAXI
                     (File.Exists(path) || _readFromTemplate))
                 {
                     this.WriteToLog(EnTraceLevel.LogAlways, BaxiLogFileNameSuffix.Bax, DateTime.Now.TimeOfDay.ToString(), "Path :" + path, Thread.CurrentThread.ManagedThreadId.ToString(), false);
-                    b._TerminalID = _terminalId;
+                    baxi._TerminalID = _terminalId;
 
-                    // The prefix is kept apart from b._LogFilePrefix here because the choice below
+                    // The prefix is kept apart from baxi._LogFilePrefix here because the choice below
                     // compares the ini value with the current one.
-                    var tempLogFilePrefix = GetStringPropertyFromIniFile(b._LogFilePrefix, "LogFilePrefix", _terminalId);
-                    b._LogFilePath = GetStringPropertyFromIniFile(b._LogFilePath, "LogFilePath", _terminalId);
+                    var tempLogFilePrefix = GetStringPropertyFromIniFile(baxi._LogFilePrefix, "LogFilePrefix", _terminalId);
+                    baxi._LogFilePath = GetStringPropertyFromIniFile(baxi._LogFilePath, "LogFilePath", _terminalId);
 
-                    b._HostIpAddress = GetStringPropertyFromIniFile(b._HostIpAddress, "HostIpAddress", _terminalId);
-                    b._VendorInfoExtended = GetStringPropertyFromIniFile(b._VendorInfoExtended, "VendorInfoExtended", _terminalId);
+                    baxi._HostIpAddress = GetStringPropertyFromIniFile(baxi._HostIpAddress, "HostIpAddress", _terminalId);
+                    baxi._VendorInfoExtended = GetStringPropertyFromIniFile(baxi._VendorInfoExtended, "VendorInfoExtended", _terminalId);
 
-                    b._BaudRate = GetIntPropertyFromIniFile(b._BaudRate, "BaudRate", _terminalId);
-                    b._HostPort = GetIntPropertyFromIniFile(b._HostPort, "HostPort", _terminalId);
-                    b._TraceLevel = GetIntPropertyFromIniFile(b._TraceLevel, "TraceLevel", _terminalId);
-                    b._ComPort = GetIntPropertyFromIniFile(b._ComPort, "ComPort", _terminalId);
-                    b._DeviceString = GetStringPropertyFromIniFile(b._DeviceString, "DeviceString", _terminalId);
-                    b._IndicateEotTransaction = GetIntPropertyFromIniFile(b._IndicateEotTransaction, "IndicateEotTransaction", _terminalId);
-                    b._CutterSupport = GetIntPropertyFromIniFile(b._CutterSupport, "CutterSupport", _terminalId);
-                    b._PrinterWidth = GetIntPropertyFromIniFile(b._PrinterWidth, "PrinterWidth", _terminalId);
-                    b._DisplayWidth = GetIntPropertyFromIniFile(b._DisplayWidth, "DisplayWidth", _terminalId);
-                    b._PowerCycleCheck = GetIntPropertyFromIniFile(b._PowerCycleCheck, "PowerCycleCheck", _terminalId);
-                    b._TidSupervision = GetIntPropertyFromIniFile(b._TidSupervision, "TidSupervision", _terminalId);
-                    b._AutoGetCustomerInfo = GetIntPropertyFromIniFile(b._AutoGetCustomerInfo, "AutoGetCustomerInfo", _terminalId);
-                    b._TerminalReady = GetIntPropertyFromIniFile(b._TerminalReady, "TerminalReady", _terminalId);
-                    b._UseDisplayTextID = GetIntPropertyFromIniFile(b._UseDisplayTextID, "UseDisplayTextID", _terminalId);
-                    b._UseExtendedLocalMode = GetIntPropertyFromIniFile(b._UseExtendedLocalMode, "UseExtendedLocalMode", _terminalId);
-                    b._SerialDriver = GetStringPropertyFromIniFile(b._SerialDriver, "SerialDriver", _terminalId);
-                    b._MsgRouterOn = GetIntPropertyFromIniFile(b._MsgRouterOn, "MsgRouterOn", _terminalId);
-                    b._MsgRouterPort = GetIntPropertyFromIniFile(b._MsgRouterPort, "MsgRouterPort", _terminalId);
-                    b._MsgRouterIpAddress = GetStringPropertyFromIniFile(b._MsgRouterIpAddress, "MsgRouterIpAddress", _terminalId);
-                    b._UseSplitDisplayText = GetIntPropertyFromIniFile(b._UseSplitDisplayText, "UseSplitDisplayText", _terminalId);
-                    b._SocketListener = GetIntPropertyFromIniFile(b._SocketListener, "SocketListener", _terminalId);
-                    b._SocketListenerPort = GetIntPropertyFromIniFile(b._SocketListenerPort, "SocketListenerPort", _terminalId);
-                    b._SocketListenerAddress = GetStringPropertyFromIniFile(b._SocketListenerAddress, "SocketListenerAddress", _terminalId);
+                    baxi._BaudRate = GetIntPropertyFromIniFile(baxi._BaudRate, "BaudRate", _terminalId);
+                    baxi._HostPort = GetIntPropertyFromIniFile(baxi._HostPort, "HostPort", _terminalId);
+                    baxi._TraceLevel = GetIntPropertyFromIniFile(baxi._TraceLevel, "TraceLevel", _terminalId);
+                    baxi._ComPort = GetIntPropertyFromIniFile(baxi._ComPort, "ComPort", _terminalId);
+                    baxi._DeviceString = GetStringPropertyFromIniFile(baxi._DeviceString, "DeviceString", _terminalId);
+                    baxi._IndicateEotTransaction = GetIntPropertyFromIniFile(baxi._IndicateEotTransaction, "IndicateEotTransaction", _terminalId);
+                    baxi._CutterSupport = GetIntPropertyFromIniFile(baxi._CutterSupport, "CutterSupport", _terminalId);
+                    baxi._PrinterWidth = GetIntPropertyFromIniFile(baxi._PrinterWidth, "PrinterWidth", _terminalId);
+                    baxi._DisplayWidth = GetIntPropertyFromIniFile(baxi._DisplayWidth, "DisplayWidth", _terminalId);
+                    baxi._PowerCycleCheck = GetIntPropertyFromIniFile(baxi._PowerCycleCheck, "PowerCycleCheck", _terminalId);
+                    baxi._TidSupervision = GetIntPropertyFromIniFile(baxi._TidSupervision, "TidSupervision", _terminalId);
+                    baxi._AutoGetCustomerInfo = GetIntPropertyFromIniFile(baxi._AutoGetCustomerInfo, "AutoGetCustomerInfo", _terminalId);
+                    baxi._TerminalReady = GetIntPropertyFromIniFile(baxi._TerminalReady, "TerminalReady", _terminalId);
+                    baxi._UseDisplayTextID = GetIntPropertyFromIniFile(baxi._UseDisplayTextID, "UseDisplayTextID", _terminalId);
+                    baxi._UseExtendedLocalMode = GetIntPropertyFromIniFile(baxi._UseExtendedLocalMode, "UseExtendedLocalMode", _terminalId);
+                    baxi._SerialDriver = GetStringPropertyFromIniFile(baxi._SerialDriver, "SerialDriver", _terminalId);
+                    baxi._MsgRouterOn = GetIntPropertyFromIniFile(baxi._MsgRouterOn, "MsgRouterOn", _terminalId);
+                    baxi._MsgRouterPort = GetIntPropertyFromIniFile(baxi._MsgRouterPort, "MsgRouterPort", _terminalId);
+                    baxi._MsgRouterIpAddress = GetStringPropertyFromIniFile(baxi._MsgRouterIpAddress, "MsgRouterIpAddress", _terminalId);
+                    baxi._UseSplitDisplayText = GetIntPropertyFromIniFile(baxi._UseSplitDisplayText, "UseSplitDisplayText", _terminalId);
+                    baxi._SocketListener = GetIntPropertyFromIniFile(baxi._SocketListener, "SocketListener", _terminalId);
+                    baxi._SocketListenerPort = GetIntPropertyFromIniFile(baxi._SocketListenerPort, "SocketListenerPort", _terminalId);
+                    baxi._SocketListenerAddress = GetStringPropertyFromIniFile(baxi._SocketListenerAddress, "SocketListenerAddress", _terminalId);
                     // The buffer size is normalized with its default in PopulateDefaultValues; see ValidateBufferSize.
-                    b._BufferSize = GetIntPropertyFromIniFile(b._BufferSize, "BufferSize", _terminalId);
-                    b._logAutoDeleteDays = GetIntPropertyFromIniFile(b._logAutoDeleteDays, "LogAutoDeleteDays", _terminalId);
-                    b._AlwaysUseTotalAmountInExtendedLM = GetIntPropertyFromIniFile(b._AlwaysUseTotalAmountInExtendedLM, "AlwaysUseTotalAmountInExtendedLM", _terminalId);
-                    b._ClientID = GetStringPropertyFromIniFile(b.ClientID, "ClientID", _terminalId);
-                    b._MultiInstanceConfigFile = GetStringPropertyFromIniFile(b._MultiInstanceConfigFile, "MultiInstanceConfigFile", _terminalId);
-                    b._UseMultiInstance = GetIntPropertyFromIniFile(b._UseMultiInstance, "UseMultiInstance", _terminalId);
-                    b._BluetoothTunnel = GetIntPropertyFromIniFile(b._BluetoothTunnel, "BluetoothTunnel", _terminalId);
-                    b._MobileInfra = GetIntPropertyFromIniFile(b._MobileInfra, "MobileInfra", _terminalId);
-                    b._BeaconServiceUUID = GetStringPropertyFromIniFile(b._BeaconServiceUUID, "BeaconServiceUUID", _terminalId);
-                    b._MerchantUrl = GetStringPropertyFromIniFile(b._MerchantUrl, "MerchantUrl", _terminalId);
-                    b._PaymentUrl = GetStringPropertyFromIniFile(b._PaymentUrl, "PaymentUrl", _terminalId);
-                    b._Token = GetStringPropertyFromIniFile(b._Token, "Token", _terminalId);
-                    b._MerchantId = GetStringPropertyFromIniFile(b._MerchantId, "MerchantId", _terminalId);
-                    b._CurrencyCode = GetStringPropertyFromIniFile(b._CurrencyCode, "CurrencyCode", _terminalId);
-                    b._BLESerialPort = GetStringPropertyFromIniFile(b._BLESerialPort, "BLESerialPort", _terminalId);
-                    b._LedEnabled = GetIntPropertyFromIniFile(b._LedEnabled, "LedEnabled", _terminalId);
-                    b._UseMultiCurrency = GetIntPropertyFromIniFile(b._UseMultiCurrency, "UseMultiCurrency", _terminalId);
-                    b._MultiCurrencyPath = GetStringPropertyFromIniFile(b._MultiCurrencyPath, "MultiCurrencyPath", _terminalId);
-                    b._PreventLoyaltyFromPurchase = GetIntPropertyFromIniFile(b._PreventLoyaltyFromPurchase, "PreventLoyaltyFromPurchase", _terminalId);
-                    b._PinByPass = GetIntPropertyFromIniFile(b._PinByPass, "PinByPass", _terminalId);
-                    b._LinkControlTimeout = GetIntPropertyFromIniFile(b._LinkControlTimeout, "LinkControlTimeout", _terminalId);
-                    b._DelegateCommunication = GetIntPropertyFromIniFile(b._DelegateCommunication, "DelegateCommunication", _terminalId);
+                    baxi._BufferSize = GetIntPropertyFromIniFile(baxi._BufferSize, "BufferSize", _terminalId);
+                    baxi._logAutoDeleteDays = GetIntPropertyFromIniFile(baxi._logAutoDeleteDays, "LogAutoDeleteDays", _terminalId);
+                    baxi._AlwaysUseTotalAmountInExtendedLM = GetIntPropertyFromIniFile(baxi._AlwaysUseTotalAmountInExtendedLM, "AlwaysUseTotalAmountInExtendedLM", _terminalId);
+                    baxi._ClientID = GetStringPropertyFromIniFile(baxi.ClientID, "ClientID", _terminalId);
+                    baxi._MultiInstanceConfigFile = GetStringPropertyFromIniFile(baxi._MultiInstanceConfigFile, "MultiInstanceConfigFile", _terminalId);
+                    baxi._UseMultiInstance = GetIntPropertyFromIniFile(baxi._UseMultiInstance, "UseMultiInstance", _terminalId);
+                    baxi._BluetoothTunnel = GetIntPropertyFromIniFile(baxi._BluetoothTunnel, "BluetoothTunnel", _terminalId);
+                    baxi._MobileInfra = GetIntPropertyFromIniFile(baxi._MobileInfra, "MobileInfra", _terminalId);
+                    baxi._BeaconServiceUUID = GetStringPropertyFromIniFile(baxi._BeaconServiceUUID, "BeaconServiceUUID", _terminalId);
+                    baxi._MerchantUrl = GetStringPropertyFromIniFile(baxi._MerchantUrl, "MerchantUrl", _terminalId);
+                    baxi._PaymentUrl = GetStringPropertyFromIniFile(baxi._PaymentUrl, "PaymentUrl", _terminalId);
+                    baxi._Token = GetStringPropertyFromIniFile(baxi._Token, "Token", _terminalId);
+                    baxi._MerchantId = GetStringPropertyFromIniFile(baxi._MerchantId, "MerchantId", _terminalId);
+                    baxi._CurrencyCode = GetStringPropertyFromIniFile(baxi._CurrencyCode, "CurrencyCode", _terminalId);
+                    baxi._BLESerialPort = GetStringPropertyFromIniFile(baxi._BLESerialPort, "BLESerialPort", _terminalId);
+                    baxi._LedEnabled = GetIntPropertyFromIniFile(baxi._LedEnabled, "LedEnabled", _terminalId);
+                    baxi._UseMultiCurrency = GetIntPropertyFromIniFile(baxi._UseMultiCurrency, "UseMultiCurrency", _terminalId);
+                    baxi._MultiCurrencyPath = GetStringPropertyFromIniFile(baxi._MultiCurrencyPath, "MultiCurrencyPath", _terminalId);
+                    baxi._PreventLoyaltyFromPurchase = GetIntPropertyFromIniFile(baxi._PreventLoyaltyFromPurchase, "PreventLoyaltyFromPurchase", _terminalId);
+                    baxi._PinByPass = GetIntPropertyFromIniFile(baxi._PinByPass, "PinByPass", _terminalId);
+                    baxi._LinkControlTimeout = GetIntPropertyFromIniFile(baxi._LinkControlTimeout, "LinkControlTimeout", _terminalId);
+                    baxi._DelegateCommunication = GetIntPropertyFromIniFile(baxi._DelegateCommunication, "DelegateCommunication", _terminalId);
 
                     // In multi-instance mode, a prefix changed by the ini file gets the client id
                     // appended. The ClientID and UseMultiInstance values read above are the ones
                     // used here.
-                    if (!b._LogFilePrefix.Equals(tempLogFilePrefix) && b.UseMultiInstance == 1)
+                    if (!baxi._LogFilePrefix.Equals(tempLogFilePrefix) && baxi.UseMultiInstance == 1)
                     {
-                        b._LogFilePrefix = tempLogFilePrefix + b.ClientID;
+                        baxi._LogFilePrefix = tempLogFilePrefix + baxi.ClientID;
                     }
-                    else if (b._LogFilePrefix.Equals("BaxiCore"))
+                    else if (baxi._LogFilePrefix.Equals("BaxiCore"))
                     {
-                        b._LogFilePrefix = tempLogFilePrefix + b._LogFilePrefix;
+                        baxi._LogFilePrefix = tempLogFilePrefix + baxi._LogFilePrefix;
                     }
                     else if (File.Exists(path))
                     {
-                        b._LogFilePrefix = _terminalId;
+                        baxi._LogFilePrefix = _terminalId;
                     }
                     else
                     {
-                        b._LogFilePrefix = tempLogFilePrefix;
+                        baxi._LogFilePrefix = tempLogFilePrefix;
                     }
 
-                    b.PathForBaxiIni = _pathForBaxiIni;
+                    baxi.PathForBaxiIni = _pathForBaxiIni;
 
                     // Reset so that a later read for a known terminal does not pick the template
                     // again.
@@ -444,10 +444,10 @@ namespace FENSAREX.BAXI
                 }
             }
 
-            PopulateDefaultValues(b);
-            if(!string.IsNullOrEmpty(b.TerminalID))
+            PopulateDefaultValues(baxi);
+            if(!string.IsNullOrEmpty(baxi.TerminalID))
             {
-                Initialize(b);
+                Initialize(baxi);
             }
         }
 
@@ -467,48 +467,48 @@ namespace FENSAREX.BAXI
         /// <summary>
         /// Lets DefaultValues supply or override each property after the ini pass.
         /// </summary>
-        private static void PopulateDefaultValues(BaxiCtrl b)
+        private static void PopulateDefaultValues(BaxiCtrl baxi)
         {
-            b.LogFilePrefix = DefaultValues.Instance.GetStringDefaultValue("LogFilePrefix", b.LogFilePrefix);
-            b._LogFilePath = DefaultValues.Instance.GetStringDefaultValue("LogFilePath", b._LogFilePath);
-            b._HostIpAddress = DefaultValues.Instance.GetStringDefaultValue("HostIpAddress", b._HostIpAddress);
-            b._VendorInfoExtended = DefaultValues.Instance.GetStringDefaultValue("VendorInfoExtended", b._VendorInfoExtended);
-            b._BaudRate = DefaultValues.Instance.GetIntDefaultValue("BaudRate", b._BaudRate);
-            b._HostPort = DefaultValues.Instance.GetIntDefaultValue("HostPort", b._HostPort);
-            b._TraceLevel = DefaultValues.Instance.GetIntDefaultValue("TraceLevel", b._TraceLevel);
-            b._ComPort = DefaultValues.Instance.GetIntDefaultValue("ComPort", b._ComPort);
-            b._DeviceString = DefaultValues.Instance.GetStringDefaultValue("DeviceString", b._DeviceString);
-            b._IndicateEotTransaction = DefaultValues.Instance.GetIntDefaultValue("IndicateEotTransaction", b._IndicateEotTransaction);
-            b._CutterSupport = DefaultValues.Instance.GetIntDefaultValue("CutterSupport", b._CutterSupport);
-            b._PrinterWidth = DefaultValues.Instance.GetIntDefaultValue("PrinterWidth", b._PrinterWidth);
-            b._DisplayWidth = DefaultValues.Instance.GetIntDefaultValue("DisplayWidth", b._DisplayWidth);
-            b._PowerCycleCheck = DefaultValues.Instance.GetIntDefaultValue("PowerCycleCheck", b._PowerCycleCheck);
-            b._TidSupervision = DefaultValues.Instance.GetIntDefaultValue("TidSupervision", b._TidSupervision);
-            b._AutoGetCustomerInfo = DefaultValues.Instance.GetIntDefaultValue("AutoGetCustomerInfo", b._AutoGetCustomerInfo);
-            b._TerminalReady = DefaultValues.Instance.GetIntDefaultValue("TerminalReady", b._TerminalReady);
-            b._UseDisplayTextID = DefaultValues.Instance.GetIntDefaultValue("UseDisplayTextID", b._UseDisplayTextID);
-            b._UseExtendedLocalMode = DefaultValues.Instance.GetIntDefaultValue("UseExtendedLocalMode", b._UseExtendedLocalMode);
-            b._SerialDriver = DefaultValues.Instance.GetStringDefaultValue("SerialDriver", b._SerialDriver);
-            b._MsgRouterOn = DefaultValues.Instance.GetIntDefaultValue("MsgRouterOn", b._MsgRouterOn);
-            b._MsgRouterPort = DefaultValues.Instance.GetIntDefaultValue("MsgRouterPort", b._MsgRouterPort);
-            b._MsgRouterIpAddress = DefaultValues.Instance.GetStringDefaultValue("MsgRouterIpAddress", b._MsgRouterIpAddress);
-            b._UseSplitDisplayText = DefaultValues.Instance.GetIntDefaultValue("UseSplitDisplayText", b._UseSplitDisplayText);
-            b._SocketListener = DefaultValues.Instance.GetIntDefaultValue("SocketListener", b._SocketListener);
-            b._SocketListenerPort = DefaultValues.Instance.GetIntDefaultValue("SocketListenerPort", b._SocketListenerPort);
-            b._DelegateCommunication = DefaultValues.Instance.GetIntDefaultValue("DelegateCommunication", b._DelegateCommunication);
-            b._BufferSize = ValidateBufferSize(DefaultValues.Instance.GetIntDefaultValue("BufferSize", b._BufferSize));
-            b._logAutoDeleteDays = DefaultValues.Instance.GetIntDefaultValue("LogAutoDeleteDays", b._logAutoDeleteDays);
-            b._AlwaysUseTotalAmountInExtendedLM = DefaultValues.Instance.GetIntDefaultValue("AlwaysUseTotalAmountInExtendedLM", b._AlwaysUseTotalAmountInExtendedLM);
-            b._ClientID = DefaultValues.Instance.GetStringDefaultValue("ClientID", b._ClientID);
-            b._MultiInstanceConfigFile = DefaultValues.Instance.GetStringDefaultValue("MultiInstanceConfigFile", b._MultiInstanceConfigFile);
-            b._UseMultiInstance = DefaultValues.Instance.GetIntDefaultValue("UseMultiInstance", b._UseMultiInstance);
-            b._BluetoothTunnel = DefaultValues.Instance.GetIntDefaultValue("BluetoothTunnel", b._BluetoothTunnel);
-            b._UseMultiCurrency = DefaultValues.Instance.GetIntDefaultValue("UseMultiCurrency", b._UseMultiCurrency);
-            b._MultiCurrencyPath = DefaultValues.Instance.GetStringDefaultValue("MultiCurrencyPath", b._MultiCurrencyPath);
-            b._PreventLoyaltyFromPurchase = DefaultValues.Instance.GetIntDefaultValue("PreventLoyaltyFromPurchase", b._PreventLoyaltyFromPurchase);
-            b._PinByPass = DefaultValues.Instance.GetIntDefaultValue("PinByPass", b._PinByPass);
-            b._LinkControlTimeout = DefaultValues.Instance.GetIntDefaultValue("LinkControlTimeout", b._LinkControlTimeout);
-            b._SplitAcquiring = DefaultValues.Instance.GetIntDefaultValue("SplitAcquiring", b._SplitAcquiring);
+            baxi.LogFilePrefix = DefaultValues.Instance.GetStringDefaultValue("LogFilePrefix", baxi.LogFilePrefix);
+            baxi._LogFilePath = DefaultValues.Instance.GetStringDefaultValue("LogFilePath", baxi._LogFilePath);
+            baxi._HostIpAddress = DefaultValues.Instance.GetStringDefaultValue("HostIpAddress", baxi._HostIpAddress);
+            baxi._VendorInfoExtended = DefaultValues.Instance.GetStringDefaultValue("VendorInfoExtended", baxi._VendorInfoExtended);
+            baxi._BaudRate = DefaultValues.Instance.GetIntDefaultValue("BaudRate", baxi._BaudRate);
+            baxi._HostPort = DefaultValues.Instance.GetIntDefaultValue("HostPort", baxi._HostPort);
+            baxi._TraceLevel = DefaultValues.Instance.GetIntDefaultValue("TraceLevel", baxi._TraceLevel);
+            baxi._ComPort = DefaultValues.Instance.GetIntDefaultValue("ComPort", baxi._ComPort);
+            baxi._DeviceString = DefaultValues.Instance.GetStringDefaultValue("DeviceString", baxi._DeviceString);
+            baxi._IndicateEotTransaction = DefaultValues.Instance.GetIntDefaultValue("IndicateEotTransaction", baxi._IndicateEotTransaction);
+            baxi._CutterSupport = DefaultValues.Instance.GetIntDefaultValue("CutterSupport", baxi._CutterSupport);
+            baxi._PrinterWidth = DefaultValues.Instance.GetIntDefaultValue("PrinterWidth", baxi._PrinterWidth);
+            baxi._DisplayWidth = DefaultValues.Instance.GetIntDefaultValue("DisplayWidth", baxi._DisplayWidth);
+            baxi._PowerCycleCheck = DefaultValues.Instance.GetIntDefaultValue("PowerCycleCheck", baxi._PowerCycleCheck);
+            baxi._TidSupervision = DefaultValues.Instance.GetIntDefaultValue("TidSupervision", baxi._TidSupervision);
+            baxi._AutoGetCustomerInfo = DefaultValues.Instance.GetIntDefaultValue("AutoGetCustomerInfo", baxi._AutoGetCustomerInfo);
+            baxi._TerminalReady = DefaultValues.Instance.GetIntDefaultValue("TerminalReady", baxi._TerminalReady);
+            baxi._UseDisplayTextID = DefaultValues.Instance.GetIntDefaultValue("UseDisplayTextID", baxi._UseDisplayTextID);
+            baxi._UseExtendedLocalMode = DefaultValues.Instance.GetIntDefaultValue("UseExtendedLocalMode", baxi._UseExtendedLocalMode);
+            baxi._SerialDriver = DefaultValues.Instance.GetStringDefaultValue("SerialDriver", baxi._SerialDriver);
+            baxi._MsgRouterOn = DefaultValues.Instance.GetIntDefaultValue("MsgRouterOn", baxi._MsgRouterOn);
+            baxi._MsgRouterPort = DefaultValues.Instance.GetIntDefaultValue("MsgRouterPort", baxi._MsgRouterPort);
+            baxi._MsgRouterIpAddress = DefaultValues.Instance.GetStringDefaultValue("MsgRouterIpAddress", baxi._MsgRouterIpAddress);
+            baxi._UseSplitDisplayText = DefaultValues.Instance.GetIntDefaultValue("UseSplitDisplayText", baxi._UseSplitDisplayText);
+            baxi._SocketListener = DefaultValues.Instance.GetIntDefaultValue("SocketListener", baxi._SocketListener);
+            baxi._SocketListenerPort = DefaultValues.Instance.GetIntDefaultValue("SocketListenerPort", baxi._SocketListenerPort);
+            baxi._DelegateCommunication = DefaultValues.Instance.GetIntDefaultValue("DelegateCommunication", baxi._DelegateCommunication);
+            baxi._BufferSize = ValidateBufferSize(DefaultValues.Instance.GetIntDefaultValue("BufferSize", baxi._BufferSize));
+            baxi._logAutoDeleteDays = DefaultValues.Instance.GetIntDefaultValue("LogAutoDeleteDays", baxi._logAutoDeleteDays);
+            baxi._AlwaysUseTotalAmountInExtendedLM = DefaultValues.Instance.GetIntDefaultValue("AlwaysUseTotalAmountInExtendedLM", baxi._AlwaysUseTotalAmountInExtendedLM);
+            baxi._ClientID = DefaultValues.Instance.GetStringDefaultValue("ClientID", baxi._ClientID);
+            baxi._MultiInstanceConfigFile = DefaultValues.Instance.GetStringDefaultValue("MultiInstanceConfigFile", baxi._MultiInstanceConfigFile);
+            baxi._UseMultiInstance = DefaultValues.Instance.GetIntDefaultValue("UseMultiInstance", baxi._UseMultiInstance);
+            baxi._BluetoothTunnel = DefaultValues.Instance.GetIntDefaultValue("BluetoothTunnel", baxi._BluetoothTunnel);
+            baxi._UseMultiCurrency = DefaultValues.Instance.GetIntDefaultValue("UseMultiCurrency", baxi._UseMultiCurrency);
+            baxi._MultiCurrencyPath = DefaultValues.Instance.GetStringDefaultValue("MultiCurrencyPath", baxi._MultiCurrencyPath);
+            baxi._PreventLoyaltyFromPurchase = DefaultValues.Instance.GetIntDefaultValue("PreventLoyaltyFromPurchase", baxi._PreventLoyaltyFromPurchase);
+            baxi._PinByPass = DefaultValues.Instance.GetIntDefaultValue("PinByPass", baxi._PinByPass);
+            baxi._LinkControlTimeout = DefaultValues.Instance.GetIntDefaultValue("LinkControlTimeout", baxi._LinkControlTimeout);
+            baxi._SplitAcquiring = DefaultValues.Instance.GetIntDefaultValue("SplitAcquiring", baxi._SplitAcquiring);
 
         }
 
@@ -611,12 +611,12 @@ namespace FENSAREX.BAXI
                         {
                             // Only lines with exactly one '=' are kept, so a value containing '='
                             // is dropped. Keys and values are not trimmed.
-                            string[] current = iniLine.Split(new char[] { '=' });
-                            if (current.Length == 2)
+                            string[] keyAndValue = iniLine.Split(new char[] { '=' });
+                            if (keyAndValue.Length == 2)
                             {
                                 // A duplicate key makes Add throw. The exception is caught, and
                                 // the cache keeps only the lines read so far.
-                                _iniFileKeyValues.Add(current[0], current[1]);
+                                _iniFileKeyValues.Add(keyAndValue[0], keyAndValue[1]);
                             }
                         }
                     }

@@ -349,7 +349,7 @@ namespace FENSAREX.BAXI
                     return;
                 _isWriting = true;
             }
-            var task = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 WriteToFile();
             });

@@ -12,7 +12,6 @@ namespace FENSAREX.BAXI
         internal bool IsAlphaNumeric(string str)
         {
             bool bRet = true;
-            char [] ca = str.ToCharArray();
 
             if(str == null)
             {
@@ -184,15 +183,15 @@ namespace FENSAREX.BAXI
         internal bool ValidateVendorInfoExtended(string vendorInfoExt)
         {
             bool bRet = true;
-            byte[] tmp = new byte[vendorInfoExt.Length];
-            int Count = 0;
+            byte[] vendorInfoBytes = new byte[vendorInfoExt.Length];
+            int separatorCount = 0;
             int i, len;
             len = vendorInfoExt.Length;
-            tmp = Conversions.CharArr2ByteArr(vendorInfoExt.ToCharArray(), vendorInfoExt.Length);
+            vendorInfoBytes = Conversions.CharArr2ByteArr(vendorInfoExt.ToCharArray(), vendorInfoExt.Length);
             
             for (i = 0; i < len; i++)
             {
-                if(tmp[i] < 0x20 || tmp[i] >= 0x7F)
+                if(vendorInfoBytes[i] < 0x20 || vendorInfoBytes[i] >= 0x7F)
                 {
                     bRet = false;
                     break;
@@ -202,12 +201,12 @@ namespace FENSAREX.BAXI
             {
                 for (i = 0; i < len; i++)
                 {
-                    if (tmp[i] == 0x3B)
+                    if (vendorInfoBytes[i] == 0x3B)
                     {
-                        ++Count;
+                        ++separatorCount;
                     }
                 }
-                if (Count != 4)
+                if (separatorCount != 4)
                 {
                     bRet = false;
                 }
@@ -222,7 +221,7 @@ namespace FENSAREX.BAXI
             }
             if (bRet == true)
             {
-                if (!IsAlpha(tmp[0]) || !IsAlpha(tmp[1]) || !IsAlpha(tmp[2]) || tmp[3] != 0x3B)
+                if (!IsAlpha(vendorInfoBytes[0]) || !IsAlpha(vendorInfoBytes[1]) || !IsAlpha(vendorInfoBytes[2]) || vendorInfoBytes[3] != 0x3B)
                 {
                     bRet = false;
                 }
@@ -271,15 +270,15 @@ namespace FENSAREX.BAXI
             return (bRet);
         }
 
-        internal bool ValidateSocketListenerPort(int sockeListenerPort)
+        internal bool ValidateSocketListenerPort(int socketListenerPort)
         {
-            if (sockeListenerPort > 1023 && sockeListenerPort <= 65535)
+            if (socketListenerPort > 1023 && socketListenerPort <= 65535)
             {
                 return (true);
             }
             return (false);
         }
-        internal bool validateLinkControlTimeout(int linkControlTimeout)
+        internal bool ValidateLinkControlTimeout(int linkControlTimeout)
         {
             if (linkControlTimeout == -1 || linkControlTimeout == 0 || (linkControlTimeout >= 7 && linkControlTimeout <= 55))
             {
@@ -404,7 +403,7 @@ namespace FENSAREX.BAXI
             {
                 resultCode = (int)Baxi.Errors.BAXI_ERROR_INVALID_SOCKET_LISTENER_PORT;
             }
-            else if (!validateLinkControlTimeout(baxiCtrl._LinkControlTimeout))
+            else if (!ValidateLinkControlTimeout(baxiCtrl._LinkControlTimeout))
             {
                 resultCode = (int)Baxi.Errors.BAXI_ERROR_INVALID_LINK_CONTROL_TIMEOUT;
             }

@@ -86,7 +86,7 @@ namespace FENSAREX.BAXI
         internal const int MULTI_CURRENCY_OPERID_MISSING = 7702;
         internal const int MULTI_CURRENCY_FILE_ERROR = 7703;
         internal const int MULTI_CURRENCY_XML_ERROR = 7704;
-        internal const int MULTI_CURRENCY_CURRRENCYCODE_MISSING = 7705;
+        internal const int MULTI_CURRENCY_CURRENCYCODE_MISSING = 7705;
         internal const int MULTI_CURRENCY_FILE_NOT_EXISTING = 7707;
 
         /// <summary>
@@ -103,216 +103,216 @@ namespace FENSAREX.BAXI
         /// </summary>
         internal static string GetMethodRejectString(int methodRejectCode)
         {
-            string tmpText = "";
+            string rejectText = "";
 
             switch (methodRejectCode)
             {
                 // 71xx method rejects
                 case (UNABLE_TO_PROCESS):
-                    tmpText = "UNABLE_TO_PROCESS";
+                    rejectText = "UNABLE_TO_PROCESS";
                     break;
                 case (PROCESSING_PREVIOUS_COMMAND):
-                    tmpText = "PROCESSING_PREVIOUS_COMMAND";
+                    rejectText = "PROCESSING_PREVIOUS_COMMAND";
                     break;
                 case (ALREADY_OPEN):
-                    tmpText = "ALREADY_OPEN";
+                    rejectText = "ALREADY_OPEN";
                     break;
                 case (NOT_ACTIVE):
-                    tmpText = "NOT ACTIVE";
+                    rejectText = "NOT ACTIVE";
                     break;
                 case (TERMINAL_BUSY_ADM):
-                    tmpText = "TERMINAL BUSY, ADM.";
+                    rejectText = "TERMINAL BUSY, ADM.";
                     break;
 
                 // 74xx method rejects
                 case (PROPERTY_LOG_FILE_PREFIX):
-                    tmpText = "PROPERTY_LOG_FILE_PREFIX";
+                    rejectText = "PROPERTY_LOG_FILE_PREFIX";
                     break;
                 case (PROPERTY_LOG_FILE_PATH):
-                    tmpText = "PROPERTY_LOG_FILE_PATH";
+                    rejectText = "PROPERTY_LOG_FILE_PATH";
                     break;
                 case (PROPERTY_HOST_IP_ADDRESS):
-                    tmpText = "PROPERTY_HOST_IP_ADDRESS";
+                    rejectText = "PROPERTY_HOST_IP_ADDRESS";
                     break;
                 case (PROPERTY_VENDOR_INFO_EXTENDED):
-                    tmpText = "PROPERTY_VENDOR_INFO_EXTENDED";
+                    rejectText = "PROPERTY_VENDOR_INFO_EXTENDED";
                     break;
                 case (PROPERTY_TRACE_LEVEL):
-                    tmpText = "PROPERTY_TRACE_LEVEL";
+                    rejectText = "PROPERTY_TRACE_LEVEL";
                     break;
                 case (PROPERTY_BAUD_RATE):
-                    tmpText = "PROPERTY_BAUD_RATE";
+                    rejectText = "PROPERTY_BAUD_RATE";
                     break;
                 case (PROPERTY_COM_PORT):
-                    tmpText = "PROPERTY_COM_PORT";
+                    rejectText = "PROPERTY_COM_PORT";
                     break;
                 case (PROPERTY_HOST_PORT):
-                    tmpText = "PROPERTY_HOST_PORT";
+                    rejectText = "PROPERTY_HOST_PORT";
                     break;
                 case (PROPERTY_INDICATE_EOT_TRANSACTION):
-                    tmpText = "PROPERTY_INDICATE_EOT_TRANSACTION";
+                    rejectText = "PROPERTY_INDICATE_EOT_TRANSACTION";
                     break;
                 case (PROPERTY_CUTTER_SUPPORT):
-                    tmpText = "PROPERTY_CUTTER_SUPPORT";
+                    rejectText = "PROPERTY_CUTTER_SUPPORT";
                     break;
                 case (PROPERTY_PRINTER_WIDTH):
-                    tmpText = "PROPERTY_PRINTER_WIDTH";
+                    rejectText = "PROPERTY_PRINTER_WIDTH";
                     break;
                 case (PROPERTY_DISPLAY_WIDTH):
-                    tmpText = "PROPERTY_DISPLAY_WIDTH";
+                    rejectText = "PROPERTY_DISPLAY_WIDTH";
                     break;
                 case (PROPERTY_POWER_CYCLE_CHECK):
-                    tmpText = "PROPERTY_POWER_CYCLE_CHECK";
+                    rejectText = "PROPERTY_POWER_CYCLE_CHECK";
                     break;
                 case (PROPERTY_TID_SUPERVISION):
-                    tmpText = "PROPERTY_TID_SUPERVISION";
+                    rejectText = "PROPERTY_TID_SUPERVISION";
                     break;
                 case (PROPERTY_AUTO_GET_CUSTOMER_INFO):
-                    tmpText = "PROPERTY_AUTO_GET_CUSTOMER_INFO";
+                    rejectText = "PROPERTY_AUTO_GET_CUSTOMER_INFO";
                     break;
                 case (PROPERTY_TERMINAL_READY):
-                    tmpText = "PROPERTY_TERMINAL_READY";
+                    rejectText = "PROPERTY_TERMINAL_READY";
                     break;
                 case (PROPERTY_DEVICE_STRING):
-                    tmpText = "PROPERTY_DEVICE_STRING";
+                    rejectText = "PROPERTY_DEVICE_STRING";
                     break;
                 case (PROPERTY_DISPLAY_ID):
-                    tmpText = "PROPERTY_DISPLAY_ID";
+                    rejectText = "PROPERTY_DISPLAY_ID";
                     break;
                 case (PROPERTY_EXTENDED_LOCALMODE):
-                    tmpText = "PROPERTY_EXTENDED_LOCALMODE";
+                    rejectText = "PROPERTY_EXTENDED_LOCALMODE";
                     break;
                 case (PROPERTY_MSG_ROUTER_IP_ADDRESS):
-                    tmpText = "PROPERTY_MSG_ROUTER_IP_ADDRESS";
+                    rejectText = "PROPERTY_MSG_ROUTER_IP_ADDRESS";
                     break;
                 case (PROPERTY_MSG_ROUTER_ON):
-                    tmpText = "PROPERTY_MSG_ROUTER_ON";
+                    rejectText = "PROPERTY_MSG_ROUTER_ON";
                     break;
                 case (PROPERTY_MSG_ROUTER_PORT):
-                    tmpText = "PROPERTY_MSG_ROUTER_PORT";
+                    rejectText = "PROPERTY_MSG_ROUTER_PORT";
                     break;
                 case (PROPERTY_DO_NOT_SPLIT_DISPLAY_TEXT):
-                    tmpText = "PROPERTY_DO_NOT_SPLIT_DISPLAY_TEXT";
+                    rejectText = "PROPERTY_DO_NOT_SPLIT_DISPLAY_TEXT";
                     break;
                 case (PROPERTY_ALWAYS_USE_TOTAL_AMOUNT_IN_EXTENDEDLM):
-                    tmpText = "PROPERTY_ALWAYS_USE_TOTAL_AMOUNT_IN_EXTENDEDLM";
+                    rejectText = "PROPERTY_ALWAYS_USE_TOTAL_AMOUNT_IN_EXTENDEDLM";
                     break;
                 case (PROPERTY_CLIENT_ID):
-                    tmpText = "PROPERTY_CLIENT_ID";
+                    rejectText = "PROPERTY_CLIENT_ID";
                     break;
                 case (PROPERTY_SOCKET_LISTENER):
-                    tmpText = "PROPERTY_SOCKET_LISTENER";
+                    rejectText = "PROPERTY_SOCKET_LISTENER";
                     break;
                 case (PROPERTY_SOCKET_LISTENER_PORT):
-                    tmpText = "PROPERTY_SOCKET_LISTENER_PORT";
+                    rejectText = "PROPERTY_SOCKET_LISTENER_PORT";
                     break;
                 case (PROPERTY_BLUETOOTH_TUNNEL):
-                    tmpText = "PROPERTY_BLUETOOTH_TUNNEL";
+                    rejectText = "PROPERTY_BLUETOOTH_TUNNEL";
                     break;
                 case (PROPERTY_LINK_CONTROL_TIMEOUT):
-                    tmpText = "PROPERTY_LINK_CONTROL_TIMEOUT";
+                    rejectText = "PROPERTY_LINK_CONTROL_TIMEOUT";
                     break;
 
                 //75xx
                 case (ARG_ONLY_TRACK_2_SUPPORT):
-                    tmpText = "ARG_ONLY_TRACK_2_SUPPORT";
+                    rejectText = "ARG_ONLY_TRACK_2_SUPPORT";
                     break;
                 case (ARG_INVALID_TRACK_LENGTH):
-                    tmpText = "ARG_INVALID_TRACK_LENGTH";
+                    rejectText = "ARG_INVALID_TRACK_LENGTH";
                     break;
                 case (ARG_TRANSFER_AMOUNT_INVALID_TYPE):
-                    tmpText = "ARG_TRANSFER_AMOUNT_INVALID_TYPE";
+                    rejectText = "ARG_TRANSFER_AMOUNT_INVALID_TYPE";
                     break;
                 case (ARG_TRANSFER_AMOUNT_DATA_TOO_LONG):
-                    tmpText = "ARG_TRANSFER_AMOUNT_DATA_TOO_LONG";
+                    rejectText = "ARG_TRANSFER_AMOUNT_DATA_TOO_LONG";
                     break;
                 case (ARG_TRANSFER_AMOUNT_ART_DETAILS_TOO_LONG):
-                    tmpText = "ARG_TRANSFER_AMOUNT_ART_DETAILS_TOO_LONG";
+                    rejectText = "ARG_TRANSFER_AMOUNT_ART_DETAILS_TOO_LONG";
                     break;
                 case (ARG_TRANSFER_AMOUNT_PCC_TOO_LONG):
-                    tmpText = "ARG_TRANSFER_AMOUNT_PCC_TOO_LONG";
+                    rejectText = "ARG_TRANSFER_AMOUNT_PCC_TOO_LONG";
                     break;
                 case (ARG_TRANSFER_AMOUNT_AUTHCODE_TOO_LONG):
-                    tmpText = "ARG_TRANSFER_AMOUNT_AUTHCODE_TOO_LONG";
+                    rejectText = "ARG_TRANSFER_AMOUNT_AUTHCODE_TOO_LONG";
                     break;
                 case (ARG_TRANSFER_AMOUNT_AUTHCODE_NOT_ALPHA_NUMERIC):
-                    tmpText = "ARG_TRANSFER_AMOUNT_AUTHCODE_NOT_ALPHA_NUMERIC";
+                    rejectText = "ARG_TRANSFER_AMOUNT_AUTHCODE_NOT_ALPHA_NUMERIC";
                     break;
                 case (ARG_TRANSFER_AMOUNT_PCC_NOT_ALPHA_NUMERIC):
-                    tmpText = "ARG_TRANSFER_AMOUNT_PCC_NOT_ALPHA_NUMERIC";
+                    rejectText = "ARG_TRANSFER_AMOUNT_PCC_NOT_ALPHA_NUMERIC";
                     break;
                 case (ARG_TRANSFER_AMOUNT_OPTIONAL_DATA_TOO_LONG):
-                    tmpText = "ARG_TRANSFER_AMOUNT_OPTIONAL_DATA_TOO_LONG";
+                    rejectText = "ARG_TRANSFER_AMOUNT_OPTIONAL_DATA_TOO_LONG";
                     break;
                 case (ARG_JSON_BAD_FIELD_VALUE):
-                    tmpText = "ARG_JSON_BAD_FIELD_VALUE";
+                    rejectText = "ARG_JSON_BAD_FIELD_VALUE";
                     break;
                 case (ARG_JSON_MANDATORY_FIELDS_MISSING):
-                    tmpText = "ARG_JSON_MANDATORY_FIELDS_MISSING";
+                    rejectText = "ARG_JSON_MANDATORY_FIELDS_MISSING";
                     break;
 
                 case (ARG_INVALID_OPERID):
-                    tmpText = "ARG_INVALID_OPERID";
+                    rejectText = "ARG_INVALID_OPERID";
                     break;
 
                 case (ARG_INVALID_ADMIN_CODE):
-                    tmpText = "ARG_INVALID_ADMIN_CODE";
+                    rejectText = "ARG_INVALID_ADMIN_CODE";
                     break;
 
                 case (ARG_TLD_UNKNOWN_TYPE):
-                    tmpText = "ARG_TLD_UNKNOWN_TYPE";
+                    rejectText = "ARG_TLD_UNKNOWN_TYPE";
                     break;
 
                 case (ARG_TLD_BAD_FIELD_VALUE):
-                    tmpText = "ARG_TLD_BAD_FIELD_VALUE";
+                    rejectText = "ARG_TLD_BAD_FIELD_VALUE";
                     break;
 
                 case (ARG_TLD_COULD_NOT_BUILD):
-                    tmpText = "ARG_TLD_COULD_NOT_BUILD";
+                    rejectText = "ARG_TLD_COULD_NOT_BUILD";
                     break;
 
                 //76xx
                 case (MULTI_INSTANCE_CLIENTID_NOT_EXISTING):
-                    tmpText = "CLIENTID_IS_EMPTY";
+                    rejectText = "CLIENTID_IS_EMPTY";
                     break;
                 case (MULTI_INSTANCE_CLIENTID_IN_USE):
-                    tmpText = "CLIENTID_IS_IN_USE";
+                    rejectText = "CLIENTID_IS_IN_USE";
                     break;
                 case (MULTI_INSTANCE_BAD_CONFIG_FILE):
-                    tmpText = "MULTI_INSTANCE_CONFIGFILE_IS_NOT_SET";
+                    rejectText = "MULTI_INSTANCE_CONFIGFILE_IS_NOT_SET";
                     break;
 
                 case (MULTI_CURRENCY_PAN_NOT_NUMERIC):
-                    tmpText = "MULTI_CURRENCY_PAN_NOT_NUMERIC";
+                    rejectText = "MULTI_CURRENCY_PAN_NOT_NUMERIC";
                     break;
 
                 case (MULTI_CURRENCY_LOAD_FAILED):
-                    tmpText = "MULTI_CURRENCY_LOAD_FAILED";
+                    rejectText = "MULTI_CURRENCY_LOAD_FAILED";
                     break;
 
                 case (MULTI_CURRENCY_OPERID_MISSING):
-                    tmpText = "MULTI_CURRENCY_OPERID_MISSING";
+                    rejectText = "MULTI_CURRENCY_OPERID_MISSING";
                     break;
 
                 case (MULTI_CURRENCY_FILE_ERROR):
-                    tmpText = "MULTI_CURRENCY_FILE_ERROR";
+                    rejectText = "MULTI_CURRENCY_FILE_ERROR";
                     break;
                 case (MULTI_CURRENCY_XML_ERROR):
-                    tmpText = "MULTI_CURRENCY_XML_ERROR";
+                    rejectText = "MULTI_CURRENCY_XML_ERROR";
                     break;
-                case (MULTI_CURRENCY_CURRRENCYCODE_MISSING):
-                    tmpText = "MULTI_CURRENCY_CURRRENCYCODE_MISSING";
+                case (MULTI_CURRENCY_CURRENCYCODE_MISSING):
+                    rejectText = "MULTI_CURRENCY_CURRRENCYCODE_MISSING";
                     break;
 
                 case (MULTI_CURRENCY_FILE_NOT_EXISTING):
-                    tmpText = "MULTI_CURRENCY_FILE_NOT_EXISTING";
+                    rejectText = "MULTI_CURRENCY_FILE_NOT_EXISTING";
                     break;
 
                 default:
-                    tmpText = "Unknown method reject:" + methodRejectCode.ToString();
+                    rejectText = "Unknown method reject:" + methodRejectCode.ToString();
                     break;
             }
-            return tmpText;
+            return rejectText;
         }
     }
 }

@@ -55,7 +55,7 @@ namespace FENSAREX.BAXI
                             // Codes: 7702 missing OperID, 7705 missing CurrencyCode, 7707 currency
                             // file empty or not found, 7703 XML file not found, 7704 malformed
                             // XML, 7701 any other failure. 1 means success.
-                            return 7702;
+                            return MethodReject.MULTI_CURRENCY_OPERID_MISSING;
                         }
 
                         if (TerminalNode.Attributes["CurrencyCode"] != null)
@@ -64,7 +64,7 @@ namespace FENSAREX.BAXI
                         }
                         else
                         {
-                            return 7705;
+                            return MethodReject.MULTI_CURRENCY_CURRENCYCODE_MISSING;
                         }
 
                         // Dictionary.Add throws on a duplicate OperID; the general catch then
@@ -84,19 +84,19 @@ namespace FENSAREX.BAXI
                                 }
                                 if (!System.IO.File.Exists(CurrencyFile))
                                 {
-                                    return 7707;
+                                    return MethodReject.MULTI_CURRENCY_FILE_NOT_EXISTING;
                                 }
                             }
                             else
                             {
-                                return 7707;
+                                return MethodReject.MULTI_CURRENCY_FILE_NOT_EXISTING;
                             }
                         }
                         // If the CurrencyFile attribute is missing, CurrencyFile stays empty and
                         // the terminal becomes the fallback mapped under key -1.
                         if (!AddPansToDictionary(OperId, CurrencyFile))
                         {
-                            return 7701;
+                            return MethodReject.MULTI_CURRENCY_LOAD_FAILED;
                         }
                     }
                 }
@@ -105,17 +105,17 @@ namespace FENSAREX.BAXI
             catch (FileNotFoundException e)
             {
                 System.Console.WriteLine(e);
-                return 7703;
+                return MethodReject.MULTI_CURRENCY_FILE_ERROR;
             }
             catch (XmlException e)
             {
                 System.Console.WriteLine(e);
-                return 7704;
+                return MethodReject.MULTI_CURRENCY_XML_ERROR;
             }
             catch (Exception e)
             {
                 System.Console.WriteLine(e);
-                return 7701;
+                return MethodReject.MULTI_CURRENCY_LOAD_FAILED;
             }
         }
 
@@ -165,8 +165,8 @@ namespace FENSAREX.BAXI
 
         private Boolean IsNumeric(string s)
         {
-            int outOut;
-            return int.TryParse(s, out outOut);
+            int parsedValue;
+            return int.TryParse(s, out parsedValue);
         }
 
         /// <summary>
@@ -175,18 +175,18 @@ namespace FENSAREX.BAXI
         /// </summary>
         public String FindPAN(int pan)
         {
-            foreach (KeyValuePair<int, string> KeyValuePair in MultiCurrencyBINTable)
+            foreach (KeyValuePair<int, string> entry in MultiCurrencyBINTable)
             {
-                if (KeyValuePair.Key == pan)
+                if (entry.Key == pan)
                 {
-                    return KeyValuePair.Value;
+                    return entry.Value;
                 }
             }
-            foreach (KeyValuePair<int, string> KeyValuePair in MultiCurrencyBINTable)
+            foreach (KeyValuePair<int, string> entry in MultiCurrencyBINTable)
             {
-                if (KeyValuePair.Key == -1)
+                if (entry.Key == -1)
                 {
-                    return KeyValuePair.Value;
+                    return entry.Value;
                 }
             }
             return "";
@@ -194,11 +194,11 @@ namespace FENSAREX.BAXI
 
         public String FindCurrency(string operid)
         {
-            foreach (KeyValuePair<string, string> KeyValuePair in OperIDCurrencyCodeTable)
+            foreach (KeyValuePair<string, string> entry in OperIDCurrencyCodeTable)
             {
-                if (KeyValuePair.Key == operid)
+                if (entry.Key == operid)
                 {
-                    return KeyValuePair.Value;
+                    return entry.Value;
                 }
             }
             return "";

@@ -41,14 +41,14 @@ namespace FENSAREX.BAXI
         }
 
         /// <summary>
-        /// stringIn is a WMI class name. Every instance is listed with all of its class properties,
+        /// wmiClassName is a WMI class name. Every instance is listed with all of its class properties,
         /// and a blank line separates instances.
         /// </summary>
-        private static string DeviceInformation(String stringIn, string threadId)
+        private static string DeviceInformation(String wmiClassName, string threadId)
         {
             StringBuilder sb = new StringBuilder(String.Empty);
 
-            ManagementClass managementClass = new ManagementClass(stringIn);
+            ManagementClass managementClass = new ManagementClass(wmiClassName);
 
             ManagementObjectCollection managementObjectCollection = managementClass.GetInstances();
 

@@ -98,7 +98,7 @@ namespace NetBaxi
        /// </summary>
         public const string MsgRouterIpAddress="MsgRouterIpAddress";
         /// <summary>
-        /// These names have no DXML summaries; each constant's text equals its name and is the key
+        /// These names have no XML doc summaries; each constant's text equals its name and is the key
         /// looked up in DefaultValues.
         /// </summary>
         public const string UseSplitDisplayText="UseSplitDisplayText";

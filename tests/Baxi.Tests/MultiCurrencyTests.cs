@@ -35,11 +35,11 @@ namespace Baxi.Tests
         }
 
         [Theory]
-        [InlineData("<MultiCurrency><Terminal OperID=", 7704)]
-        [InlineData("<MultiCurrency><Terminal CurrencyCode=\"578\"/></MultiCurrency>", 7702)]
-        [InlineData("<MultiCurrency><Terminal OperID=\"0001\"/></MultiCurrency>", 7705)]
-        [InlineData("<MultiCurrency><Terminal OperID=\"0001\" CurrencyCode=\"578\" CurrencyFile=\"missing.txt\"/></MultiCurrency>", 7707)]
-        [InlineData(null, 7703)]
+        [InlineData("<MultiCurrency><Terminal OperID=", MethodReject.MULTI_CURRENCY_XML_ERROR)]
+        [InlineData("<MultiCurrency><Terminal CurrencyCode=\"578\"/></MultiCurrency>", MethodReject.MULTI_CURRENCY_OPERID_MISSING)]
+        [InlineData("<MultiCurrency><Terminal OperID=\"0001\"/></MultiCurrency>", MethodReject.MULTI_CURRENCY_CURRENCYCODE_MISSING)]
+        [InlineData("<MultiCurrency><Terminal OperID=\"0001\" CurrencyCode=\"578\" CurrencyFile=\"missing.txt\"/></MultiCurrency>", MethodReject.MULTI_CURRENCY_FILE_NOT_EXISTING)]
+        [InlineData(null, MethodReject.MULTI_CURRENCY_FILE_ERROR)]
         public void BadFileGivesItsErrorCode(string xml, int expected)
         {
             if (xml != null)
