@@ -59,7 +59,7 @@ namespace FENSAREX.BAXI
             try
             {
                 _serialPort.Open();
-                _serialPort.PinChanged += new SerialPinChangedEventHandler(SerialPINChangedHandler);
+                _serialPort.PinChanged += new SerialPinChangedEventHandler(SerialPinChangedHandler);
                 _serialPort.ErrorReceived += _serialPort_ErrorReceived;
                 _serialPort.DtrEnable = true;
                 _serialPort.RtsEnable = true;
@@ -151,13 +151,13 @@ namespace FENSAREX.BAXI
             return true;
         }
 
-        internal bool Write(string p)
+        internal bool Write(string text)
         {
             bool result = true;
 
             try
             {
-                _serialPort.Write(p);
+                _serialPort.Write(text);
             }
             catch (Exception e)
             {
@@ -168,7 +168,7 @@ namespace FENSAREX.BAXI
             return result;
         }
 
-        private void SerialPINChangedHandler(object sender, SerialPinChangedEventArgs e)
+        private void SerialPinChangedHandler(object sender, SerialPinChangedEventArgs e)
         {
             if (SerialPinChange.CDChanged == e.EventType)
                 Console.WriteLine("SerialPort PinChangedHandler: CDChanged");

@@ -73,8 +73,7 @@ namespace FENSAREX.BAXI
         {
             // Throws when the JSON has no printmsg object or no rows array, because the casts that
             // follow do not check.
-            int JsonLength = jsonString.Length;
-            System.Console.WriteLine("This is a large ECR print message and it needs to be splitted into serveral chunks and total length is: " + JsonLength);
+            System.Console.WriteLine("This is a large ECR print message and it needs to be splitted into serveral chunks and total length is: " + jsonString.Length);
             JObject printJson = JObject.Parse(jsonString);
             var rows = ((JObject)printJson[JSON_TAG_PRINT_MESSAGE])[JSON_TAG_PRINT_REQUEST_ROWS];
             var currentArray = new JArray();
@@ -151,10 +150,10 @@ namespace FENSAREX.BAXI
                         int seperatedItemCount = 0;
                         // Each split piece is sent as its own chunk, and more=0 is set only on the
                         // final piece of the last row.
-                        foreach(JObject array in newJsonArray)
+                        foreach(JObject piece in newJsonArray)
                         {
                             seperatedItemCount++;
-                            currentArray.Add(array);
+                            currentArray.Add(piece);
                             
                             JObject finalResult;
                             // A piece whose data was cut ends a chunk here, so later rows start
@@ -190,16 +189,16 @@ namespace FENSAREX.BAXI
                         // The final chunk carries no trailing comma, so only the item size is
                         // added.
                         arraryOffset += itemSize;
-                        JObject tempGUI = addJsonPrintMsgHeader(currentArray, false);
+                        JObject lastChunk = addJsonPrintMsgHeader(currentArray, false);
                         GuiCommand gui;
-                        if (!JsonParser.BuildGuiCmdSendDataFromJson(tempGUI.ToString(Formatting.None), subFunction, out gui))
+                        if (!JsonParser.BuildGuiCmdSendDataFromJson(lastChunk.ToString(Formatting.None), subFunction, out gui))
                         {
                             return null;
                         }
 
                         splittedMsgList.AddLast(gui);
                         currentArray = new JArray();
-                        System.Console.WriteLine("This is last part and length is: " + tempGUI.ToString(Formatting.None).Length);
+                        System.Console.WriteLine("This is last part and length is: " + lastChunk.ToString(Formatting.None).Length);
                     }
                     else
                     {
@@ -234,8 +233,6 @@ namespace FENSAREX.BAXI
         /// </summary>
         private static JArray splitJsonPrintMsg(JObject dict, int maxMessageSize)
         {
-            new JsonParser();
-
             // 1. Get the struct size exceud the data need to be splitted
             var oldItem = (JObject)dict.DeepClone();
             oldItem.Remove("data");
@@ -244,11 +241,11 @@ namespace FENSAREX.BAXI
             int oldItemSize = oldItem.ToString().Length;
 
             string splitData;
-            int JsonLength;
+            int dataLength;
             if (dict["data"] != null)
             {
                 splitData = dict["data"].ToString();
-                JsonLength = splitData.Length;
+                dataLength = splitData.Length;
             }
             else
             {
@@ -275,7 +272,7 @@ namespace FENSAREX.BAXI
 
             // This always holds for non-empty data, so the first piece always carries more=1 even
             // when its data fits in full.
-            if (dataOffset < JsonLength)
+            if (dataOffset < dataLength)
             {
                 oldItem.Add(JSON_TAG_PRINT_BARCODE_REQUEST_BITMAP_MORE, 1);
                 currentRecvLength = currentRecvLength - JSON_ECR_PRINT_COMMA_SIZE - JSON_ECR_PRINT_APPEND_MORE_TAG_SIZE;
@@ -283,16 +280,15 @@ namespace FENSAREX.BAXI
 
             // 2. Get the first splitted part
             int seperatedSize = currentRecvLength - oldItemSize;
-            int dataSplit = (JsonLength - dataOffset) > seperatedSize ? seperatedSize : (JsonLength - dataOffset);
+            int dataSplit = (dataLength - dataOffset) > seperatedSize ? seperatedSize : (dataLength - dataOffset);
             
-            JArray firstResult = new JArray();
-            string Data = splitData.Substring(dataOffset, dataSplit);
-            oldItem.Add("data", Data);
+            JArray pieces = new JArray();
+            oldItem.Add("data", splitData.Substring(dataOffset, dataSplit));
             dataOffset += dataSplit;
-            firstResult.Add(oldItem);
+            pieces.Add(oldItem);
 
             // 3. Get the left splitted item
-            while (dataOffset < JsonLength)
+            while (dataOffset < dataLength)
             {
                 JObject dictNew = new JObject();
                 currentRecvLength = maxMessageSize - JSON_ECR_PRINT_PLACEHOLDER_SIZE - JSON_ECR_PRINT_APPEND_MORE_TAG_SIZE - JSON_ECR_PRINT_COMMA_SIZE - JSON_ECR_PRINT_DATA_TAG_SIZE - JSON_ECR_PRINT_COMMA_SIZE;
@@ -300,22 +296,21 @@ namespace FENSAREX.BAXI
                 // Later pieces also pay for the type tag and the type value length.
                 currentRecvLength = currentRecvLength - JSON_ECR_PRINT_TYPE_TAG_SIZE - typeLength;
 
-                dataSplit = ((JsonLength - dataOffset) > currentRecvLength) ? currentRecvLength : (JsonLength - dataOffset);
+                dataSplit = ((dataLength - dataOffset) > currentRecvLength) ? currentRecvLength : (dataLength - dataOffset);
                 // When more data follows, the piece is cut short to leave room for its own
                 // "more":1 tag.
-                if ((JsonLength - dataOffset) > dataSplit)
+                if ((dataLength - dataOffset) > dataSplit)
                 {
                     dictNew.Add(JSON_TAG_PRINT_BARCODE_REQUEST_BITMAP_MORE, 1);
                     dataSplit = dataSplit - JSON_ECR_PRINT_APPEND_MORE_TAG_SIZE - JSON_ECR_PRINT_COMMA_SIZE;
                 }
 
-                Data = splitData.Substring(dataOffset, dataSplit);
-                dictNew.Add("data", Data);
+                dictNew.Add("data", splitData.Substring(dataOffset, dataSplit));
                 dataOffset += dataSplit;
-                firstResult.Add(dictNew);
+                pieces.Add(dictNew);
             }
 
-            return firstResult;
+            return pieces;
         }
     }
 }

@@ -227,37 +227,37 @@ namespace FENSAREX.BAXI {
 		/// </summary>
 		private void SerialReceivedHandler(byte[] msg)
 		{
-			string tmp = UTF8Encoding.UTF8.GetString (msg);
+			string received = UTF8Encoding.UTF8.GetString (msg);
 			Console.WriteLine ("SerialReceivedHandler received length=" +
-				tmp.Length.ToString () + " data=" +
-				tmp);
+				received.Length.ToString () + " data=" +
+				received);
 
-			_rxBuffer.Append (tmp);
+			_rxBuffer.Append (received);
 
-			string start = _rxBuffer.ToString ();
-			if (start.Length > 2) {
+			string buffered = _rxBuffer.ToString ();
+			if (buffered.Length > 2) {
 
 				// Split the buffer on \r\n matches in the input string.   
-				String[] substrings = Regex.Split (start, "\r\n");  
+				String[] substrings = Regex.Split (buffered, "\r\n");  
 				if (substrings.Length > 0)  
 				{
-					foreach (String match in substrings.Take (substrings.Length - 1)) {
-						Console.WriteLine ("splitted out: " + match);
+					foreach (String line in substrings.Take (substrings.Length - 1)) {
+						Console.WriteLine ("splitted out: " + line);
 						// Only an exact "OK" counts as success, while any line ending in "ERR" is
 						// an error. Empty pieces, such as one between two "\r\n", raise no
 						// event.
-						if (match.Equals ("OK")) {
+						if (line.Equals ("OK")) {
 
 							_evHandler.Invoke (this, new BLEEvent(BLEEvent.EventType.SUCCESS));
 
-						} else if (match.EndsWith ("ERR")) {
+						} else if (line.EndsWith ("ERR")) {
 
 							_evHandler.Invoke (this, new BLEEvent(BLEEvent.EventType.COMMAND_ERROR));
 
 						} else {
-							Console.WriteLine ("data? length=" + match.Length.ToString ());
-							if (match.Length != 0) {
-								_evHandler.Invoke (this, new BLEEvent (BLEEvent.EventType.DATA, match));
+							Console.WriteLine ("data? length=" + line.Length.ToString ());
+							if (line.Length != 0) {
+								_evHandler.Invoke (this, new BLEEvent (BLEEvent.EventType.DATA, line));
 							} 
 						}
 					}	

@@ -43,15 +43,15 @@ namespace FENSAREX.BAXI
         /// </summary>
         protected override void OnRxChar(byte[] ch, uint len)
         {
-            byte[] tmpbuf = new byte[len];
+            byte[] received = new byte[len];
             for (int i = 0; i < len; i++)
             {
-                tmpbuf[i] = ch[i];
+                received[i] = ch[i];
             }
 
             if (OnRxData != null)
             {
-                OnRxData(tmpbuf);
+                OnRxData(received);
             }
         }
 

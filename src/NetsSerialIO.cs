@@ -221,7 +221,7 @@ namespace FENSAREX.BAXI
                 }
                 catch (CommPortException ex)
                 {
-                    LogCommand msg = new LogCommand("NetsSerialIO.Open Port=" + _commBase.Settings.port.ToString() + " failed With error= " + ex.ToString());
+                    LogCommand msg = new LogCommand("NetsSerialIO.Open Port=" + _commBase.Settings.port + " failed With error= " + ex.ToString());
                     _QODFS13Controller.Send(msg, false);
                     ret = false;
                 }

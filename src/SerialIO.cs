@@ -30,16 +30,16 @@ namespace FENSAREX.BAXI
         /// </summary>
         internal static int GetPortNumFromPortString(string portName)
         {
-            int num;
+            int portNum;
             if (string.IsNullOrEmpty(portName))
             {
                 return -1;
             }
             if (portName.StartsWith(LINUX_PORT_PREFIX, StringComparison.Ordinal))
             {
-                if (int.TryParse(portName.Substring(LINUX_PORT_PREFIX.Length), NumberStyles.None, CultureInfo.InvariantCulture, out num) && num >= 0)
+                if (int.TryParse(portName.Substring(LINUX_PORT_PREFIX.Length), NumberStyles.None, CultureInfo.InvariantCulture, out portNum) && portNum >= 0)
                 {
-                    return num + 1;
+                    return portNum + 1;
                 }
                 return -1;
             }
@@ -48,9 +48,9 @@ namespace FENSAREX.BAXI
             string name = portName.StartsWith(@"\\.\", StringComparison.Ordinal) ? portName.Substring(4) : portName;
             if (name.StartsWith(WINDOWS_PORT_PREFIX, StringComparison.OrdinalIgnoreCase))
             {
-                if (int.TryParse(name.Substring(WINDOWS_PORT_PREFIX.Length), NumberStyles.None, CultureInfo.InvariantCulture, out num) && num > 0)
+                if (int.TryParse(name.Substring(WINDOWS_PORT_PREFIX.Length), NumberStyles.None, CultureInfo.InvariantCulture, out portNum) && portNum > 0)
                 {
-                    return num;
+                    return portNum;
                 }
             }
             return -1;

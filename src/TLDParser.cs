@@ -186,13 +186,13 @@ namespace FENSAREX.BAXI
             return returncode;
         }
 
-        internal static void BuildTLDField(byte[] type, byte[] data, out byte[] tldField)
+        internal static void BuildTLDField(byte[] tag, byte[] data, out byte[] tldField)
         {
             tldField = null;
 
             // Only a four-byte tag is accepted, and any other length leaves tldField null without
             // error.
-            if (type.Length == TLD_FIELD_MIN_LENGTH - 6)
+            if (tag.Length == TLD_FIELD_MIN_LENGTH - 6)
             {
 
                 // The length is written as four zero-padded digits, so 42 becomes 0042 and the
@@ -209,7 +209,7 @@ namespace FENSAREX.BAXI
 
                 // Header of 10, then the data, then one RS.
                 tldField = new byte[data.Length + TLD_FIELD_MIN_LENGTH + 1];
-                Array.Copy(type, 0, tldField, 0, type.Length);
+                Array.Copy(tag, 0, tldField, 0, tag.Length);
                 tldField[TLD_FIELD_MIN_LENGTH - 6] = US;
                 // The four length digits go at offsets 5 to 8, between the two US bytes.
                 Array.Copy(byteLenTab, 0, tldField, TLD_FIELD_MIN_LENGTH - 5, TLD_FIELD_MIN_LENGTH / 2 - 1);
