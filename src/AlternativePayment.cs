@@ -127,19 +127,19 @@ namespace FENSAREX.BAXI
 
         internal void HandleTimeouts()
         {
-            int i;
+            int timeout;
             try
             {
                 // Each value is taken only if the host string parses as an integer. Otherwise the
                 // constructor defaults stay in place.
-                if (Int32.TryParse(agnes.DeviceTimeout, out i))
-                    DeviceTimeout = i;
-                if (Int32.TryParse(agnes.HostNonResponseTimeout, out i))
-                HostNonResponseTimeout = i;
-                if (Int32.TryParse(agnes.AlternativePaymentTimeout, out i))
-                    AlternativePaymentTimeout = i;
-                if (Int32.TryParse(agnes.NonResponseTimeout, out i))
-                    NonResponseTimeout = i;
+                if (Int32.TryParse(agnes.DeviceTimeout, out timeout))
+                    DeviceTimeout = timeout;
+                if (Int32.TryParse(agnes.HostNonResponseTimeout, out timeout))
+                HostNonResponseTimeout = timeout;
+                if (Int32.TryParse(agnes.AlternativePaymentTimeout, out timeout))
+                    AlternativePaymentTimeout = timeout;
+                if (Int32.TryParse(agnes.NonResponseTimeout, out timeout))
+                    NonResponseTimeout = timeout;
             }
             catch (Exception e)
             {
@@ -223,10 +223,10 @@ namespace FENSAREX.BAXI
         /// <summary>
         /// Lowercase hex with two digits per byte, for example {0x01, 0xAB} gives "01ab".
         /// </summary>
-        private string ByteArrayToString(byte[] ba)
+        private string ByteArrayToString(byte[] bytes)
         {
-            StringBuilder hex = new StringBuilder(ba.Length * 2);
-            foreach (byte b in ba)
+            StringBuilder hex = new StringBuilder(bytes.Length * 2);
+            foreach (byte b in bytes)
                 hex.AppendFormat("{0:x2}", b);
             return hex.ToString();
         }
@@ -302,30 +302,30 @@ namespace FENSAREX.BAXI
             if (BlueEvent.EventType.EV_DATA != ev.eventType)
                 throw new Exception("HandleDataFromMobile: assert");
 
-            String s = System.Text.Encoding.UTF8.GetString(ev.data);
+            String json = System.Text.Encoding.UTF8.GetString(ev.data);
 
-            IncomingMobileMessage im = null;
+            IncomingMobileMessage incomingMessage = null;
 
             try
             {
-                im = IncomingMobileMessage.Create(s);
+                incomingMessage = IncomingMobileMessage.Create(json);
             }
             catch (Exception e)
             {
                 Console.WriteLine("Invalid message received from phone, cancelling transaction: " + e.ToString());
-                // A message that cannot be parsed cancels the phone session. Because im stays
-                // null, the method then returns below.
+                // A message that cannot be parsed cancels the phone session. Because
+                // incomingMessage stays null, the method then returns below.
                 agnes.blueaccess.SendCancel();
             }
             
-            if (im == null)
+            if (incomingMessage == null)
             {
                 Console.WriteLine("HandleDataFromMobile: unable to parse json from mobile device");
                 return;
             }
             // The phone's init message answers with the merchant data and moves the state to
             // InitAgnesSession_OK. That state is what Pay checks after its wait.
-            if (im.GetType() == typeof(IncomingMobileInitMessage))
+            if (incomingMessage.GetType() == typeof(IncomingMobileInitMessage))
             {
                 tmrDeviceTimeout.Stop();
                 OnSessionStartMessage session = new OnSessionStartMessage(merchantInfo);
@@ -336,18 +336,18 @@ namespace FENSAREX.BAXI
                 Console.WriteLine("autoEventReadyToPay.Set");
                 autoEventReadyToPay.Set();
             }
-            else if (im.GetType() == typeof(IncomingSetDataMessage))
+            else if (incomingMessage.GetType() == typeof(IncomingSetDataMessage))
             {
-                IncomingSetDataMessage setData = (IncomingSetDataMessage)im;
+                IncomingSetDataMessage setData = (IncomingSetDataMessage)incomingMessage;
                 Console.WriteLine("Incoming SetData message");
 
                 OnSetData setdataMsg = new OnSetData(setData.Id, "SUCCESS", "");
                 Console.WriteLine("OnSetData?: " + setdataMsg.ToJSON());
                 agnes.blueaccess.SendData(Encoding.UTF8.GetBytes(setdataMsg.ToJSON()));
             }
-            else if (im.GetType() == typeof(IncomingProcessPaymentMessage))
+            else if (incomingMessage.GetType() == typeof(IncomingProcessPaymentMessage))
             {
-                IncomingProcessPaymentMessage processPaymentMsg = (IncomingProcessPaymentMessage)im;
+                IncomingProcessPaymentMessage processPaymentMsg = (IncomingProcessPaymentMessage)incomingMessage;
                 tmrConsumerNonResponseTimeout.Stop();
 
                 // A reply carrying a transaction id other than the one sent in Pay returns without
@@ -358,14 +358,14 @@ namespace FENSAREX.BAXI
                     return;
                 }
 
-                PaymentRequest pr = new PaymentRequest();
-                pr.OrderNumber = orderNbr;
-                pr.CurrencyCode = currency;
-                pr.TransactionID = transactionID;
-                pr.Amount = Amount;
-                pr.WalletProviderId = processPaymentMsg.WalletProviderId;
-                pr.cryptogramKeyIndex = processPaymentMsg.cryptogramKeyIndex;
-                pr.cryptogramData = processPaymentMsg.cryptogramData;
+                PaymentRequest paymentRequest = new PaymentRequest();
+                paymentRequest.OrderNumber = orderNbr;
+                paymentRequest.CurrencyCode = currency;
+                paymentRequest.TransactionID = transactionID;
+                paymentRequest.Amount = Amount;
+                paymentRequest.WalletProviderId = processPaymentMsg.WalletProviderId;
+                paymentRequest.cryptogramKeyIndex = processPaymentMsg.cryptogramKeyIndex;
+                paymentRequest.cryptogramData = processPaymentMsg.cryptogramData;
                 Console.WriteLine("Invoking payment");
                 // From here on EndSession is ignored. The outcome now comes only from
                 // OnPaymentSuccess, OnPaymentFailure or the host timer.
@@ -374,7 +374,7 @@ namespace FENSAREX.BAXI
                 // stop it.
                 tmrHostNonResponseTimeout.Start();
                 
-                if (!agnes.InvokePaymentAsync(pr))
+                if (!agnes.InvokePaymentAsync(paymentRequest))
                 {
                     Console.WriteLine("InvokePaymentAsync failed, already in progress?");
                 }
@@ -387,8 +387,7 @@ namespace FENSAREX.BAXI
         /// </summary>
         private void GenerateTransactionID()
         {
-            Guid g = Guid.NewGuid();
-            String newGuid = g.ToString();
+            String newGuid = Guid.NewGuid().ToString();
             newGuid = newGuid.Replace("-", "");
 
             transactionID = newGuid;
@@ -401,8 +400,6 @@ namespace FENSAREX.BAXI
 
         private void OnBlueEventReceived(Object source, BlueEventArgs args)
         {
-            String tmpString;
-
             BlueEvent ev = args.blueEvent;
             switch (ev.eventType)
             {
@@ -416,8 +413,7 @@ namespace FENSAREX.BAXI
                     break;
 
                 case BlueEvent.EventType.EV_VERSION:
-                    tmpString = ByteArrayToString(ev.data);
-                    Console.WriteLine("BlueEvent: EV_VERSION - " + tmpString);
+                    Console.WriteLine("BlueEvent: EV_VERSION - " + ByteArrayToString(ev.data));
                     break;
 
                 case BlueEvent.EventType.EV_CANCELLED:
@@ -477,11 +473,11 @@ namespace FENSAREX.BAXI
             // returns false.
             if (merchantInfo.Parse(initResult.json_reply))
             {
-                string tmpString;
-                tmpString = "Merchant info parsed successful:\n" + initResult.json_reply;
+                string logText;
+                logText = "Merchant info parsed successful:\n" + initResult.json_reply;
 
-                _fileAccess.WriteToLog(enTraceLevel.LOG_TRACE, tmpString, false);
-                Console.WriteLine(tmpString);
+                _fileAccess.WriteToLog(enTraceLevel.LOG_TRACE, logText, false);
+                Console.WriteLine(logText);
 
                 SetupBAColors();
 
@@ -521,11 +517,11 @@ namespace FENSAREX.BAXI
         {
             Console.WriteLine("OnPaymentSuccess: " + result.json_reply);
             tmrHostNonResponseTimeout.Stop();
-            OnPaymentSuccessMessage ok = new OnPaymentSuccessMessage(result.json_reply);
-            Console.WriteLine("Payment approved: " + ok.Receipt.ToString());            
+            OnPaymentSuccessMessage successMessage = new OnPaymentSuccessMessage(result.json_reply);
+            Console.WriteLine("Payment approved: " + successMessage.Receipt.ToString());            
             // The result is sent to the phone before the session is ended with reason 3, and the
             // till is notified last.
-            agnes.blueaccess.SendData(Encoding.UTF8.GetBytes(ok.ToMobileJSON()));
+            agnes.blueaccess.SendData(Encoding.UTF8.GetBytes(successMessage.ToMobileJSON()));
             tmrAlternativePaymentTimeout.Stop();
             EndBASession(3);
             PaymentState = AlternativePaymentStates.PaymentOK;
@@ -540,11 +536,11 @@ namespace FENSAREX.BAXI
             _fileAccess.WriteToLog(enTraceLevel.LOG_ERR, error.json, false);
 
             tmrHostNonResponseTimeout.Stop();
-            OnPaymentFailureMessage fail = new OnPaymentFailureMessage(
+            OnPaymentFailureMessage failureMessage = new OnPaymentFailureMessage(
                 error.json, error.exception);
             // The failure is sent to the phone before the session is ended with reason 1, and the
             // till is notified last.
-            agnes.blueaccess.SendData(Encoding.UTF8.GetBytes(fail.ToMobileJSON()));
+            agnes.blueaccess.SendData(Encoding.UTF8.GetBytes(failureMessage.ToMobileJSON()));
 
             tmrAlternativePaymentTimeout.Stop();
             EndBASession(1);

@@ -23,9 +23,9 @@ namespace FENSAREX.BAXI
 
         static string _pathForBaxiIni = "";
 
-        public FileAccess(BaxiCtrl bc)
+        public FileAccess(BaxiCtrl baxiCtrl)
         {
-            _baxiCtrl = bc;
+            _baxiCtrl = baxiCtrl;
 
             _bInitialized = false;
 
@@ -71,14 +71,12 @@ namespace FENSAREX.BAXI
 
         private String GetLogFileLine(String data)
         {
-            DateTime thisDay = System.DateTime.Now;
+            DateTime now = System.DateTime.Now;
             // This is the time of day only. The date is already in the log file name.
-            string timeStamp = thisDay.TimeOfDay.ToString();
+            string timeStamp = now.TimeOfDay.ToString();
 
-            String str = timeStamp + "  :  " +
+            return timeStamp + "  :  " +
                 data + Environment.NewLine;
-
-            return str;
         }
 
         /// <summary>
@@ -96,78 +94,78 @@ namespace FENSAREX.BAXI
         /// </summary>
         private String GetHeader()
         {
-            String strL = GetLogFileLine(_baxiCtrl.Version);
-            strL = strL + GetLogFileLine("PATH: " + _pathForBaxiIni);
-            strL = strL + GetLogFileLine("BAXI------------------------------------------------");
-            strL = strL + GetLogFileLine("LogFilePath            = " + _baxiCtrl.LogFilePath);
-            strL = strL + GetLogFileLine("LogFilePrefix          = " + _baxiCtrl.LogFilePrefix);
-            strL = strL + GetLogFileLine("LogAutoDeleteDays      = " + _baxiCtrl.LogAutoDeleteDays);
-            strL = strL + GetLogFileLine("TraceLevel             = " + _baxiCtrl.TraceLevel);
-            strL = strL + GetLogFileLine("DeviceString           = " + _baxiCtrl.DeviceString);
-            strL = strL + GetLogFileLine("TERMINAL--------------------------------------------");
-            strL = strL + GetLogFileLine("BaudRate               = " + _baxiCtrl.BaudRate);
-            strL = strL + GetLogFileLine("ComPort                = " + _baxiCtrl.ComPort);
-            strL = strL + GetLogFileLine("PowerCycleCheck        = " + _baxiCtrl.PowerCycleCheck);
-            strL = strL + GetLogFileLine("TidSupervision         = " + _baxiCtrl.TidSupervision);
-            strL = strL + GetLogFileLine("HOST------------------------------------------------");
-            strL = strL + GetLogFileLine("HostPort               = " + _baxiCtrl.HostPort);
-            strL = strL + GetLogFileLine("HostIpAddress          = " + _baxiCtrl.HostIpAddress);
-            strL = strL + GetLogFileLine("DEVICEATTRIBUTES------------------------------------");
-            strL = strL + GetLogFileLine("VendorInfoExtended     = " + _baxiCtrl.VendorInfoExtended);
-            strL = strL + GetLogFileLine("CutterSupport          = " + _baxiCtrl.CutterSupport);
-            strL = strL + GetLogFileLine("PrinterWidth           = " + _baxiCtrl.PrinterWidth);
-            strL = strL + GetLogFileLine("DisplayWidth           = " + _baxiCtrl.DisplayWidth);
-            strL = strL + GetLogFileLine("IndicateEotTrans       = " + _baxiCtrl.IndicateEotTransaction);
-            strL = strL + GetLogFileLine("AutoGetCustomerInfo    = " + _baxiCtrl.AutoGetCustomerInfo);
-            strL = strL + GetLogFileLine("TerminalReady          = " + _baxiCtrl.TerminalReady);
-            strL = strL + GetLogFileLine("UseDisplayTextID       = " + _baxiCtrl.UseDisplayTextID);
-            strL = strL + GetLogFileLine("UseExtendedLocalMode   = " + _baxiCtrl.UseExtendedLocalMode);
-            strL = strL + GetLogFileLine("UseSplitDisplayText    = " + _baxiCtrl.UseSplitDisplayText);
-            strL = strL + GetLogFileLine("Use2KBuffer            = " + _baxiCtrl.Use2KBuffer);
-            strL = strL + GetLogFileLine("AlwaysUseTotalAmountInExtendedLM = " + _baxiCtrl.AlwaysUseTotalAmountInExtendedLM);
-            strL = strL + GetLogFileLine("TCPIPSERVER--    ---------------------------------------");
-            strL = strL + GetLogFileLine("SocketListener         = " + _baxiCtrl.SocketListener);
-            strL = strL + GetLogFileLine("SocketListenerPort     = " + _baxiCtrl.SocketListenerPort);
-            strL = strL + GetLogFileLine("SocketListenerAddress     = " + _baxiCtrl.SocketListenerAddress);
-            strL = strL + GetLogFileLine("BluetoothTunnel        = " + _baxiCtrl.BluetoothTunnel);
-            strL = strL + GetLogFileLine("LinkControlTimeout        = " + _baxiCtrl._LinkControlTimeout);
-            strL = strL + GetLogFileLine("PinByPass              = " + _baxiCtrl.PinByPass);
-            strL = strL + GetLogFileLine("EnableECR              = " + _baxiCtrl.EnableEcrForm);
+            String header = GetLogFileLine(_baxiCtrl.Version);
+            header = header + GetLogFileLine("PATH: " + _pathForBaxiIni);
+            header = header + GetLogFileLine("BAXI------------------------------------------------");
+            header = header + GetLogFileLine("LogFilePath            = " + _baxiCtrl.LogFilePath);
+            header = header + GetLogFileLine("LogFilePrefix          = " + _baxiCtrl.LogFilePrefix);
+            header = header + GetLogFileLine("LogAutoDeleteDays      = " + _baxiCtrl.LogAutoDeleteDays);
+            header = header + GetLogFileLine("TraceLevel             = " + _baxiCtrl.TraceLevel);
+            header = header + GetLogFileLine("DeviceString           = " + _baxiCtrl.DeviceString);
+            header = header + GetLogFileLine("TERMINAL--------------------------------------------");
+            header = header + GetLogFileLine("BaudRate               = " + _baxiCtrl.BaudRate);
+            header = header + GetLogFileLine("ComPort                = " + _baxiCtrl.ComPort);
+            header = header + GetLogFileLine("PowerCycleCheck        = " + _baxiCtrl.PowerCycleCheck);
+            header = header + GetLogFileLine("TidSupervision         = " + _baxiCtrl.TidSupervision);
+            header = header + GetLogFileLine("HOST------------------------------------------------");
+            header = header + GetLogFileLine("HostPort               = " + _baxiCtrl.HostPort);
+            header = header + GetLogFileLine("HostIpAddress          = " + _baxiCtrl.HostIpAddress);
+            header = header + GetLogFileLine("DEVICEATTRIBUTES------------------------------------");
+            header = header + GetLogFileLine("VendorInfoExtended     = " + _baxiCtrl.VendorInfoExtended);
+            header = header + GetLogFileLine("CutterSupport          = " + _baxiCtrl.CutterSupport);
+            header = header + GetLogFileLine("PrinterWidth           = " + _baxiCtrl.PrinterWidth);
+            header = header + GetLogFileLine("DisplayWidth           = " + _baxiCtrl.DisplayWidth);
+            header = header + GetLogFileLine("IndicateEotTrans       = " + _baxiCtrl.IndicateEotTransaction);
+            header = header + GetLogFileLine("AutoGetCustomerInfo    = " + _baxiCtrl.AutoGetCustomerInfo);
+            header = header + GetLogFileLine("TerminalReady          = " + _baxiCtrl.TerminalReady);
+            header = header + GetLogFileLine("UseDisplayTextID       = " + _baxiCtrl.UseDisplayTextID);
+            header = header + GetLogFileLine("UseExtendedLocalMode   = " + _baxiCtrl.UseExtendedLocalMode);
+            header = header + GetLogFileLine("UseSplitDisplayText    = " + _baxiCtrl.UseSplitDisplayText);
+            header = header + GetLogFileLine("Use2KBuffer            = " + _baxiCtrl.Use2KBuffer);
+            header = header + GetLogFileLine("AlwaysUseTotalAmountInExtendedLM = " + _baxiCtrl.AlwaysUseTotalAmountInExtendedLM);
+            header = header + GetLogFileLine("TCPIPSERVER--    ---------------------------------------");
+            header = header + GetLogFileLine("SocketListener         = " + _baxiCtrl.SocketListener);
+            header = header + GetLogFileLine("SocketListenerPort     = " + _baxiCtrl.SocketListenerPort);
+            header = header + GetLogFileLine("SocketListenerAddress     = " + _baxiCtrl.SocketListenerAddress);
+            header = header + GetLogFileLine("BluetoothTunnel        = " + _baxiCtrl.BluetoothTunnel);
+            header = header + GetLogFileLine("LinkControlTimeout        = " + _baxiCtrl._LinkControlTimeout);
+            header = header + GetLogFileLine("PinByPass              = " + _baxiCtrl.PinByPass);
+            header = header + GetLogFileLine("EnableECR              = " + _baxiCtrl.EnableEcrForm);
 
-            strL = strL + GetLogFileLine("OTHER--    ---------------------------------------");
-            strL = strL + GetLogFileLine("AutoGetCustomerInfo    = " + _baxiCtrl.AutoGetCustomerInfo);
-            strL = strL + GetLogFileLine("BeaconServiceUUID      = " + _baxiCtrl.BeaconServiceUUID);
-            strL = strL + GetLogFileLine("BLESerialPort          = " + _baxiCtrl.BLESerialPort);
-            strL = strL + GetLogFileLine("ClientID               = " + _baxiCtrl.ClientID);
-            strL = strL + GetLogFileLine("CurrencyCode           = " + _baxiCtrl.CurrencyCode);
-            strL = strL + GetLogFileLine("EcrFormLanguage        = " + _baxiCtrl.EcrFormLanguage);
-            strL = strL + GetLogFileLine("LedEnabled             = " + _baxiCtrl.LedEnabled);
-            strL = strL + GetLogFileLine("MerchantId             = " + _baxiCtrl.MerchantId);
-            strL = strL + GetLogFileLine("MerchantUrl            = " + _baxiCtrl.MerchantUrl);
-            strL = strL + GetLogFileLine("MethodRejectCode       = " + _baxiCtrl.MethodRejectCode);
-            strL = strL + GetLogFileLine("MethodRejectInfo       = " + _baxiCtrl.MethodRejectInfo);
-            strL = strL + GetLogFileLine("MobileInfra            = " + _baxiCtrl.MobileInfra);
-            strL = strL + GetLogFileLine("MsgRouterIpAddress     = " + _baxiCtrl.MsgRouterIpAddress);
-            strL = strL + GetLogFileLine("MsgRouterOn            = " + _baxiCtrl.MsgRouterOn);
-            strL = strL + GetLogFileLine("MsgRouterPort          = " + _baxiCtrl.MsgRouterPort);
-            strL = strL + GetLogFileLine("MultiCurrencyPath      = " + _baxiCtrl.MultiCurrencyPath);
-            strL = strL + GetLogFileLine("MultiInstanceConfigFile= " + _baxiCtrl.MultiInstanceConfigFile);
-            strL = strL + GetLogFileLine("PaymentUrl             = " + _baxiCtrl.PaymentUrl);
-            strL = strL + GetLogFileLine("PowerCycleCheck        = " + _baxiCtrl.PowerCycleCheck);
-            strL = strL + GetLogFileLine("PreventLoyaltyFromPurchase= " + _baxiCtrl.PreventLoyaltyFromPurchase);
-            strL = strL + GetLogFileLine("SerialDriver           = " + _baxiCtrl.SerialDriver);
-            strL = strL + GetLogFileLine("TerminalDeviceData_TLD = " + _baxiCtrl.TerminalDeviceData_TLD);
-            strL = strL + GetLogFileLine("TerminalID             = " + _baxiCtrl.TerminalID);
-            strL = strL + GetLogFileLine("TerminalSwVersion      = " + _baxiCtrl.TerminalSwVersion);
-            strL = strL + GetLogFileLine("TermType               = " + _baxiCtrl.TermType);
-            strL = strL + GetLogFileLine("Token                  = " + MaskSecret(_baxiCtrl.Token));
-            strL = strL + GetLogFileLine("UseMultiCurrency       = " + _baxiCtrl.UseMultiCurrency);
-            strL = strL + GetLogFileLine("UseMultiInstance       = " + _baxiCtrl.UseMultiInstance);
+            header = header + GetLogFileLine("OTHER--    ---------------------------------------");
+            header = header + GetLogFileLine("AutoGetCustomerInfo    = " + _baxiCtrl.AutoGetCustomerInfo);
+            header = header + GetLogFileLine("BeaconServiceUUID      = " + _baxiCtrl.BeaconServiceUUID);
+            header = header + GetLogFileLine("BLESerialPort          = " + _baxiCtrl.BLESerialPort);
+            header = header + GetLogFileLine("ClientID               = " + _baxiCtrl.ClientID);
+            header = header + GetLogFileLine("CurrencyCode           = " + _baxiCtrl.CurrencyCode);
+            header = header + GetLogFileLine("EcrFormLanguage        = " + _baxiCtrl.EcrFormLanguage);
+            header = header + GetLogFileLine("LedEnabled             = " + _baxiCtrl.LedEnabled);
+            header = header + GetLogFileLine("MerchantId             = " + _baxiCtrl.MerchantId);
+            header = header + GetLogFileLine("MerchantUrl            = " + _baxiCtrl.MerchantUrl);
+            header = header + GetLogFileLine("MethodRejectCode       = " + _baxiCtrl.MethodRejectCode);
+            header = header + GetLogFileLine("MethodRejectInfo       = " + _baxiCtrl.MethodRejectInfo);
+            header = header + GetLogFileLine("MobileInfra            = " + _baxiCtrl.MobileInfra);
+            header = header + GetLogFileLine("MsgRouterIpAddress     = " + _baxiCtrl.MsgRouterIpAddress);
+            header = header + GetLogFileLine("MsgRouterOn            = " + _baxiCtrl.MsgRouterOn);
+            header = header + GetLogFileLine("MsgRouterPort          = " + _baxiCtrl.MsgRouterPort);
+            header = header + GetLogFileLine("MultiCurrencyPath      = " + _baxiCtrl.MultiCurrencyPath);
+            header = header + GetLogFileLine("MultiInstanceConfigFile= " + _baxiCtrl.MultiInstanceConfigFile);
+            header = header + GetLogFileLine("PaymentUrl             = " + _baxiCtrl.PaymentUrl);
+            header = header + GetLogFileLine("PowerCycleCheck        = " + _baxiCtrl.PowerCycleCheck);
+            header = header + GetLogFileLine("PreventLoyaltyFromPurchase= " + _baxiCtrl.PreventLoyaltyFromPurchase);
+            header = header + GetLogFileLine("SerialDriver           = " + _baxiCtrl.SerialDriver);
+            header = header + GetLogFileLine("TerminalDeviceData_TLD = " + _baxiCtrl.TerminalDeviceData_TLD);
+            header = header + GetLogFileLine("TerminalID             = " + _baxiCtrl.TerminalID);
+            header = header + GetLogFileLine("TerminalSwVersion      = " + _baxiCtrl.TerminalSwVersion);
+            header = header + GetLogFileLine("TermType               = " + _baxiCtrl.TermType);
+            header = header + GetLogFileLine("Token                  = " + MaskSecret(_baxiCtrl.Token));
+            header = header + GetLogFileLine("UseMultiCurrency       = " + _baxiCtrl.UseMultiCurrency);
+            header = header + GetLogFileLine("UseMultiInstance       = " + _baxiCtrl.UseMultiInstance);
 
-            strL = strL + GetLogFileLine("EnableStoreBox          = " + _baxiCtrl.EnableStoreBox);
-            strL = strL + GetLogFileLine("StoreBoxAPIHost         = " + _baxiCtrl.StoreBoxAPIHost);
-            strL = strL + GetLogFileLine("StoreBoxAuthToken       = " + MaskSecret(_baxiCtrl.StoreBoxAuthToken));
-            return strL;
+            header = header + GetLogFileLine("EnableStoreBox          = " + _baxiCtrl.EnableStoreBox);
+            header = header + GetLogFileLine("StoreBoxAPIHost         = " + _baxiCtrl.StoreBoxAPIHost);
+            header = header + GetLogFileLine("StoreBoxAuthToken       = " + MaskSecret(_baxiCtrl.StoreBoxAuthToken));
+            return header;
         }
 
         /// <summary>
@@ -224,18 +222,18 @@ namespace FENSAREX.BAXI
                     _iniFileKeyValues.Add("TerminalID", terminalId);
                     while (sr.Peek() > -1)
                     {
-                        string str = sr.ReadLine();
-                        if (!str.StartsWith("#"))
+                        string line = sr.ReadLine();
+                        if (!line.StartsWith("#"))
                         {
                             // Lines starting with # are comments. A line counts as an entry only
                             // if it has exactly one '='. A value that itself contains '=' splits
                             // into three parts and the whole line is dropped.
-                            string[] split_arr = str.Split('=');
+                            string[] keyAndValue = line.Split('=');
                             // Keys are matched exactly and are case-sensitive. If a key appears
                             // twice, the first value is kept.
-                            if (split_arr.Length == 2 && !_iniFileKeyValues.ContainsKey(split_arr[0]))
+                            if (keyAndValue.Length == 2 && !_iniFileKeyValues.ContainsKey(keyAndValue[0]))
                             {
-                                _iniFileKeyValues.Add(split_arr[0], split_arr[1]);
+                                _iniFileKeyValues.Add(keyAndValue[0], keyAndValue[1]);
                             }
                         }
                     }
@@ -262,21 +260,20 @@ namespace FENSAREX.BAXI
         /// empty or a terminal ID is given. If the key is missing in that case, the result is an
         /// empty string, even if a value was set before.
         /// </summary>
-        private static string GetStringPropetyFromIniFile(string currentPropertyValue, string iniFileKey, string terminalID)
+        private static string GetStringPropertyFromIniFile(string currentPropertyValue, string iniFileKey, string terminalID)
         {
             string resultValue = "";
 
             if ((currentPropertyValue == "") || (terminalID != ""))
 
             {
-                string retStr = GetIniFileEntryValueStr(iniFileKey, terminalID);
+                string iniValue = GetIniFileEntryValueStr(iniFileKey, terminalID);
 
-                if (retStr != "")
+                if (iniValue != "")
                 {
                     // One pair of surrounding quotes is removed, so "abc" becomes abc. A value
                     // that is only quotes ends up empty.
-                    string str = retStr.TrimStart('"');
-                    resultValue = str.TrimEnd('"');
+                    resultValue = iniValue.TrimStart('"').TrimEnd('"');
                 }
             }
             else
@@ -290,7 +287,7 @@ namespace FENSAREX.BAXI
         /// -1 means "not set". A missing key or a value that is not a number also gives -1, and
         /// PopulateDefaultValues can then fill it in.
         /// </summary>
-        private static int GetIntPropetyFromIniFile(int currentPropertyValue, string iniFileKey, string terminalID)
+        private static int GetIntPropertyFromIniFile(int currentPropertyValue, string iniFileKey, string terminalID)
         {
             int resultValue = -1;
 
@@ -299,13 +296,13 @@ namespace FENSAREX.BAXI
             if ((currentPropertyValue == -1) || (terminalID != ""))
 
             {
-                string retStr = GetIniFileEntryValueStr(iniFileKey, terminalID);
+                string iniValue = GetIniFileEntryValueStr(iniFileKey, terminalID);
 
-                if (retStr != "")
+                if (iniValue != "")
                 {
                     try
                     {
-                        resultValue = Int32.Parse(retStr);
+                        resultValue = Int32.Parse(iniValue);
                     }
                     catch (Exception)
                     {
@@ -373,70 +370,70 @@ namespace FENSAREX.BAXI
                     b._TerminalID = terminalID;
                     // The prefix is read into a local variable so that the multi-instance check
                     // below can compare it with the current value before the field is changed.
-                    string logFilePrefix = GetStringPropetyFromIniFile(b._LogFilePrefix, "LogFilePrefix", terminalID);
+                    string logFilePrefix = GetStringPropertyFromIniFile(b._LogFilePrefix, "LogFilePrefix", terminalID);
 
-                    b._LogFilePath = GetStringPropetyFromIniFile(b._LogFilePath, "LogFilePath", terminalID);
+                    b._LogFilePath = GetStringPropertyFromIniFile(b._LogFilePath, "LogFilePath", terminalID);
 
-                    b._HostIpAddress = GetStringPropetyFromIniFile(b._HostIpAddress, "HostIpAddress", terminalID);
-                    b._VendorInfoExtended = GetStringPropetyFromIniFile(b._VendorInfoExtended, "VendorInfoExtended", terminalID);
+                    b._HostIpAddress = GetStringPropertyFromIniFile(b._HostIpAddress, "HostIpAddress", terminalID);
+                    b._VendorInfoExtended = GetStringPropertyFromIniFile(b._VendorInfoExtended, "VendorInfoExtended", terminalID);
 
-                    b._BaudRate = GetIntPropetyFromIniFile(b._BaudRate, "BaudRate", terminalID);
-                    b._HostPort = GetIntPropetyFromIniFile(b._HostPort, "HostPort", terminalID);
-                    b._TraceLevel = GetIntPropetyFromIniFile(b._TraceLevel, "TraceLevel", terminalID);
-                    b._ComPort = GetIntPropetyFromIniFile(b._ComPort, "ComPort", terminalID);
-                    b._DeviceString = GetStringPropetyFromIniFile(b._DeviceString, "DeviceString", terminalID);
-                    b._IndicateEotTransaction = GetIntPropetyFromIniFile(b._IndicateEotTransaction, "IndicateEotTransaction", terminalID);
-                    b._CutterSupport = GetIntPropetyFromIniFile(b._CutterSupport, "CutterSupport", terminalID);
-                    b._PrinterWidth = GetIntPropetyFromIniFile(b._PrinterWidth, "PrinterWidth", terminalID);
-                    b._DisplayWidth = GetIntPropetyFromIniFile(b._DisplayWidth, "DisplayWidth", terminalID);
-                    b._PowerCycleCheck = GetIntPropetyFromIniFile(b._PowerCycleCheck, "PowerCycleCheck", terminalID);
-                    b._TidSupervision = GetIntPropetyFromIniFile(b._TidSupervision, "TidSupervision", terminalID);
-                    b._AutoGetCustomerInfo = GetIntPropetyFromIniFile(b._AutoGetCustomerInfo, "AutoGetCustomerInfo", terminalID);
-                    b._TerminalReady = GetIntPropetyFromIniFile(b._TerminalReady, "TerminalReady", terminalID);
-                    b._UseDisplayTextID = GetIntPropetyFromIniFile(b._UseDisplayTextID, "UseDisplayTextID", terminalID);
-                    b._UseExtendedLocalMode = GetIntPropetyFromIniFile(b._UseExtendedLocalMode, "UseExtendedLocalMode", terminalID);
-
-
-                    b._SerialDriver = GetStringPropetyFromIniFile(b._SerialDriver, "SerialDriver", terminalID);
-
-                    b._MsgRouterOn = GetIntPropetyFromIniFile(b._MsgRouterOn, "MsgRouterOn", terminalID);
-                    b._MsgRouterPort = GetIntPropetyFromIniFile(b._MsgRouterPort, "MsgRouterPort", terminalID);
-                    b._MsgRouterIpAddress = GetStringPropetyFromIniFile(b._MsgRouterIpAddress, "MsgRouterIpAddress", terminalID);
-                    b._UseSplitDisplayText = GetIntPropetyFromIniFile(b._UseSplitDisplayText, "UseSplitDisplayText", terminalID);
-                    b._SocketListener = GetIntPropetyFromIniFile(b._SocketListener, "SocketListener", terminalID);
-                    b._SocketListenerPort = GetIntPropetyFromIniFile(b._SocketListenerPort, "SocketListenerPort", terminalID);
-                    b._SocketListenerAddress = GetStringPropetyFromIniFile(b._SocketListenerAddress, "SocketListenerAddress", terminalID);
-                    b._Use2KBuffer = GetIntPropetyFromIniFile(b._Use2KBuffer, "Use2KBuffer", terminalID);
+                    b._BaudRate = GetIntPropertyFromIniFile(b._BaudRate, "BaudRate", terminalID);
+                    b._HostPort = GetIntPropertyFromIniFile(b._HostPort, "HostPort", terminalID);
+                    b._TraceLevel = GetIntPropertyFromIniFile(b._TraceLevel, "TraceLevel", terminalID);
+                    b._ComPort = GetIntPropertyFromIniFile(b._ComPort, "ComPort", terminalID);
+                    b._DeviceString = GetStringPropertyFromIniFile(b._DeviceString, "DeviceString", terminalID);
+                    b._IndicateEotTransaction = GetIntPropertyFromIniFile(b._IndicateEotTransaction, "IndicateEotTransaction", terminalID);
+                    b._CutterSupport = GetIntPropertyFromIniFile(b._CutterSupport, "CutterSupport", terminalID);
+                    b._PrinterWidth = GetIntPropertyFromIniFile(b._PrinterWidth, "PrinterWidth", terminalID);
+                    b._DisplayWidth = GetIntPropertyFromIniFile(b._DisplayWidth, "DisplayWidth", terminalID);
+                    b._PowerCycleCheck = GetIntPropertyFromIniFile(b._PowerCycleCheck, "PowerCycleCheck", terminalID);
+                    b._TidSupervision = GetIntPropertyFromIniFile(b._TidSupervision, "TidSupervision", terminalID);
+                    b._AutoGetCustomerInfo = GetIntPropertyFromIniFile(b._AutoGetCustomerInfo, "AutoGetCustomerInfo", terminalID);
+                    b._TerminalReady = GetIntPropertyFromIniFile(b._TerminalReady, "TerminalReady", terminalID);
+                    b._UseDisplayTextID = GetIntPropertyFromIniFile(b._UseDisplayTextID, "UseDisplayTextID", terminalID);
+                    b._UseExtendedLocalMode = GetIntPropertyFromIniFile(b._UseExtendedLocalMode, "UseExtendedLocalMode", terminalID);
 
 
-                    b._logAutoDeleteDays = GetIntPropetyFromIniFile(b._logAutoDeleteDays, "LogAutoDeleteDays", terminalID);
-                    b._AlwaysUseTotalAmountInExtendedLM = GetIntPropetyFromIniFile(b._AlwaysUseTotalAmountInExtendedLM, "AlwaysUseTotalAmountInExtendedLM", terminalID);
-                    b._ClientID = GetStringPropetyFromIniFile(b.ClientID, "ClientID", terminalID);
-                    b._MultiInstanceConfigFile = GetStringPropetyFromIniFile(b._MultiInstanceConfigFile, "MultiInstanceConfigFile", terminalID);
-                    b._UseMultiInstance = GetIntPropetyFromIniFile(b._UseMultiInstance, "UseMultiInstance", terminalID);
-                    b._BluetoothTunnel = GetIntPropetyFromIniFile(b._BluetoothTunnel, "BluetoothTunnel", terminalID);
-                    b._MobileInfra = GetIntPropetyFromIniFile(b._MobileInfra, "MobileInfra", terminalID);
+                    b._SerialDriver = GetStringPropertyFromIniFile(b._SerialDriver, "SerialDriver", terminalID);
 
-                    b._BeaconServiceUUID = GetStringPropetyFromIniFile(b._BeaconServiceUUID, "BeaconServiceUUID", terminalID);
-                    b._MerchantUrl = GetStringPropetyFromIniFile(b._MerchantUrl, "MerchantUrl", terminalID);
-                    b._PaymentUrl = GetStringPropetyFromIniFile(b._PaymentUrl, "PaymentUrl", terminalID);
-                    b._Token = GetStringPropetyFromIniFile(b._Token, "Token", terminalID);
-                    b._MerchantId = GetStringPropetyFromIniFile(b._MerchantId, "MerchantId", terminalID);
-                    b._CurrencyCode = GetStringPropetyFromIniFile(b._CurrencyCode, "CurrencyCode", terminalID);
-                    b._BLESerialPort = GetStringPropetyFromIniFile(b._BLESerialPort, "BLESerialPort", terminalID);
-                    b._LedEnabled = GetIntPropetyFromIniFile(b._LedEnabled, "LedEnabled", terminalID);
-                    b._UseMultiCurrency = GetIntPropetyFromIniFile(b._UseMultiCurrency, "UseMultiCurrency", terminalID);
-                    b._MultiCurrencyPath = GetStringPropetyFromIniFile(b._MultiCurrencyPath, "MultiCurrencyPath", terminalID);
-                    b._EnableEcrForm = GetIntPropetyFromIniFile(b._EnableEcrForm, "EnableEcrForm", terminalID);
-                    b._PreventLoyaltyFromPurchase = GetIntPropetyFromIniFile(b._PreventLoyaltyFromPurchase, "PreventLoyaltyFromPurchase", terminalID);
-                    b._EcrFormLanguage = GetStringPropetyFromIniFile(b._EcrFormLanguage, "EcrFormLanguage", terminalID);
-                    b._PinByPass = GetIntPropetyFromIniFile(b._PinByPass, "PinByPass", terminalID);
-                    b._LinkControlTimeout = GetIntPropetyFromIniFile(b._LinkControlTimeout, "LinkControlTimeout", terminalID);
-                    b._DelegateCommunication = GetIntPropetyFromIniFile(b._DelegateCommunication, "DelegateCommunication", terminalID);
+                    b._MsgRouterOn = GetIntPropertyFromIniFile(b._MsgRouterOn, "MsgRouterOn", terminalID);
+                    b._MsgRouterPort = GetIntPropertyFromIniFile(b._MsgRouterPort, "MsgRouterPort", terminalID);
+                    b._MsgRouterIpAddress = GetStringPropertyFromIniFile(b._MsgRouterIpAddress, "MsgRouterIpAddress", terminalID);
+                    b._UseSplitDisplayText = GetIntPropertyFromIniFile(b._UseSplitDisplayText, "UseSplitDisplayText", terminalID);
+                    b._SocketListener = GetIntPropertyFromIniFile(b._SocketListener, "SocketListener", terminalID);
+                    b._SocketListenerPort = GetIntPropertyFromIniFile(b._SocketListenerPort, "SocketListenerPort", terminalID);
+                    b._SocketListenerAddress = GetStringPropertyFromIniFile(b._SocketListenerAddress, "SocketListenerAddress", terminalID);
+                    b._Use2KBuffer = GetIntPropertyFromIniFile(b._Use2KBuffer, "Use2KBuffer", terminalID);
 
-                    b._EnableStoreBox = GetIntPropetyFromIniFile(b._EnableStoreBox, "EnableStoreBox", terminalID);                    
-                    b._StoreBoxAPIHost =  GetStringPropetyFromIniFile(b._StoreBoxAPIHost, "StoreBoxAPIHost", terminalID);
-                    b._StoreBoxAuthToken = GetStringPropetyFromIniFile(b._StoreBoxAuthToken, "StoreBoxAuthToken", terminalID);
+
+                    b._logAutoDeleteDays = GetIntPropertyFromIniFile(b._logAutoDeleteDays, "LogAutoDeleteDays", terminalID);
+                    b._AlwaysUseTotalAmountInExtendedLM = GetIntPropertyFromIniFile(b._AlwaysUseTotalAmountInExtendedLM, "AlwaysUseTotalAmountInExtendedLM", terminalID);
+                    b._ClientID = GetStringPropertyFromIniFile(b.ClientID, "ClientID", terminalID);
+                    b._MultiInstanceConfigFile = GetStringPropertyFromIniFile(b._MultiInstanceConfigFile, "MultiInstanceConfigFile", terminalID);
+                    b._UseMultiInstance = GetIntPropertyFromIniFile(b._UseMultiInstance, "UseMultiInstance", terminalID);
+                    b._BluetoothTunnel = GetIntPropertyFromIniFile(b._BluetoothTunnel, "BluetoothTunnel", terminalID);
+                    b._MobileInfra = GetIntPropertyFromIniFile(b._MobileInfra, "MobileInfra", terminalID);
+
+                    b._BeaconServiceUUID = GetStringPropertyFromIniFile(b._BeaconServiceUUID, "BeaconServiceUUID", terminalID);
+                    b._MerchantUrl = GetStringPropertyFromIniFile(b._MerchantUrl, "MerchantUrl", terminalID);
+                    b._PaymentUrl = GetStringPropertyFromIniFile(b._PaymentUrl, "PaymentUrl", terminalID);
+                    b._Token = GetStringPropertyFromIniFile(b._Token, "Token", terminalID);
+                    b._MerchantId = GetStringPropertyFromIniFile(b._MerchantId, "MerchantId", terminalID);
+                    b._CurrencyCode = GetStringPropertyFromIniFile(b._CurrencyCode, "CurrencyCode", terminalID);
+                    b._BLESerialPort = GetStringPropertyFromIniFile(b._BLESerialPort, "BLESerialPort", terminalID);
+                    b._LedEnabled = GetIntPropertyFromIniFile(b._LedEnabled, "LedEnabled", terminalID);
+                    b._UseMultiCurrency = GetIntPropertyFromIniFile(b._UseMultiCurrency, "UseMultiCurrency", terminalID);
+                    b._MultiCurrencyPath = GetStringPropertyFromIniFile(b._MultiCurrencyPath, "MultiCurrencyPath", terminalID);
+                    b._EnableEcrForm = GetIntPropertyFromIniFile(b._EnableEcrForm, "EnableEcrForm", terminalID);
+                    b._PreventLoyaltyFromPurchase = GetIntPropertyFromIniFile(b._PreventLoyaltyFromPurchase, "PreventLoyaltyFromPurchase", terminalID);
+                    b._EcrFormLanguage = GetStringPropertyFromIniFile(b._EcrFormLanguage, "EcrFormLanguage", terminalID);
+                    b._PinByPass = GetIntPropertyFromIniFile(b._PinByPass, "PinByPass", terminalID);
+                    b._LinkControlTimeout = GetIntPropertyFromIniFile(b._LinkControlTimeout, "LinkControlTimeout", terminalID);
+                    b._DelegateCommunication = GetIntPropertyFromIniFile(b._DelegateCommunication, "DelegateCommunication", terminalID);
+
+                    b._EnableStoreBox = GetIntPropertyFromIniFile(b._EnableStoreBox, "EnableStoreBox", terminalID);                    
+                    b._StoreBoxAPIHost =  GetStringPropertyFromIniFile(b._StoreBoxAPIHost, "StoreBoxAPIHost", terminalID);
+                    b._StoreBoxAuthToken = GetStringPropertyFromIniFile(b._StoreBoxAuthToken, "StoreBoxAuthToken", terminalID);
 
 
                     // In multi-instance mode the client ID is appended to the prefix. For example,
@@ -606,10 +603,10 @@ namespace FENSAREX.BAXI
                         // With 30 days, any file last written more than 30 days ago is removed.
                         // This applies to every *.log file in the folder, not only files with this
                         // instance's prefix.
-                        DateTime dt = System.DateTime.Now.AddDays(-_baxiCtrl.LogAutoDeleteDays);
+                        DateTime cutoff = System.DateTime.Now.AddDays(-_baxiCtrl.LogAutoDeleteDays);
                         foreach (System.IO.FileInfo f in files)
                         {
-                            if (f.LastWriteTime < dt)
+                            if (f.LastWriteTime < cutoff)
                             {
                                 f.Delete();
                             }
@@ -649,7 +646,7 @@ namespace FENSAREX.BAXI
                             // spaces make a line not match.
                             if (line.ToUpper().Equals(clientID.ToUpper()))
                             {
-                                retVal = 7602; //  DuplicateClientIDinUISession = 7602
+                                retVal = MethodReject.MULTI_INSTANCE_CLIENTID_IN_USE; //  DuplicateClientIDinUISession = 7602
                                 return retVal;
                             }
                         }
@@ -662,7 +659,7 @@ namespace FENSAREX.BAXI
             }
             else
             {
-                retVal = 7601; // InvaidClientIDFormat
+                retVal = MethodReject.MULTI_INSTANCE_CLIENTID_NOT_EXISTING; // InvaidClientIDFormat
             }
             return retVal;
         }

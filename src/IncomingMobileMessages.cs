@@ -18,10 +18,10 @@ namespace FENSAREX.BAXI
 
             // JObject.Parse throws JsonReaderException on malformed input, and that propagates to
             // the caller.
-            JObject dataObject = JObject.Parse(json);
+            JObject messageObject = JObject.Parse(json);
             String incomingMessageType = String.Empty;
 
-            foreach (var keyVal in dataObject)
+            foreach (var keyVal in messageObject)
             {
                 string key = keyVal.Key;
                 if (key.Equals("type"))
@@ -33,15 +33,15 @@ namespace FENSAREX.BAXI
 
             if (incomingMessageType.Equals("Init"))
             {
-                incomingMessage = IncomingMobileInitMessage.Create(dataObject);
+                incomingMessage = IncomingMobileInitMessage.Create(messageObject);
             }
             else if (incomingMessageType.Equals("SetData"))
             {
-                incomingMessage = IncomingSetDataMessage.Create(dataObject);
+                incomingMessage = IncomingSetDataMessage.Create(messageObject);
             }
             else if (incomingMessageType.Equals("ProcessPayment"))
             {
-                incomingMessage = IncomingProcessPaymentMessage.Create(dataObject);
+                incomingMessage = IncomingProcessPaymentMessage.Create(messageObject);
             }
             else
             {

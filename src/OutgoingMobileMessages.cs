@@ -169,11 +169,11 @@ namespace FENSAREX.BAXI
                 if (key.Equals("rows")) //json array
                 {
                     JArray receiptRows = (JArray)dataObject["rows"];
-                    foreach (JToken j in receiptRows)
+                    foreach (JToken row in receiptRows)
                     {
                         // Appends one CRLF-terminated line per row. Receipt starts out null, and
                         // null concatenates as an empty string.
-                        Receipt += j + "\r\n";
+                        Receipt += row + "\r\n";
                     }
                 }
             }    
@@ -298,10 +298,10 @@ namespace FENSAREX.BAXI
        
         }
 
-        public OnSessionStartMessageWithOptionalData(MerchantInformation merchantInfo, string totalAmountString, string totalAmount, string currency, string transctionId)
+        public OnSessionStartMessageWithOptionalData(MerchantInformation merchantInfo, string totalAmountString, string totalAmount, string currency, string transactionId)
         {
             this.merchantInfo = merchantInfo;
-            this.paymentInfo = new PaymentInformation(totalAmountString, totalAmount, currency, transctionId);
+            this.paymentInfo = new PaymentInformation(totalAmountString, totalAmount, currency, transactionId);
             Type = "OnSessionStart";
 
         }
