@@ -187,7 +187,7 @@ namespace TerminalSim
         public byte[] Build(byte cmd, string terminalId, int issuerIdLength, bool extended)
         {
             string issuer = Pan.Length == 0 ? "" : IssuerId.ToString(new string('0', Math.Max(1, issuerIdLength)));
-            var t = new List<string>
+            var fields = new List<string>
             {
                 ResultBytes + issuer + (Pan.Length == 0 ? "" : Frames.MaskPan(Pan)),
                 Time.ToString("yyyyMMddHHmmss"), "0" /* verification method; 3 would read as result 3 */, Session,
@@ -197,7 +197,7 @@ namespace TerminalSim
                 "" /* organisation number */, "" /* bank agent */, "" /* encrypted PAN */, "" /* account type */,
                 OptionalData.Replace(';', ','), XZCounter, Type, "" /* PAR */, "" /* product type */
             };
-            string text = extended ? string.Join(";", t) : t[0];
+            string text = extended ? string.Join(";", fields) : fields[0];
             return Frames.Concat(new[] { cmd }, Frames.Bytes(text));
         }
     }

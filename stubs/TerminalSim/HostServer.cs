@@ -107,15 +107,15 @@ namespace TerminalSim
         /// </summary>
         public static string Answer(string request, long? declinedAmount)
         {
-            Dictionary<string, string> f = Frames.Fields(request);
-            string echo = string.Join(";", new[] { "tid", "stan", "type", "amount" }.Select(k => k + "=" + f.Get(k)));
-            if (!long.TryParse(f.Get("amount"), out long amount))
+            Dictionary<string, string> fields = Frames.Fields(request);
+            string echo = string.Join(";", new[] { "tid", "stan", "type", "amount" }.Select(k => k + "=" + fields.Get(k)));
+            if (!long.TryParse(fields.Get("amount"), out long amount))
                 return "RSP;" + echo + ";code=30;auth=;text=FORMAT ERROR";
             if (declinedAmount.HasValue && amount == declinedAmount.Value)
                 return "RSP;" + echo + ";code=05;auth=;text=DECLINED";
-            uint h = 2166136261;
-            foreach (byte b in Frames.Bytes(request)) h = (h ^ b) * 16777619;
-            return "RSP;" + echo + ";code=00;auth=" + (h % 1000000).ToString("000000") + ";text=APPROVED";
+            uint hash = 2166136261;
+            foreach (byte b in Frames.Bytes(request)) hash = (hash ^ b) * 16777619;
+            return "RSP;" + echo + ";code=00;auth=" + (hash % 1000000).ToString("000000") + ";text=APPROVED";
         }
     }
 }

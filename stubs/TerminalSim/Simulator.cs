@@ -54,7 +54,7 @@ namespace TerminalSim
     /// </summary>
     public sealed class Simulator : IDisposable
     {
-        private readonly SimulatorOptions _o;
+        private readonly SimulatorOptions _options;
         private readonly Terminal _terminal;
         private readonly object _recordLock = new object();
         private readonly List<byte[]> _received = new List<byte[]>(), _sent = new List<byte[]>();
@@ -70,11 +70,11 @@ namespace TerminalSim
 
         public Simulator(SimulatorOptions options)
         {
-            _o = options ?? new SimulatorOptions();
-            _terminal = new Terminal(this, _o);
+            _options = options ?? new SimulatorOptions();
+            _terminal = new Terminal(this, _options);
         }
 
-        public SimulatorOptions Options => _o;
+        public SimulatorOptions Options => _options;
 
         /// <summary>Raised for every log line (on the thread that wrote it).</summary>
         public event Action<string> LogWritten;
@@ -96,17 +96,17 @@ namespace TerminalSim
         public void Start()
         {
             if (_running) return;
-            if (_o.HttpsPort.HasValue) (_https = new HttpsServer(_o.HttpsPort.Value, _o.HttpsCertificate, Log)).Start();
+            if (_options.HttpsPort.HasValue) (_https = new HttpsServer(_options.HttpsPort.Value, _options.HttpsCertificate, Log)).Start();
             _running = true;
             _stopping.Reset();
-            if (_o.HostPort.HasValue)
+            if (_options.HostPort.HasValue)
             {
-                _host = new HostServer(_o.HostPort.Value, _o.DeclinedAmount, Log);
+                _host = new HostServer(_options.HostPort.Value, _options.DeclinedAmount, Log);
                 _host.Start();
             }
-            if (_o.Mode == ConnectionMode.Listen)
+            if (_options.Mode == ConnectionMode.Listen)
             {
-                _listener = new TcpListener(IPAddress.Any, _o.ListenPort);
+                _listener = new TcpListener(IPAddress.Any, _options.ListenPort);
                 _listener.Start();
                 ListenPort = ((IPEndPoint)_listener.LocalEndpoint).Port;
                 Log("terminal: listening for the library's TcpIO on port " + ListenPort);
@@ -176,7 +176,7 @@ namespace TerminalSim
         internal void Log(string line)
         {
             lock (_recordLock) { _log.Add(line); Monitor.PulseAll(_recordLock); }
-            if (_o.LogToConsole) Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff ") + line);
+            if (_options.LogToConsole) Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff ") + line);
             LogWritten?.Invoke(line);
         }
 
@@ -208,47 +208,47 @@ namespace TerminalSim
                 _terminal.Detach(link);
                 link.Dispose();
                 Log("terminal: connection closed");
-                if (_running && _o.Mode != ConnectionMode.Listen) _stopping.Wait(500);
+                if (_running && _options.Mode != ConnectionMode.Listen) _stopping.Wait(500);
             }
         }
 
         /// <summary>Opens the next connection to the ECR, or null when stopping or giving up.</summary>
         private Transport OpenTransport()
         {
-            DateTime giveUp = DateTime.UtcNow.AddSeconds(_o.ConnectRetrySeconds);
+            DateTime giveUp = DateTime.UtcNow.AddSeconds(_options.ConnectRetrySeconds);
             bool logged = false;
             while (_running)
             {
                 try
                 {
-                    switch (_o.Mode)
+                    switch (_options.Mode)
                     {
                         case ConnectionMode.Listen:
                             Socket accepted = _listener.AcceptSocket();
                             Log("terminal: library connected from " + accepted.RemoteEndPoint);
                             return new TcpTransport(accepted, true, 0, Log);
                         case ConnectionMode.Serial:
-                            var serial = new SerialTransport(_o.SerialDevice, _o.BaudRate, Log);
-                            Log("terminal: opened " + _o.SerialDevice);
+                            var serial = new SerialTransport(_options.SerialDevice, _options.BaudRate, Log);
+                            Log("terminal: opened " + _options.SerialDevice);
                             return serial;
                         default:
                             var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                            try { socket.Connect(_o.ConnectHost, _o.ConnectPort); }
+                            try { socket.Connect(_options.ConnectHost, _options.ConnectPort); }
                             catch (Exception) { socket.Close(); throw; }
-                            Log($"terminal: connected to {_o.ConnectHost}:{_o.ConnectPort}");
-                            return new TcpTransport(socket, false, _o.KeepAliveSeconds, Log);
+                            Log($"terminal: connected to {_options.ConnectHost}:{_options.ConnectPort}");
+                            return new TcpTransport(socket, false, _options.KeepAliveSeconds, Log);
                     }
                 }
                 catch (Exception e)
                 {
                     if (!_running) return null;
                     if (!logged) { Log("terminal: cannot open the connection yet (" + e.Message + "), retrying"); logged = true; }
-                    if (_o.ConnectRetrySeconds > 0 && DateTime.UtcNow > giveUp)
+                    if (_options.ConnectRetrySeconds > 0 && DateTime.UtcNow > giveUp)
                     {
-                        Log($"terminal: gave up connecting after {_o.ConnectRetrySeconds} s");
+                        Log($"terminal: gave up connecting after {_options.ConnectRetrySeconds} s");
                         return null;
                     }
-                    _stopping.Wait(_o.Mode == ConnectionMode.Serial ? 1000 : 250);
+                    _stopping.Wait(_options.Mode == ConnectionMode.Serial ? 1000 : 250);
                 }
             }
             return null;

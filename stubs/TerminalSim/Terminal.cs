@@ -36,17 +36,17 @@ namespace TerminalSim
             UseSplitDisplayText = -1, AlwaysUseTotalAmountInExtendedLM = -1, PreventLoyaltyFromPurchase = -1, PinByPass = -1;
 
         /// <summary>
-        /// 'a' + VendorInfoExtended + ';' + twelve numbers joined by ';' (DESIGN section 5). The
+        /// 'a' + VendorInfoExtended + ';' + twelve numbers joined by ';'. The
         /// vendor info holds ';' itself, so the numbers are counted from the end.
         /// </summary>
         public static DeviceAttributes Parse(byte[] f)
         {
             var d = new DeviceAttributes { Raw = Frames.Text(f, 1) };
-            string[] t = d.Raw.Split(';');
-            if (t.Length < 13) return d;
-            int n = t.Length - 12;
-            int Num(int i) => int.TryParse(t[n + i], out int v) ? v : -1;
-            d.VendorInfo = string.Join(";", t.Take(n));
+            string[] fields = d.Raw.Split(';');
+            if (fields.Length < 13) return d;
+            int n = fields.Length - 12;
+            int Num(int i) => int.TryParse(fields[n + i], out int v) ? v : -1;
+            d.VendorInfo = string.Join(";", fields.Take(n));
             d.CutterSupport = Num(0); d.PrinterWidth = Num(1); d.DisplayWidth = Num(2); d.IndicateEotTransaction = Num(3);
             d.AutoGetCustomerInfo = Num(4); d.TerminalReady = Num(5); d.UseDisplayTextID = Num(6); d.UseExtendedLocalMode = Num(7);
             d.UseSplitDisplayText = Num(8); d.AlwaysUseTotalAmountInExtendedLM = Num(9); d.PreventLoyaltyFromPurchase = Num(10);
@@ -57,7 +57,7 @@ namespace TerminalSim
 
     internal sealed partial class Terminal
     {
-        /// <summary>How long to wait for the ECR's '[' after a frame it must answer (DESIGN section 4), and after others.</summary>
+        /// <summary>How long to wait for the ECR's '[' after a frame it must answer, and after others.</summary>
         private const int AnswerWaitMs = 2000, OptionalAnswerWaitMs = 500;
         /// <summary>Display text IDs we use (bytes 2-3 of DISPLAY_TEXT) when the ECR asked for IDs.</summary>
         private const int TextCustom = 0, TextAmount = 1, TextWait = 2, TextApproved = 3, TextDeclined = 4, TextInfo = 5;
@@ -76,7 +76,7 @@ namespace TerminalSim
         }
 
         private readonly Simulator _sim;
-        private readonly SimulatorOptions _o;
+        private readonly SimulatorOptions _options;
         private readonly object _lock = new object();
         private readonly List<byte[]> _inbox = new List<byte[]>();
         private readonly Queue<Action> _work = new Queue<Action>();
@@ -91,12 +91,12 @@ namespace TerminalSim
         public Terminal(Simulator sim, SimulatorOptions options)
         {
             _sim = sim;
-            _o = options;
+            _options = options;
             _textEncoding = string.Equals(options.Encoding, "UTF-8", StringComparison.OrdinalIgnoreCase) ? Encoding.UTF8 : Frames.Latin1;
             _card = options.CardPan;
         }
 
-        private string Tid => _o.TerminalId;
+        private string Tid => _options.TerminalId;
         private void Log(string s) => _sim.Log(s);
 
         public void Start()
@@ -188,7 +188,7 @@ namespace TerminalSim
             {
                 string code = Frames.SendDataCode(f);
                 if (code != null && SendDataHandlers.TryGetValue(code, out MethodInfo sd)) { Invoke(sd, f); return; }
-                if (Frames.SendDataField(f).FirstOrDefault() == (byte)'{') { OnJsonRequest(f); return; }
+                if (Frames.SendDataField(f).FirstOrDefault() == '{') { OnJsonRequest(f); return; }
                 Log($"terminal: SEND_DATA {code} not handled");
                 return;
             }
@@ -280,7 +280,7 @@ namespace TerminalSim
             SendAndWait(Frames.Concat(Frames.Bytes("B  *"), _textEncoding.GetBytes(text)));
         }
 
-        public void LocalMode(Outcome o) => SendAndWait(o.Build(Cmd.LocalMode, Tid, _o.IssuerIdLength, Attributes.UseExtendedLocalMode != 0));
+        public void LocalMode(Outcome o) => SendAndWait(o.Build(Cmd.LocalMode, Tid, _options.IssuerIdLength, Attributes.UseExtendedLocalMode != 0));
 
         public void SendDataAndWait(string code, string data) => SendAndWait(Frames.SendData(code, data));
 
@@ -320,11 +320,11 @@ namespace TerminalSim
         private byte[] StatusRequestResponseTld()
         {
             string od = "{\"od\":{\"ver\":\"1.0\",\"termattr\":{\"ver\":\"1.0\",\"pay_table\":0,\"tids\":1,\"mtid\":{\"tid\":\"" + Tid
-                + "\"},\"issuerid_len\":" + _o.IssuerIdLength + ",\"encoding\":\"" + _o.Encoding + "\"}}}";
+                + "\"},\"issuerid_len\":" + _options.IssuerIdLength + ",\"encoding\":\"" + _options.Encoding + "\"}}}";
             return Frames.Concat(new[] { Cmd.StatusRequestResponseTld },
                 Frames.Tld(Frames.TagTerminalId, Tid),
-                Frames.Tld(Frames.TagTerminalVersion, _o.TerminalType),
-                Frames.Tld(Frames.TagSwcVersion, _o.SoftwareVersion),
+                Frames.Tld(Frames.TagTerminalVersion, _options.TerminalType),
+                Frames.Tld(Frames.TagSwcVersion, _options.SoftwareVersion),
                 Frames.Tld(Frames.TagItuSerialNo, SerialNumber),
                 Frames.Tld(Frames.TagOptionalData, od));
         }

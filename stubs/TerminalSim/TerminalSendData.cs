@@ -30,8 +30,8 @@ namespace TerminalSim
             switch (tag)
             {
                 case Frames.TagTerminalId: return Tid;
-                case Frames.TagTerminalVersion: return _o.TerminalType;
-                case Frames.TagSwcVersion: return _o.SoftwareVersion;
+                case Frames.TagTerminalVersion: return _options.TerminalType;
+                case Frames.TagSwcVersion: return _options.SoftwareVersion;
                 case Frames.TagItuSerialNo: return SerialNumber;
                 case Frames.TagStatusInfo: return "READY";
                 case Frames.TagEncCardNo: return EncryptedCard();
@@ -50,7 +50,7 @@ namespace TerminalSim
         /// <summary>Not real encryption: the card number's bytes XOR 0x5A as hex.</summary>
         private string EncryptedCard() => string.Concat(Frames.Bytes(_card).Select(b => (b ^ 0x5A).ToString("X2")));
 
-        private string IssuerText() => _o.IssuerId.ToString(new string('0', Math.Max(1, _o.IssuerIdLength)));
+        private string IssuerText() => _options.IssuerId.ToString(new string('0', Math.Max(1, _options.IssuerIdLength)));
 
         /// <summary>
         /// JSON request ("1&gt;" or any code whose data is a JSON object): answered with SEND_DATA
@@ -120,7 +120,7 @@ namespace TerminalSim
             var o = NewOutcome(true);
             o.Total = digits.Length > 0 ? long.Parse(digits) : 0;
             o.Type = "BIB " + type.ToString("X2");
-            if (_o.DeclinedAmount.HasValue && o.Total == _o.DeclinedAmount.Value)
+            if (_options.DeclinedAmount.HasValue && o.Total == _options.DeclinedAmount.Value)
             {
                 o.Accepted = false; o.ResponseCode = "05"; o.RejectionSource = 2; o.RejectionReason = "DECLINED";
             }

@@ -64,16 +64,16 @@ namespace TerminalSim
             failure = null;
             Dictionary<string, string> answer = null;
             // 'I' "10", fixed part up to index 15 of the data with the host timeout (seconds) at 9-11.
-            byte[] frame = Frames.Bytes("I10" + "2000000" + Math.Min(999, _o.HostTimeoutSeconds).ToString("000") + "000" + request);
+            byte[] frame = Frames.Bytes("I10" + "2000000" + Math.Min(999, _options.HostTimeoutSeconds).ToString("000") + "000" + request);
             if (!Send(frame)) { failure = "NO CONTACT WITH ECR"; return null; }
-            byte[] a = Expect(x => Frames.IsSendData(x, "11") || Frames.IsSendData(x, "15") || IsAdminCancel(x),
-                (_o.HostTimeoutSeconds + 10) * 1000);
-            if (a == null) failure = "NO HOST ANSWER";
-            else if (a[0] == Cmd.Administration) { StandardResponse(true); failure = "CANCELLED"; }
-            else if (Frames.IsSendData(a, "15")) failure = "HOST ERROR " + (char)a[3] + " " + Frames.Text(a, 12).Trim('\0', ' ');
+            byte[] reply = Expect(x => Frames.IsSendData(x, "11") || Frames.IsSendData(x, "15") || IsAdminCancel(x),
+                (_options.HostTimeoutSeconds + 10) * 1000);
+            if (reply == null) failure = "NO HOST ANSWER";
+            else if (reply[0] == Cmd.Administration) { StandardResponse(true); failure = "CANCELLED"; }
+            else if (Frames.IsSendData(reply, "15")) failure = "HOST ERROR " + (char)reply[3] + " " + Frames.Text(reply, 12).Trim('\0', ' ');
             else
             {
-                answer = Frames.Fields(Frames.Text(Frames.SendDataField(a)));
+                answer = Frames.Fields(Frames.Text(Frames.SendDataField(reply)));
                 if (!answer.ContainsKey("code")) { failure = "BAD HOST ANSWER"; answer = null; }
             }
             SendDataAndWait("14", "");
@@ -84,8 +84,8 @@ namespace TerminalSim
 
         private Outcome NewOutcome(bool financial) => new Outcome
         {
-            Financial = financial, Accepted = true, Pan = financial ? _card : "", IssuerId = _o.IssuerId,
-            Stan = NextStan(), Sequence = NextSequence(), Session = _batch.ToString("000"), MerchantId = _o.MerchantId,
+            Financial = financial, Accepted = true, Pan = financial ? _card : "", IssuerId = _options.IssuerId,
+            Stan = NextStan(), Sequence = NextSequence(), Session = _batch.ToString("000"), MerchantId = _options.MerchantId,
         };
 
         private void Remember(Outcome o)
@@ -148,7 +148,7 @@ namespace TerminalSim
                 case AdminCode.LastFinancialResult:
                     StandardResponse(true);
                     Outcome last = _lastFinancial ?? new Outcome { Accepted = false, Financial = false, RejectionReason = "NO TRANSACTION" };
-                    SendAndWait(last.Build(Cmd.LastFinancialResult, Tid, _o.IssuerIdLength, Attributes.UseExtendedLocalMode != 0));
+                    SendAndWait(last.Build(Cmd.LastFinancialResult, Tid, _options.IssuerIdLength, Attributes.UseExtendedLocalMode != 0));
                     break;
                 case AdminCode.Reversal:
                     StandardResponse(true);

@@ -11,7 +11,7 @@ namespace Baxi.Tests
             var baxi = new BaxiCtrl();
             baxi.BaudRate = 12345;
             Assert.Equal(-1, baxi.BaudRate);
-            Assert.Equal(7406, baxi.MethodRejectCode);
+            Assert.Equal(MethodReject.PROPERTY_BAUD_RATE, baxi.MethodRejectCode);
         }
     }
 }

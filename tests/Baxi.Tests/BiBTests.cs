@@ -13,9 +13,9 @@ namespace Baxi.Tests
             {
                 session.OpenReady();
                 Assert.Equal(0, session.Baxi.BiBAdministration(new BiBAdministrationArgs(0x3130, "12x456")));
-                Assert.Equal(7506, session.Baxi.MethodRejectCode);
+                Assert.Equal(MethodReject.ARG_INVALID_OPERID, session.Baxi.MethodRejectCode);
                 Assert.Equal(0, session.Baxi.BiBAdministration(new BiBAdministrationArgs(20, "123456")));
-                Assert.Equal(7507, session.Baxi.MethodRejectCode);
+                Assert.Equal(MethodReject.ARG_INVALID_ADMIN_CODE, session.Baxi.MethodRejectCode);
 
                 Assert.Equal(1, session.Baxi.BiBAdministration(new BiBAdministrationArgs(0x3130, "123456")));
                 Assert.Contains("BIB ADMIN", session.Wait<DisplayTextEventArgs>().DisplayText);

@@ -55,7 +55,7 @@ namespace Baxi.Tests
             {
                 File.WriteAllLines(config, new[] { "ECR1", "ECR2" });
                 var fas = new FileAccessService();
-                Assert.Equal(7602, fas.CheckMultiInstanceClientId("ecr2", config));
+                Assert.Equal(MethodReject.MULTI_INSTANCE_CLIENTID_IN_USE, fas.CheckMultiInstanceClientId("ecr2", config));
                 Assert.Equal(-1, fas.CheckMultiInstanceClientId("ECR3", config));
             }
             finally

@@ -29,7 +29,7 @@ namespace Baxi.Tests
         [Fact]
         public void AdministrationLayoutWithAndWithoutOptionalData()
         {
-            var cmd = new GuiCommand(GuiCommand.enCommand.GUICMD_ADMINISTRATION) { OperID = "1234", AdminCode = 12592 };
+            var cmd = new GuiCommand(GuiCommand.enCommand.GUICMD_ADMINISTRATION) { OperID = "1234", AdminCode = (int)AdministrationFunctions.END_OF_DAY };
             string header = "S" + new string('0', 20) + "1234" + "0" + "10";
             byte[] bytes;
 

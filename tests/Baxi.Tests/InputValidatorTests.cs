@@ -28,11 +28,11 @@ namespace Baxi.Tests
 
             var badVendor = ValidBaxi();
             badVendor._VendorInfoExtended = "ECR;Demo;1.0;ECR1";   // three separators, four needed
-            Assert.Equal(7404, validator.ValidateForOpen(badVendor));
+            Assert.Equal(MethodReject.PROPERTY_VENDOR_INFO_EXTENDED, validator.ValidateForOpen(badVendor));
 
             var badHostPort = ValidBaxi();
             badHostPort._HostPort = 80;
-            Assert.Equal(7408, validator.ValidateForOpen(badHostPort));
+            Assert.Equal(MethodReject.PROPERTY_HOST_PORT, validator.ValidateForOpen(badHostPort));
         }
 
         [Fact]
@@ -42,7 +42,7 @@ namespace Baxi.Tests
             {
                 OperID = "12a4", Type1 = 0x30, Amount1 = 100, Type2 = 0x30, Type3 = 0x30
             };
-            Assert.Equal(7506, new InputValidator().ValidateForTransferAmount(cmd));
+            Assert.Equal(MethodReject.ARG_INVALID_OPERID, new InputValidator().ValidateForTransferAmount(cmd));
         }
     }
 }

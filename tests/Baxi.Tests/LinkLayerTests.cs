@@ -17,7 +17,7 @@ namespace Baxi.Tests
         const int WaitMs = 3000;
 
         // Print text frame from the terminal whose payload carries a DLE: 'B', "  *", 'A', DLE, 'B'.
-        static readonly byte[] Payload = { (byte)'B', 32, 32, 42, (byte)'A', DLE, (byte)'B' };
+        static readonly byte[] Payload = { DFS13Message.Cmd.PRINT_TEXT, 32, 32, 42, (byte)'A', DLE, (byte)'B' };
 
         internal sealed class RecordingTerminalIO : TerminalIO
         {
@@ -86,8 +86,8 @@ namespace Baxi.Tests
                 var cmd = new GuiCommand(GuiCommand.enCommand.GUICMD_TRANSFER_CARDDATA) { TrackType = (byte)'2', TrackData = "A\x10" + "B" };
                 h.LowLevel.Send(new DFS13TransferCardDataMessage(cmd), false);
 
-                byte[] payload = { (byte)'R', (byte)'0', (byte)'2', (byte)'A', DLE, (byte)'B' };
-                byte[] expected = { DLE, STX, (byte)'R', (byte)'0', (byte)'2', (byte)'A', DLE, DLE, (byte)'B', DLE, ETX, Lrc(payload) };
+                byte[] payload = { DFS13Message.Cmd.TRANSFER_CARD_DATA, (byte)'0', (byte)'2', (byte)'A', DLE, (byte)'B' };
+                byte[] expected = { DLE, STX, DFS13Message.Cmd.TRANSFER_CARD_DATA, (byte)'0', (byte)'2', (byte)'A', DLE, DLE, (byte)'B', DLE, ETX, Lrc(payload) };
                 Assert.Equal(expected, h.NextWrite());
 
                 h.Feed(ACK);

@@ -23,7 +23,7 @@ namespace Baxi.Tests
                 Assert.Equal("5701234567899", session.Wait<BarcodeReaderEventArgs>().BarcodeText);
 
                 Assert.Equal(0, session.Baxi.Open());
-                Assert.Equal(7102, session.Baxi.MethodRejectCode);
+                Assert.Equal(MethodReject.ALREADY_OPEN, session.Baxi.MethodRejectCode);
 
                 // The log, a dated file with the settings at its top, is written in the background.
                 string pattern = "*Appl_" + DateTime.Now.ToString("yyyy_MM_dd") + ".log";
@@ -32,7 +32,7 @@ namespace Baxi.Tests
 
                 Assert.Equal(1, session.Baxi.Close());
                 Assert.Equal(0, session.Baxi.Close());
-                Assert.Equal(7103, session.Baxi.MethodRejectCode);
+                Assert.Equal(MethodReject.NOT_ACTIVE, session.Baxi.MethodRejectCode);
 
                 // Open again at once on the same listener port: the terminal connects and is ready again.
                 while (session.Events.TryDequeue(out _)) { }
@@ -56,7 +56,7 @@ namespace Baxi.Tests
                 Assert.Contains("ECR7", File.ReadAllLines(config));
 
                 Assert.Equal(0, second.Baxi.Open());
-                Assert.Equal(7602, second.Baxi.MethodRejectCode);
+                Assert.Equal(MethodReject.MULTI_INSTANCE_CLIENTID_IN_USE, second.Baxi.MethodRejectCode);
 
                 Assert.Equal(1, first.Baxi.Close());
                 Assert.DoesNotContain("ECR7", File.ReadAllLines(config));

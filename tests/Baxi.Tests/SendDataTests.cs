@@ -24,7 +24,7 @@ namespace Baxi.Tests
         {
             var baxi = new BaxiCtrl();
             Assert.Equal(0, baxi.SendTld(new SendTldArgs("FOO", TLDParser.TLD_TAG_TERMINAL_ID)));
-            Assert.Equal(7508, baxi.MethodRejectCode);
+            Assert.Equal(MethodReject.ARG_TLD_UNKNOWN_TYPE, baxi.MethodRejectCode);
         }
 
         [Fact]
@@ -62,7 +62,7 @@ namespace Baxi.Tests
             {
                 session.OpenReady();
                 Assert.True(session.Sim.SendRebootStatus());
-                Assert.Equal(7016, session.Wait<BaxiErrorEventArgs>().ErrorCode);
+                Assert.Equal(Error.ERR_TERMINAL_REBOOT_DETECTED, session.Wait<BaxiErrorEventArgs>().ErrorCode);
             }
         }
     }

@@ -17,11 +17,11 @@ namespace Baxi.Tests
             {
                 session.OpenReady();
                 Assert.Equal(0, session.Baxi.TransferAmount(Purchase("12a4", 12345)));
-                Assert.Equal(7506, session.Baxi.MethodRejectCode);
+                Assert.Equal(MethodReject.ARG_INVALID_OPERID, session.Baxi.MethodRejectCode);
 
                 Assert.Equal(1, session.Baxi.TransferAmount(Purchase("0000", 12345)));
                 Assert.Equal(0, session.Baxi.TransferAmount(Purchase("0000", 100)));
-                Assert.Equal(7100, session.Baxi.MethodRejectCode);
+                Assert.Equal(MethodReject.PROCESSING_PREVIOUS_COMMAND, session.Baxi.MethodRejectCode);
 
                 LocalModeEventArgs result = session.Wait<LocalModeEventArgs>();
                 Assert.Equal(0, result.Result);
@@ -38,9 +38,9 @@ namespace Baxi.Tests
             {
                 session.OpenReady();
                 Assert.Equal(1, session.Baxi.TransferAmount(Purchase("0000", 12345)));
-                Assert.Equal(7008, session.Wait<BaxiErrorEventArgs>().ErrorCode);
+                Assert.Equal(Error.ERR_HOST_CONTACT, session.Wait<BaxiErrorEventArgs>().ErrorCode);
                 Assert.NotEqual(0, session.Wait<LocalModeEventArgs>().Result);
-                Assert.Contains(session.Sim.ReceivedFrames, f => f[0] == 'I' && f[1] == '1' && f[2] == '5');
+                Assert.Contains(session.Sim.ReceivedFrames, f => f[0] == DFS13Message.Cmd.SEND_DATA && f[1] == '1' && f[2] == '5');
             }
         }
 
@@ -56,7 +56,7 @@ namespace Baxi.Tests
                 Assert.Equal(1, session.Baxi.TransferAmount(Purchase("0000", 12345)));
                 Assert.True(session.Sim.WaitForLog(l => l.Contains("PLEASE WAIT"), 10000));
                 Assert.Equal(1, session.Baxi.Close());
-                Assert.Contains(session.Sim.ReceivedFrames, f => f[0] == 'S' && f[f.Length - 2] == '1' && f[f.Length - 1] == '2');
+                Assert.Contains(session.Sim.ReceivedFrames, f => f[0] == DFS13Message.Cmd.ADMINISTRATION && f[f.Length - 2] == '1' && f[f.Length - 1] == '2');
             }
             silentHost.Stop();
         }
