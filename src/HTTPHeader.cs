@@ -131,29 +131,29 @@ namespace FENSAREX.BAXI
         /// into '-', and then ": ". The search is case-sensitive. The request line has no leading
         /// newline, so it is never matched as a field.
         /// </summary>
-        private void HTTPHeaderParse(string Header)
+        private void HTTPHeaderParse(string headerText)
         {
 
             foreach (var v in Enum.GetValues(typeof(HTTPHeaderField))) {
 
                 HTTPHeaderField type = (HTTPHeaderField)v;
                 string token = "\n" + type.ToString().Replace('_', '-') + ": ";
-                int pos = Header.IndexOf(token);
+                int pos = headerText.IndexOf(token);
                 if (pos != -1)
                 {
-                    string tmp = Header.Substring(pos + token.Length);
-                    pos = tmp.IndexOf("\r\n");
+                    string rest = headerText.Substring(pos + token.Length);
+                    pos = rest.IndexOf("\r\n");
 
-                    // Enum value 1 fills Host instead of going into reqHeaders.
+                    // The Host field fills Host instead of going into reqHeaders.
                     if (type == HTTPHeaderField.Host)
                     {
                         if (pos == -1)
                         {
-                            Host = tmp.Trim();
+                            Host = rest.Trim();
                         }
                         else
                         {
-                            Host = tmp.Substring(0, pos).Trim();
+                            Host = rest.Substring(0, pos).Trim();
 
                         }
                     }
@@ -161,11 +161,11 @@ namespace FENSAREX.BAXI
                     {
                         if (pos == -1)
                         {
-                            reqHeaders.Add(type.ToString(), tmp.Trim());
+                            reqHeaders.Add(type.ToString(), rest.Trim());
                         }
                         else
                         {
-                            reqHeaders.Add(type.ToString(), tmp.Substring(0, pos).Trim());
+                            reqHeaders.Add(type.ToString(), rest.Substring(0, pos).Trim());
 
                         }
 
@@ -226,18 +226,18 @@ namespace FENSAREX.BAXI
                 if (pos != -1)
                 {
 
-                    string tmp = responseHeaders.Substring(pos + token.Length);
-                    pos = tmp.IndexOf("\r\n");
+                    string rest = responseHeaders.Substring(pos + token.Length);
+                    pos = rest.IndexOf("\r\n");
 
                     if (type == HTTPHeaderField.Host)
                     {
                         if (pos == -1)
                         {
-                            Host = tmp.Trim();
+                            Host = rest.Trim();
                         }
                         else
                         {
-                            Host = tmp.Substring(0, pos).Trim();
+                            Host = rest.Substring(0, pos).Trim();
 
                         }
                     }
@@ -245,11 +245,11 @@ namespace FENSAREX.BAXI
                     {
                         if (pos == -1)
                         {
-                            sb.Append(token + tmp.Trim() + "\r\n");
+                            sb.Append(token + rest.Trim() + "\r\n");
                         }
                         else
                         {
-                            sb.Append(token + tmp.Substring(0, pos).Trim() + "\r\n");
+                            sb.Append(token + rest.Substring(0, pos).Trim() + "\r\n");
 
                         }
                     }
