@@ -15,10 +15,15 @@ namespace Baxi.Tests
             return new BaxiCtrl { _TerminalID = tid, _LogFilePath = logDir, _LogFilePrefix = tid, _TraceLevel = (int)EnTraceLevel.LogAlways, _Token = "tok-" + tid };
         }
 
+        // Allows for the churn messages queued ahead of a line, and looks every 100 ms (see ReadLog).
         private static bool Logged(string logDir, string text)
         {
-            return SpinWait.SpinUntil(() => Directory.Exists(logDir) && Directory.GetFiles(logDir, "*Appl_*.log")
-                .Any(f => File.ReadAllText(f).Contains(text)), 10000);
+            for (var until = DateTime.Now.AddSeconds(30); DateTime.Now < until; Thread.Sleep(100))
+            {
+                if (Directory.Exists(logDir) && Directory.GetFiles(logDir, "*Appl_*.log").Any(f => TerminalSession.ReadLog(f).Contains(text)))
+                    return true;
+            }
+            return false;
         }
 
         [Fact]
@@ -32,7 +37,7 @@ namespace Baxi.Tests
                 Assert.True(fas.Initialize(Terminal(tid, logDir)));   // registers tid and starts the writer
                 fas.WriteToLog(EnTraceLevel.LogAlways, BaxiLogFileNameSuffix.Appl, "", "first", "1");
                 Assert.True(Logged(logDir, "first"));
-                string log = File.ReadAllText(Directory.GetFiles(logDir, "*Appl_*.log").Single());
+                string log = TerminalSession.ReadLog(Directory.GetFiles(logDir, "*Appl_*.log").Single());
                 Assert.Contains("Token                   = *****", log);
                 Assert.DoesNotContain("tok-" + tid, log);
 

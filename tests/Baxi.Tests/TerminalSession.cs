@@ -86,6 +86,18 @@ namespace Baxi.Tests
             return port;
         }
 
+        /// <summary>
+        /// Reads a log file and lets the log writer append meanwhile; a plain read would make its
+        /// append fail and the line would be lost. Under Mono an append still fails while a read
+        /// that began before the writer last closed the file is open, so callers pause between
+        /// looks instead of reading in a tight loop.
+        /// </summary>
+        internal static string ReadLog(string path)
+        {
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+
         public void Dispose()
         {
             Baxi.Close();
