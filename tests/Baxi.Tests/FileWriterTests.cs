@@ -15,17 +15,6 @@ namespace Baxi.Tests
             return new BaxiCtrl { _TerminalID = tid, _LogFilePath = logDir, _LogFilePrefix = tid, _TraceLevel = (int)EnTraceLevel.LogAlways, _Token = "tok-" + tid };
         }
 
-        // Allows for the churn messages queued ahead of a line, and looks every 100 ms (see ReadLog).
-        private static bool Logged(string logDir, string text)
-        {
-            for (var until = DateTime.Now.AddSeconds(30); DateTime.Now < until; Thread.Sleep(100))
-            {
-                if (Directory.Exists(logDir) && Directory.GetFiles(logDir, "*Appl_*.log").Any(f => TerminalSession.ReadLog(f).Contains(text)))
-                    return true;
-            }
-            return false;
-        }
-
         [Fact]
         public void NewLogFileHeaderHidesTheTokenAndTheWriterOutlivesARemovedTerminal()
         {
@@ -36,8 +25,8 @@ namespace Baxi.Tests
             {
                 Assert.True(fas.Initialize(Terminal(tid, logDir)));   // registers tid and starts the writer
                 fas.WriteToLog(EnTraceLevel.LogAlways, BaxiLogFileNameSuffix.Appl, "", "first", "1");
-                Assert.True(Logged(logDir, "first"));
-                string log = TerminalSession.ReadLog(Directory.GetFiles(logDir, "*Appl_*.log").Single());
+                Assert.True(TerminalSession.LogHolds(logDir, "*Appl_*.log", "first", 30));   // the writer may be busy with other tests' lines
+                string log = File.ReadAllText(Directory.GetFiles(logDir, "*Appl_*.log").Single());
                 Assert.Contains("Token                   = *****", log);
                 Assert.DoesNotContain("tok-" + tid, log);
 
@@ -60,7 +49,7 @@ namespace Baxi.Tests
                 }
                 task.Wait();
                 fas.WriteToLog(EnTraceLevel.LogAlways, BaxiLogFileNameSuffix.Appl, "", "after", "1");
-                Assert.True(Logged(logDir, "after"));
+                Assert.True(TerminalSession.LogHolds(logDir, "*Appl_*.log", "after", 30));   // queued behind the churn
             }
             finally
             {

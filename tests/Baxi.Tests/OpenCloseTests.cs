@@ -27,8 +27,7 @@ namespace Baxi.Tests
 
                 // The log, a dated file with the settings at its top, is written in the background.
                 string pattern = "*Appl_" + DateTime.Now.ToString("yyyy_MM_dd") + ".log";
-                Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(session.LogDir, pattern)
-                    .Any(f => TerminalSession.ReadLog(f).Contains("VendorInfoExtended      = ECR;Test;1.0;ECR1;")), 5000));
+                Assert.True(TerminalSession.LogHolds(session.LogDir, pattern, "VendorInfoExtended      = ECR;Test;1.0;ECR1;", 5));
 
                 Assert.Equal(1, session.Baxi.Close());
                 Assert.Equal(0, session.Baxi.Close());

@@ -87,12 +87,25 @@ namespace Baxi.Tests
         }
 
         /// <summary>
+        /// Waits until a log file in dir that matches pattern holds text, looking every 100 ms.
+        /// </summary>
+        internal static bool LogHolds(string dir, string pattern, string text, int seconds)
+        {
+            for (var until = DateTime.Now.AddSeconds(seconds); DateTime.Now < until; Thread.Sleep(100))
+            {
+                if (Directory.Exists(dir) && Directory.GetFiles(dir, pattern).Any(f => ReadLog(f).Contains(text)))
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>
         /// Reads a log file and lets the log writer append meanwhile; a plain read would make its
         /// append fail and the line would be lost. Under Mono an append still fails while a read
-        /// that began before the writer last closed the file is open, so callers pause between
+        /// that began before the writer last closed the file is open, so LogHolds pauses between
         /// looks instead of reading in a tight loop.
         /// </summary>
-        internal static string ReadLog(string path)
+        private static string ReadLog(string path)
         {
             using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 return reader.ReadToEnd();
